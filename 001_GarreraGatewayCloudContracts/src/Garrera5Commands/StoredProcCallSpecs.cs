@@ -1,0 +1,38 @@
+using System;
+
+namespace Garrera.Gateway.CloudContracts.Garrera5Commands
+{
+    public enum RequestType
+    {
+        StoredProcedure,
+        Query,
+        OData
+    }
+    public enum ResultType
+    {
+        Set,
+        WebServicesCompatible
+    }
+
+    /// <summary>
+    /// Parameter-name suffix constants; both start with a colon.
+    /// </summary>
+    public static class CallStoredProcedureParameterPostFixes
+    {
+        public const string Rights = ":rights";
+        public const string Garrera5Registry = ":garrera5Registry";
+    }
+    public enum ColumnType
+    {
+        /// <summary>
+        /// None is zero, the default when no type is set.
+        /// </summary>
+        None,
+        Decimal,
+        Boolean,
+        NumberAsText999,
+        ArticlePictureFromDisk
+    }
+
+    public enum VType { String, Integer, Enum }
+}

@@ -1,0 +1,3 @@
+namespace Garrera.Gateway.CloudContracts.Garrera5Commands
+{
+}

@@ -1,0 +1,7 @@
+namespace Garrera.Gateway.CloudContracts
+{
+    public class RainbowDto
+    {
+        public string rainbow { get; set; }
+    }
+}

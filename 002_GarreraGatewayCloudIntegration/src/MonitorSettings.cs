@@ -1,0 +1,7 @@
+namespace Garrera.Gateway.CloudIntegration
+{
+    public class MonitorSettings
+    {
+        public bool DetailedExceptions { get; set; }
+    }
+}

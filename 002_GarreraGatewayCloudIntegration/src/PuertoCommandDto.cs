@@ -1,0 +1,20 @@
+using Newtonsoft.Json;
+
+namespace Garrera.Gateway.CloudIntegration
+{
+    public class PuertoCommandDto
+    {
+        public const string LoadApiSet = "LoadApiSet";
+        public const string ReLoadAllApiSets = "ReLoadAllApiSets";
+
+        public string Code { get; set; }
+
+        [JsonProperty(TypeNameHandling = TypeNameHandling.Objects)]
+        public PuertoCommandParameters Parameters { get; set; }
+
+        public string ApiSetId { get; set; }
+    }
+    public abstract class PuertoCommandParameters
+    {
+    }
+}

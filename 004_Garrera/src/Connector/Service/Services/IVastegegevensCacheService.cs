@@ -1,0 +1,13 @@
+using Garrera.Proxy.Service.Repos;
+using System.Collections.Concurrent;
+
+namespace Garrera.Connector.Service.Services
+{
+    /// <summary>
+    /// Gives per-administration settings read from the accounting database.
+    /// </summary>
+    public interface IVastegegevensCacheService
+    {
+        Vastegegevens GetMeta(StoredProcCallingRepo repo, string adminCode);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Garrera.Connector.CommandLine.RunCommand
+{
+    internal interface IRunCommandExitCode
+    {
+        internal int ExitCodeToEndApplicationWith { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Garrera.Connector.Context
+{
+    internal interface IContext
+    {
+        IHostContext Host { get; }
+        IConnectorContext Connector { get; }
+        IGarreraErpContext GarreraErp { get; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Garrera.Connector.Context
+{
+    public enum StartupType
+    {
+        Unknown,
+        Interactive,
+        WindowsService,
+        GARRERAErpStandalone
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+using System.Collections.Generic;
+
+namespace Garrera.Connector.Repos
+{
+    internal interface IGarreraInfoRepo : IDisposable
+    {
+        Dictionary<string, string> Info();
+
+        byte[] WhoAmI(string challenge);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Garrera.Connector.Repos
+{
+    internal interface IUsageCounter
+    {
+        void Decrement();
+    }
+}

@@ -1,0 +1,8 @@
+namespace Garrera.Connector.Repos
+{
+    public static class SAExceptionDataKeys
+    {
+        public const string SqlStatement = "sqlstatement";
+        public const string SqlParameter = "parameter";
+    }
+}

@@ -1,0 +1,7 @@
+namespace Garrera.Connector.Services
+{
+    public interface IGarreraUserRightsCacheService
+    {
+        string[] GetUserRightsForUser(string gebruiker, string adminCode);
+    }
+}

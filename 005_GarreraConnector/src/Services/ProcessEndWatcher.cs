@@ -1,0 +1,41 @@
+using Microsoft.Extensions.Logging;
+using System.Diagnostics;
+using System.Threading;
+
+namespace Garrera.Connector.Services
+{
+    internal class ProcessEndWatcher : IProcessEndWatcher
+    {
+        private int _processId;
+        private readonly ILogger<ProcessEndWatcher> _logger;
+        private CancellationTokenSource _parentProcessKilledCancellationSource = new CancellationTokenSource();
+
+        public delegate ProcessEndWatcher Factory(int processId);
+
+        public ProcessEndWatcher(int processId, ILogger<ProcessEndWatcher> logger)
+        {
+            _processId = processId;
+            _logger = logger;
+        }
+
+        public CancellationToken CancellelationToken => _parentProcessKilledCancellationSource.Token;
+
+        public void WatchProcess()
+        {
+            if (_processId != -1)
+            {
+                var p = Process.GetProcessById(_processId);
+                if (p != null)
+                {
+                    p.EnableRaisingEvents = true;
+                    p.Exited += (s, e) => 
+                    {
+                        _logger.LogWarning("Parent process {parentProcessId} has exited, this application will therefor shutdown", _processId);
+                        _parentProcessKilledCancellationSource.Cancel(); 
+                    };
+                }
+            }
+
+        }
+    }
+}
