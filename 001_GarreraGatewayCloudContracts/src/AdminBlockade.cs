@@ -29,6 +29,7 @@ namespace Garrera.Gateway.CloudContracts
                                                                                         "Administratie '{0}' is geblokkeerd omdat de logfile wordt verkleind.",
                                                                                         "Administratie '{0}' is geblokkeerd omdat de licentie is verlopen."};
 
+        public static int None = 0;
         public static int AdminNotFoundOrInaccessable = -1;
         static string AdminNotFoundText = "Administratie '{0}' is niet gevonden of niet toegankelijk";
         public static int UserHasNoAccess = -2;

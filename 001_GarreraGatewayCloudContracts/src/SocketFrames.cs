@@ -31,6 +31,9 @@ namespace Garrera.Gateway.CloudContracts
             public bool? StandAlone { get; set; }
             [JsonProperty(DefaultValueHandling = DefaultValueHandling.Populate)]
             public string SessionName { get; set; }
+            public DateTime AgentBootedAtUnc { get; set; }
+            public bool AgentAcceptsConfigCommand { get; set; }
+            public UpdateStrategy UpdateStrategy { get; set; }
         }
 
         /// <summary>
@@ -77,12 +80,20 @@ namespace Garrera.Gateway.CloudContracts
 
         public class AskForProxyConfig { }
 
+        public class AskSetAgentConfigOptions
+        {
+            public int ReplyMustArriveInNumberOfSeconds { get; set; }
+        }
+
+        public class AnswerSetAgentConfigOptions { }
+
         public class AnswerForProxyConfig
         {
             public bool ProxyUsesCustomConfiguration { get; set; }
             public IEnumerable<KeyValuePair<string, string>> CustomConfiguration { get; set; }
             [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
             public IDictionary<string, string> Garrera5RegistrySettings { get; set; }
+            public IDictionary<string, string> Config { get; set; } = new Dictionary<string, string>();
         }
 
         public class AskForGarreraInstallation
@@ -136,6 +147,8 @@ namespace Garrera.Gateway.CloudContracts
             public bool Success { get; set; }
 
             public GarreraLicenseNotRetrievedReasons ReasonFailed { get; set; }
+
+            public string BulkLNr { get; set; }
         }
 
         public class AskToPutLicentie
@@ -165,6 +178,8 @@ namespace Garrera.Gateway.CloudContracts
             public string AdminWebServiceUserPwd { get; set; }
 
             public int ClearPoolTimeout { get; set; }
+            [JsonIgnore]
+            public TimeSpan ClearPoolTimeoutTimeSpan => TimeSpan.FromMilliseconds(ClearPoolTimeout);
             public string AuthenticationString { get; set; }
         }
 

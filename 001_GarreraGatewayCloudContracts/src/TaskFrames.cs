@@ -87,6 +87,8 @@ namespace Garrera.Gateway.CloudContracts
             /// Gets/sets the location for file to be downloaded 
             /// </summary>
             public string TargetLocation { get; set; }
+
+            public string TargetVersion { get; set; }
         }
 
         public class ServiceBusListenerParameters

@@ -6,6 +6,7 @@ namespace Garrera.Gateway.CloudContracts.Exceptions
         /// First member, so it is the default (zero) value.
         /// </summary>
         Unknown,
-        GarreraLicenseNotAvailable
+        GarreraLicenseNotAvailable,
+        GarreraMainMessedUp
     }
 }

@@ -6,6 +6,11 @@ namespace Garrera.Gateway.CloudContracts.Garrera5Commands
     {
         string Name { get; }
         string SQLQueryFromClause { get; }
+        string SQLQueryWhereClause { get; }
+        string ApiFilterExpression { get; }
+        string ApiOrderExpression { get; }
+        int ApiGeneration { get; }
+        CustomFieldsDescriptor CustomFields { get; }
 
         //vrije rubrieken
         string VrijeRubriekenApiName { get; }

@@ -6,12 +6,15 @@ namespace Garrera.Gateway.CloudContracts.Garrera5Commands
     {
         StoredProcedure,
         Query,
-        OData
+        OData,
+        StandardRequest = Query
     }
     public enum ResultType
     {
         Set,
-        WebServicesCompatible
+        WebServicesCompatible,
+        DataSet = Set,
+        Resultset_Plus = WebServicesCompatible
     }
 
     /// <summary>
@@ -31,7 +34,12 @@ namespace Garrera.Gateway.CloudContracts.Garrera5Commands
         Decimal,
         Boolean,
         NumberAsText999,
-        ArticlePictureFromDisk
+        ArticlePictureFromDisk,
+        FilePathToBase64JsonMessage,
+        BlobToJsonMessage,
+        String = None,
+        ArticlePictureFromDiskResized = ArticlePictureFromDisk,
+        blob_base64 = BlobToJsonMessage
     }
 
     public enum VType { String, Integer, Enum }

@@ -7,7 +7,15 @@ namespace Garrera.Gateway.CloudContracts.Garrera5Commands
         SqlParameter,
         Skip,
         Take,
-        FieldSelect
+        FieldSelect,
+        ColumnWidth,
+        ColumnHeight,
+        Input = SqlParameter,
+        SelectFields = FieldSelect,
+        StartAt = Skip,
+        MaximumCount = Take,
+        Skipper = Skip,
+        Taker = Take
     }
 
     public enum ParameterSource
@@ -24,7 +32,19 @@ namespace Garrera.Gateway.CloudContracts.Garrera5Commands
         Query,
         Route,
         Header,
-        Garrera5UserRights
+        Garrera5UserRights,
+        Garrera5Registry,
+        RecordIdCustomField,
+        ConstantDate,
+        ConstantText,
+        adoCommandDotParameters,
+        RecordIdLag1 = Root,
+        RecordIdLag2 = Level1,
+        RecordIdLag3 = Level2,
+        RecordIdLag4 = Level3,
+        RecordIdLag5 = Parent,
+        GebruikersRechten = Garrera5UserRights,
+        fromPuertoSqlServerQueryObject = Query
     }
 
 
@@ -46,6 +66,12 @@ namespace Garrera.Gateway.CloudContracts.Garrera5Commands
         Level1,
         Level2,
         Level3,
-        Parent
+        Parent,
+        Direct = None,
+        RecordIdLag1 = Root,
+        RecordIdLag2 = Level1,
+        RecordIdLag3 = Level2,
+        RecordIdLag4 = Level3,
+        RecordIdLag5 = Parent
     }
 }

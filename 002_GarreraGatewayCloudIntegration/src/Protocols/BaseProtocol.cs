@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Garrera.Gateway.CloudContracts.SocketFrames;
+using static Garrera.Gateway.CloudContracts.SocketFrames;
 using Garrera.Gateway.CloudIntegration.Extensions;
 using Newtonsoft.Json;
 

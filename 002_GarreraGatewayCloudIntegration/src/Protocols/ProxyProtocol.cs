@@ -4,8 +4,9 @@ using System.Collections.Generic;
 using System.Net.WebSockets;
 using System.Threading;
 using System.Threading.Tasks;
-using Garrera.Gateway.CloudContracts.SocketFrames;
+using static Garrera.Gateway.CloudContracts.SocketFrames;
 using Garrera.Gateway.CloudIntegration.Exceptions;
+using Garrera.Gateway.CloudIntegration.Extensions;
 using Newtonsoft.Json;
 
 namespace Garrera.Gateway.CloudIntegration.Protocols
@@ -20,6 +21,12 @@ namespace Garrera.Gateway.CloudIntegration.Protocols
         {
         }
 
+        /// <summary>
+        /// When above zero, a handler that has not answered within this many seconds is answered
+        /// with an AnswerException instead.
+        /// </summary>
+        public int ReplyMustArriveInNumberOfSeconds { get; set; }
+
         public void Register<TParam, TResult>(Func<TParam, TResult> remoteCall)
         {
             _actions.Add(typeof(TParam).Name,
@@ -30,7 +37,9 @@ namespace Garrera.Gateway.CloudIntegration.Protocols
                         var param = Convertor<TParam>(body);
                         try
                         {
-                            var result = remoteCall(param);
+                            var result = ReplyMustArriveInNumberOfSeconds > 0
+                                ? await Task.Run(() => remoteCall(param)).WithTimeout(ReplyMustArriveInNumberOfSeconds)
+                                : remoteCall(param);
                             await base.Send(regRemoteCall.ResultTypeName, result);
                         }
                         catch (Exception ex)

@@ -18,7 +18,8 @@ using Garrera.Gateway.CloudContracts;
 using Garrera.Gateway.CloudContracts.BocasCommands;
 using Garrera.Gateway.CloudContracts.Garrera5Commands;
 using Garrera.Gateway.CloudContracts.Models;
-using Garrera.Gateway.CloudContracts.SocketFrames;
+using Garrera.Gateway.CloudContracts.Exceptions;
+using static Garrera.Gateway.CloudContracts.SocketFrames;
 using Garrera.Gateway.CloudIntegration;
 using Garrera.Gateway.CloudIntegration.Exceptions;
 using Garrera.Gateway.CloudIntegration.Extensions;
@@ -29,6 +30,7 @@ using SixLabors.ImageSharp.Memory;
 using CallStoredProcedure =
     Garrera.Gateway.CloudContracts.SocketFrames.CallStoredProcedure;
 using Garrera.Connector.Common.Configuration;
+using SimulateException = Garrera.Gateway.CloudContracts.SocketFrames.SimulateException;
 
 namespace Garrera.Connector.Conversation
 {

@@ -6,7 +6,6 @@ using Garrera.Connector.Tasks;
 using Garrera.Gateway.CloudIntegration;
 using Garrera.Connector.Monitoring;
 using System.Runtime.Versioning;
-using Garrera.Connector.CommandLine.InstallService;
 using Garrera.Connector.Context;
 using Garrera.Gateway.CloudServices.DataChannel;
 using Garrera.Connector.MonitorChannel;

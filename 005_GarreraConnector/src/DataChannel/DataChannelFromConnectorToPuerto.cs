@@ -1,6 +1,6 @@
 using Garrera.Connector.DataChannel.Handlers;
 using Garrera.Connector.Services;
-using Garrera.Gateway.CloudContracts.SocketFrames.AskForOpenDataChannel;
+using static Garrera.Gateway.CloudContracts.SocketFrames.AskForOpenDataChannel;
 using Garrera.Gateway.CloudIntegration.DataChannel;
 using Garrera.Gateway.CloudIntegration.DataChannel.Interfaces;
 using Garrera.Gateway.CloudServices.DataChannel;

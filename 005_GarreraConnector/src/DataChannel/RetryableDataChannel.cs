@@ -1,4 +1,4 @@
-using Garrera.Gateway.CloudContracts.SocketFrames.AskForOpenDataChannel;
+using static Garrera.Gateway.CloudContracts.SocketFrames.AskForOpenDataChannel;
 using Garrera.Gateway.CloudServices.DataChannel;
 using Microsoft.Extensions.Logging;
 using Polly;

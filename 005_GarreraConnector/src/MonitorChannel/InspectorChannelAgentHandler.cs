@@ -1,4 +1,4 @@
-using Garrera.Gateway.CloudContracts.SocketFrames;
+using static Garrera.Gateway.CloudContracts.SocketFrames;
 using Garrera.Gateway.CloudIntegration;
 using Microsoft.Extensions.Options;
 using Polly;
@@ -347,7 +347,7 @@ namespace Garrera.Connector.MonitorChannel
         public delegate InspectorChannelAgentHandler Factory(
             Guid dataChannelUid,
             AskForAgentInspection monitorToConnectTo,
-            CancellationTokenSource bocasConversationCts,
+            CancellationTokenSource bocasConversationRetryToken,
             Action<Guid> unRegisterDataChannel
         );
     }

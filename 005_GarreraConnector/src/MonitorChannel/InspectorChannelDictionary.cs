@@ -1,4 +1,4 @@
-using Garrera.Gateway.CloudContracts.SocketFrames;
+using static Garrera.Gateway.CloudContracts.SocketFrames;
 using Garrera.Gateway.CloudIntegration;
 using System;
 using System.Collections.Concurrent;

@@ -7,8 +7,6 @@ using Garrera.Connector.Context;
 using Garrera.Connector.Services;
 using Garrera.Gateway.CloudContracts;
 using Garrera.Gateway.CloudContracts.Garrera5Commands;
-using Garrera.Gateway.CloudIntegration.Commands;
-using Garrera.Gateway.CloudIntegration.DataChannel.Commands;
 using Garrera.Gateway.CloudIntegration.DataChannel.Interfaces;
 using Garrera.Gateway.CloudIntegration.Exceptions;
 using Garrera.Gateway.CloudIntegration.Extensions;

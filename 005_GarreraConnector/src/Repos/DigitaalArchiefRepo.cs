@@ -1,5 +1,4 @@
 using System;
-using Garrera.Gateway.CloudIntegration.Commands;
 using Garrera.Gateway.CloudIntegration.DataChannel.Interfaces;
 using Sap.Data.SQLAnywhere;
 

@@ -25,6 +25,9 @@ namespace Garrera.Connector.Repos
     {
         AsUser,
         AsWebServiceUser,
-        AsDba
+        AsDba,
+        AsDBA = AsDba,
+        True = AsUser,
+        False = AsWebServiceUser
     }
 }

@@ -11,7 +11,6 @@ using Garrera.Connector.Context;
 using Garrera.Connector.Utils;
 using Garrera.Gateway.CloudIntegration;
 using Garrera.Gateway.CloudIntegration.Exceptions;
-using Garrera.Gateway.CloudIntegration.Responses;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 

@@ -17,7 +17,7 @@ namespace Garrera.Connector.Services
 
         void LoadPublicKey(string rsaKeyInXml);
 
-        (bool successfulRead, string configurationJsonWebToken) ReadIdentification();
+        (bool foundAndValid, string errorMessage) ReadIdentification();
 
         void WriteIdentificationJwt(string identificationJwt);
 

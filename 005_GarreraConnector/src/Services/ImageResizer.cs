@@ -46,8 +46,7 @@ namespace Garrera.Connector.Services
                 if (maxWidth > 0 && maxHeight > 0)
                 {
 	                using var inStream = new MemoryStream(data);
-	                using var image = Image.Load(inStream);
-	                var imageFormat = image.Metadata.DecodedImageFormat;
+	                using var image = Image.Load(inStream, out SixLabors.ImageSharp.Formats.IImageFormat imageFormat);
 
 	                if (MeasureResize(image.Width, image.Height, out var newWidth, out var newHeight, maxWidth, maxHeight))
 	                {

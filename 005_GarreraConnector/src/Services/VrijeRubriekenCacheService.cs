@@ -30,6 +30,13 @@ namespace Garrera.Connector.Services
         public const int qcVR_Bestand = 8;
         public const int qcVR_Telefoon = 9;
 
+        public const int fbString = qcVR_Tekst;
+        public const int fbFloat = qcVR_Getal;
+        public const int fbDatum = qcVR_Datum;
+        public const int fbTijd = qcVR_Tijd;
+        public const int FbBoolean = qcVR_Checkbox;
+        public const int fbMemo = qcVR_Selectie;
+
         public string Bestand { get; set; }
         public int GroepId { get; set; }
         public int SubGroepId { get; set; }

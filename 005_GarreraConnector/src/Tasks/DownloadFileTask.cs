@@ -1,5 +1,5 @@
 using Garrera.Gateway.CloudContracts;
-using Garrera.Gateway.CloudContracts.TaskFrames;
+using static Garrera.Gateway.CloudContracts.TaskFrames;
 
 namespace Garrera.Connector.Tasks
 {

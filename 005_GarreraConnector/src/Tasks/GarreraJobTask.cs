@@ -1,7 +1,7 @@
 using Garrera.Connector.Context;
 using Garrera.Gateway.CloudContracts;
 using Garrera.Gateway.CloudContracts.Garrera5Commands;
-using Garrera.Gateway.CloudContracts.TaskFrames;
+using static Garrera.Gateway.CloudContracts.TaskFrames;
 using System.Diagnostics;
 
 namespace Garrera.Connector.Tasks

@@ -1,6 +1,6 @@
 using Garrera.Gateway.CloudContracts;
 using Garrera.Gateway.CloudContracts.Garrera5Commands;
-using Garrera.Gateway.CloudContracts.TaskFrames;
+using static Garrera.Gateway.CloudContracts.TaskFrames;
 using Garrera.Gateway.CloudIntegration;
 
 namespace Garrera.Connector.Tasks

@@ -4,7 +4,7 @@ using Garrera.Connector.Repos;
 using Garrera.Connector.Repos.DataAccess;
 using Garrera.Connector.Services;
 using Garrera.Gateway.CloudContracts.Garrera5Commands;
-using Garrera.Gateway.CloudContracts.SocketFrames;
+using static Garrera.Gateway.CloudContracts.SocketFrames;
 using Garrera.Gateway.CloudIntegration;
 using Garrera.Gateway.CloudIntegration.DataChannel.Interfaces;
 using Microsoft.Extensions.Configuration;

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.Serialization;
 
-namespace Garrera.Proxy.Service
+namespace Garrera.Connector
 {
     [Serializable]
     internal class BocasInitiatedRetryException : Exception

@@ -1,4 +1,3 @@
-using CloudContracts.v2_4;
 using Garrera.Connector.Common.FileSytem;
 using Garrera.Connector.Context;
 using Garrera.Connector.Services;

@@ -2,7 +2,7 @@ using Garrera.Connector.Common.Constants;
 using Garrera.Connector.Common.Configuration;
 using Garrera.Connector.Repos.Security;
 using Garrera.Gateway.CloudContracts;
-using Garrera.Gateway.CloudContracts.SocketFrames;
+using static Garrera.Gateway.CloudContracts.SocketFrames;
 using Garrera.Gateway.CloudIntegration;
 using Garrera.Gateway.CloudIntegration.Exceptions;
 using Microsoft.Extensions.Configuration;

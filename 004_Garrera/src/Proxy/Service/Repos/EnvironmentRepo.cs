@@ -3,8 +3,9 @@ using System.Collections.Generic;
 using Garrera.Gateway.CloudContracts;
 using Sap.Data.SQLAnywhere;
 using Garrera.Gateway.CloudIntegration;
+using BocasCommands = Garrera.Gateway.CloudContracts.BocasCommands;
 
-namespace Garrera.Proxy.Service.Repos
+namespace Garrera.Connector.Repos
 {
     /// <summary>
     /// Repository for licence data, administrations, users, access rights and the installation id,

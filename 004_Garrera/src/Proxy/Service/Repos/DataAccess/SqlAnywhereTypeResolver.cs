@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Sap.Data.SQLAnywhere;
 
-namespace Garrera.Proxy.Service.Repos.DataAccess
+namespace Garrera.Connector.Common.DataAccess
 {
     /// <summary>
     /// Maps SQL Anywhere column types to CLR types used to describe result columns.
