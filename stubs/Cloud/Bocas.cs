@@ -81,6 +81,7 @@ internal static class Bocas
         var number = Interlocked.Increment(ref _connections);
         _current = ws;
         Program.Out($"BOCAS connected #{number} ({user})");
+        using var stopping = Program.Stopping.Register(ws.Abort);
         try
         {
             while (ws.State == WebSocketState.Open)

@@ -25,6 +25,7 @@ public static class Program
     internal static int RpcTimeoutSeconds = 300;
     internal static string AzuriteBlobEndpoint = "http://127.0.0.1:10000";
     internal static string BlobContainer = "filecontent";
+    internal static CancellationToken Stopping;
     private static readonly object OutLock = new();
 
     internal static void Out(string line)
@@ -63,7 +64,10 @@ public static class Program
         var filesDir = Path.GetFullPath(config["files"] ?? DefaultFilesDir());
         Directory.CreateDirectory(filesDir);
 
+        builder.Services.Configure<HostOptions>(o => o.ShutdownTimeout = TimeSpan.FromSeconds(5));
+
         var app = builder.Build();
+        Stopping = app.Lifetime.ApplicationStopping;
         app.UseWebSockets(new WebSocketOptions { KeepAliveInterval = TimeSpan.FromSeconds(30) });
         // Files first, before routing, so the fallback endpoint does not hide them.
         app.UseStaticFiles(new StaticFileOptions

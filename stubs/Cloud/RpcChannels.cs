@@ -101,6 +101,7 @@ internal static class RpcChannels
         Program.Out($"{kind} connected #{channel.Number} {ctx.Request.Path} token={token}" +
                     (channelId != "" ? $" K-DATACHANNELID={channelId}" : "") + (cookies != "" ? $" cookies: {cookies}" : ""));
         rpc.StartListening();
+        using var stopping = Program.Stopping.Register(rpc.Dispose);
 
         // Ping the Connector with a "pingPong" notification every few seconds.
         _ = Task.Run(async () =>
