@@ -17,7 +17,8 @@ internal static class BlobSas
     public static async Task<string> CreateUploadUrlAsync(string licenseNr, string downloadId)
     {
         var credential = new StorageSharedKeyCredential(Account, AccountKey);
-        var service = new BlobServiceClient(new Uri($"{Program.AzuriteBlobEndpoint.TrimEnd('/')}/{Account}"), credential);
+        var service = new BlobServiceClient(new Uri($"{Program.AzuriteBlobEndpoint.TrimEnd('/')}/{Account}"), credential,
+            new BlobClientOptions { Retry = { MaxRetries = 0, NetworkTimeout = TimeSpan.FromSeconds(5) } });
         var container = service.GetBlobContainerClient(Program.BlobContainer);
         if (!_containerChecked)
         {
