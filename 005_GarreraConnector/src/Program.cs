@@ -84,18 +84,39 @@ namespace Garrera.Connector
                 .Build();
         }
 
+        /// <summary>
+        /// What the handlers do not catch themselves ends with their Unknown exit code.
+        /// </summary>
         private static int Install(InstallCommandLineOptions options, string[] args)
         {
             using var services = BuildCommandServices(args);
-            return new InstallHandler(services.GetRequiredService<ILogger<InstallHandler>>(), options,
-                new GarreraErpContext(services.GetRequiredService<ILogger<GarreraErpContext>>(),
-                    services.GetRequiredService<IOptions<DatabaseConnectionOptions>>())).Install();
+            var logger = services.GetRequiredService<ILogger<InstallHandler>>();
+            try
+            {
+                return new InstallHandler(logger, options,
+                    new GarreraErpContext(services.GetRequiredService<ILogger<GarreraErpContext>>(),
+                        services.GetRequiredService<IOptions<DatabaseConnectionOptions>>())).Install();
+            }
+            catch (Exception e)
+            {
+                logger.LogError(e, "Install command failed");
+                return (int)InstallCommandExitCodes.Unknown;
+            }
         }
 
         private static int Uninstall(UninstallCommandLineOptions options, string[] args)
         {
             using var services = BuildCommandServices(args);
-            return new UninstallHandler(services.GetRequiredService<ILogger<UninstallHandler>>(), options).UninstallWindowsService();
+            var logger = services.GetRequiredService<ILogger<UninstallHandler>>();
+            try
+            {
+                return new UninstallHandler(logger, options).UninstallWindowsService();
+            }
+            catch (Exception e)
+            {
+                logger.LogError(e, "Uninstall command failed");
+                return (int)UninstallCommandExitCodes.Unknown;
+            }
         }
 
         /// <summary>
