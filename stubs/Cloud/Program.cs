@@ -2,7 +2,7 @@
 // server, the Application Insights ingestion endpoint and the standard-input commands.
 //
 //   dotnet run --project stubs/Cloud -- --urls http://127.0.0.1:5080 [--files DIR]
-//        [--azurite http://127.0.0.1:10000] [--container filecontent] [--ping 5]
+//        [--azurite http://127.0.0.1:10000] [--container filecontent] [--ping 5] [--pingMethod pingPong]
 //        [--maxInlineKb 512] [--maxStreamUploadKb 10240] [--rpcTimeout 300]
 //   dotnet run --project stubs/Cloud -- encrypt <text>...   (Base64 for the SetAccess frame)
 //   dotnet run --project stubs/Cloud -- decrypt <base64>...
@@ -25,6 +25,8 @@ public static class Program
     internal static int RpcTimeoutSeconds = 300;
     internal static string AzuriteBlobEndpoint = "http://127.0.0.1:10000";
     internal static string BlobContainer = "filecontent";
+    internal static string PingMethod; // null: Puerto pings with the Connector's PingMethodToUse
+
     internal static CancellationToken Stopping;
     private static readonly object OutLock = new();
 
@@ -61,6 +63,7 @@ public static class Program
         RpcTimeoutSeconds = config.GetValue("rpcTimeout", RpcTimeoutSeconds);
         AzuriteBlobEndpoint = config["azurite"] ?? AzuriteBlobEndpoint;
         BlobContainer = config["container"] ?? BlobContainer;
+        PingMethod = config["pingMethod"];
         var filesDir = Path.GetFullPath(config["files"] ?? DefaultFilesDir());
         Directory.CreateDirectory(filesDir);
 

@@ -18,6 +18,9 @@ internal sealed class RpcChannel
     public DateTime ConnectedUtc;
     public int PingsReceived;
     public DateTime LastPingUtc;
+    // What the stand-in notifies as its ping: "pingPong" until the Connector announces its
+    // PingMethodToUse in SayHello (unless --pingMethod fixes it).
+    public string PingMethod = Program.PingMethod ?? "pingPong";
 
     public void PingArrived(string method)
     {
@@ -32,8 +35,13 @@ public sealed class PuertoTarget
 {
     internal RpcChannel Channel;
 
-    public void SayHello(JToken agentCapabilities) =>
-        Program.Out($"PUERTO <- SayHello {agentCapabilities?.ToString(Formatting.None)}");
+    public void SayHello(JToken agentCapabilities)
+    {
+        var announced = (string)agentCapabilities?["PingMethodToUse"];
+        if (Program.PingMethod == null && !string.IsNullOrEmpty(announced))
+            Channel.PingMethod = announced;
+        Program.Out($"PUERTO <- SayHello {agentCapabilities?.ToString(Formatting.None)} (pinging with {Channel.PingMethod})");
+    }
 
     public object GetFileContentLimits()
     {
@@ -49,8 +57,8 @@ public sealed class PuertoTarget
         return url;
     }
 
-    // The Connector answers Puerto's ping with a "pingPong" notification; a Connector that pings
-    // Puerto itself (as a request, expecting the seconds until its next ping) gets that number.
+    // Pings from the Connector: its answer to a Puerto "pingPong" and its own periodic ping. When
+    // sent as a request (as the 004 Connector did) the reply is the seconds until its next ping.
     public int pingPong() { Channel.PingArrived("pingPong"); return Program.PingSeconds; }
 
     public int pingPong2() { Channel.PingArrived("pingPong2"); return Program.PingSeconds; }
@@ -103,14 +111,14 @@ internal static class RpcChannels
         rpc.StartListening();
         using var stopping = Program.Stopping.Register(rpc.Dispose);
 
-        // Ping the Connector with a "pingPong" notification every few seconds.
+        // Ping the Connector with a notification every few seconds.
         _ = Task.Run(async () =>
         {
             while (!rpc.Completion.IsCompleted)
             {
                 await Task.WhenAny(Task.Delay(TimeSpan.FromSeconds(Program.PingSeconds)), rpc.Completion);
                 if (rpc.Completion.IsCompleted) break;
-                try { await rpc.NotifyAsync("pingPong"); }
+                try { await rpc.NotifyAsync(channel.PingMethod); }
                 catch (Exception) { break; }
             }
         });
