@@ -67,11 +67,11 @@ BEGIN
     UNION ALL SELECT 'Opmerking', NULL;
 END //
 
--- GarreraSystem.WhoAmI(entry): the licence procedure. The stand-in never hands out licence data.
+-- GarreraSystem.WhoAmI(entry): the licence procedure. The stand-in never hands out licence data: it
+-- refuses with one row holding NULL, which the caller (GarreraInfoRepo.WhoAmI) reads as "not available".
 CREATE PROCEDURE WhoAmI(IN entry VARCHAR(2048))
 BEGIN
-    SIGNAL SQLSTATE '45000' SET MYSQL_ERRNO = 17001,
-        MESSAGE_TEXT = 'Geen licentie: de stand-in database geeft geen licentiegegevens af';
+    SELECT CAST(NULL AS BINARY) AS LicentieData;
 END //
 
 DELIMITER ;
