@@ -554,7 +554,7 @@ namespace Garrera.Connector.Conversation
             {
                 _operationalContext.Monitor.Info("AskSignalStartupSequenceCompleted begin");
                 connectionFactory.ClearAllConnectionPools();
-                if (_context.Connector.Identification != null)
+                if (_context.Connector.Identification?.IdentificationAsJson != null)
                 {
                     _context.Connector.Identification.LicentieNummer = (LicentieNummer)message.LicentieNummer.ToString();
                     operationalContext.Monitor.SetLicentie(message.LicentieNummer);

@@ -60,6 +60,11 @@ namespace Garrera.Connector.Tasks
       {
         fileToCheck = Path.Combine(_parameters.TargetLocation, Path.GetRandomFileName());
       }
+      else if ( File.Exists(fileToCheck) )
+      {
+        // Probing an existing target would delete it (DeleteOnClose); probe beside it, CreateNew refuses the target
+        fileToCheck = Path.Combine(Path.GetDirectoryName(fileToCheck), Path.GetRandomFileName());
+      }
 
       // Will throw when the path doesnt exist as a directory,
       // throw when the user has no access
