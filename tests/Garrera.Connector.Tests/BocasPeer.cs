@@ -1,5 +1,8 @@
+using System.Collections.Concurrent;
+using System.Reflection;
 using Garrera.Connector.CommandLine.RunCommand;
 using Garrera.Connector.Conversation;
+using Garrera.Gateway.CloudIntegration;
 using Garrera.Gateway.CloudIntegration.Protocols;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -20,12 +23,44 @@ public sealed class BocasPeer : IAsyncDisposable
     private readonly TaskCompletionSource _done = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private readonly CancellationTokenSource _stop = new();
 
+    /// <summary>
+    /// %LOCALAPPDATA% (XDG_DATA_HOME on Linux), where the identification file lives, points at a scratch folder while tests run.
+    /// </summary>
+    internal static readonly string LocalAppData = Path.Combine(Path.GetTempPath(), "garrera-tests-" + Environment.ProcessId);
+
+    static BocasPeer()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", LocalAppData);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { if (Directory.Exists(LocalAppData)) Directory.Delete(LocalAppData, true); };
+    }
+
     private BocasPeer(WebApplication web)
     {
         _web = web;
     }
 
     public string Uri { get; private set; }
+
+    /// <summary>The paths the Connector fetched over HTTP; GET /files/{name} answers "content of {name}", others 404.</summary>
+    public ConcurrentQueue<string> Fetched { get; } = new();
+
+    /// <summary>Every call the conversation made on the monitor, as "Method arguments".</summary>
+    public ConcurrentQueue<string> Monitored => ((Recorder)(object)_monitor).Calls;
+
+    private readonly ISpecificProxyMonitor _monitor = DispatchProxy.Create<ISpecificProxyMonitor, Recorder>();
+
+    public record Login(string UserName, string Password);
+
+    public class Recorder : DispatchProxy
+    {
+        public ConcurrentQueue<string> Calls { get; } = new();
+
+        protected override object Invoke(MethodInfo method, object[] args)
+        {
+            Calls.Enqueue(method.Name + " " + string.Join(" ", args));
+            return method.ReturnType == typeof(bool) ? true : null;
+        }
+    }
 
     internal IHost ConnectorHost { get; private set; }
 
@@ -38,6 +73,10 @@ public sealed class BocasPeer : IAsyncDisposable
         builder.WebHost.UseUrls("http://127.0.0.1:0");
         var web = builder.Build();
         var peer = new BocasPeer(web);
+        web.Use(async (context, next) => { peer.Fetched.Enqueue(context.Request.Path); await next(); });
+        web.MapGet("/files/{name}", (string name) => "content of " + name);
+        web.MapPost("/api/gate/login", (Login login) => string.IsNullOrEmpty(login.UserName) || string.IsNullOrEmpty(login.Password)
+            ? Results.Unauthorized() : Results.Ok(new { Token = "token" }));
         web.UseWebSockets();
         web.Map("/api/gate/get", async (HttpContext context) =>
         {
@@ -50,6 +89,7 @@ public sealed class BocasPeer : IAsyncDisposable
 
         peer.ConnectorHost = Program.BuildHost(new RunCommandLineOptions { StartupType = "interactive" },
             settings.Append("BocasConversation:Endpoint=" + peer.Uri).ToArray());
+        peer.ConnectorHost.Services.GetRequiredService<IMonitorManager>().RegisterMonitor(peer._monitor);
         var conversation = peer.ConnectorHost.Services.GetRequiredService<ProxyTalksToBocas.Factory>()(peer.Uri, peer._stop.Token, "token");
         _ = conversation.ListenAsync();
         return peer;
