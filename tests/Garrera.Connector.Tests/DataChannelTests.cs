@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using Garrera.Gateway.CloudContracts.Garrera5Commands;
+using Garrera.Gateway.CloudIntegration.DataChannel.Interfaces;
 using Xunit;
 using static Garrera.Gateway.CloudContracts.SocketFrames;
 
@@ -69,5 +70,105 @@ public class DataChannelTests
         Assert.True(reply.IsOnline);
         Assert.Equal(Environment.MachineName, reply.ProxyServerName);
         Assert.Contains(s.Puerto.Calls, c => c.StartsWith("SayHello") && c.Contains("pingPong2"));
+    }
+
+    private static readonly CallDatabaseContext Demoart = new() { DatabaseName = "Demoart", Garrera5User = "TestUser" };
+
+    private static ProxyStoredProcParam Param(string name, string value, string type = "Integer") =>
+        new() { Name = name, Value = value, SADbTypeAsText = type };
+
+    [Fact]
+    public async Task CallStoredProcedure_runs_the_nested_procedures_and_feeds_each_detail_from_its_parent()
+    {
+        await using var s = await OpenAsync();
+        var command = new CallStoredProcedureCommand
+        {
+            Name = "VoorbeeldArtikelen",
+            Parameters = { Param("pArtSoort", "2") },
+            Details =
+            {
+                new NestedCallGroup
+                {
+                    Name = "VoorbeeldParameters",
+                    Parameters = { new ProxyStoredProcParam { Name = "pTekst", FeedFromParent = "ArtCode", SADbTypeAsText = "VarChar" } },
+                },
+            },
+        };
+
+        var reply = await s.Channel.Invoke<CallStoredProcedureReply>("CallStoredProcedure", command, Demoart);
+
+        Assert.True(reply.ExecutedSuccessfully, reply.Melding);
+        Assert.Equal(new[] { "FIETS-01", "BEL-02" }, reply.SerialResult["Artikelen"].Select(a => (string)a["ArtCode"]));
+        Assert.Equal("FIETS-01", (string)reply.SerialResult["VoorbeeldParameters"][0]["__HEAD"]["types"][0]);
+    }
+
+    /// <summary>Articles of kind 2, with a boolean, paging parameters and the custom fields of table ART.</summary>
+    private static CallStoredProcedureCommand ArticleQuery(string filter = null, string order = null, string skip = null, string take = null)
+    {
+        var command = new CallStoredProcedureCommand
+        {
+            Request = RequestType.StandardRequest,
+            SQLQueryFromClause = "tabArtikel",
+            SQLQueryWhereClause = " where artsoort = 2",
+            ApiFilterExpression = filter,
+            ApiOrderExpression = order,
+            Columns =
+            {
+                new() { ApiFieldName = "artikelid", ColumnExpression = "ArtGid", ColumnName = "ArtGid" },
+                new() { ApiFieldName = "artikelcode", ColumnExpression = "ArtCode" },
+                new() { ApiFieldName = "webartikel", BooleanExpression = "ArtWebArtikel = 1", Type = ColumnType.Boolean },
+                new() { ApiFieldName = "Kleur", VrijeRubriek = true },
+            },
+            CustomFields = new CustomFieldsDescriptor { TableId = "ART", RecordId = "ArtGid" },
+        };
+        if (skip != null)
+            command.Parameters.Add(new ProxyStoredProcParam { Name = "Skipper", Value = skip, SADbTypeAsText = "Integer", Role = ParameterRole.Skip });
+        if (take != null)
+            command.Parameters.Add(new ProxyStoredProcParam { Name = "Taker", Value = take, SADbTypeAsText = "Integer", Role = ParameterRole.Take });
+        return command;
+    }
+
+    [Fact]
+    public async Task ExecuteQuery_answers_the_rows_of_the_query()
+    {
+        await using var s = await OpenAsync();
+
+        var reply = await s.Channel.Invoke<CallStoredProcedureReply>("ExecuteQuery", ArticleQuery(), Demoart);
+
+        Assert.True(reply.ExecutedSuccessfully, reply.Melding);
+        var rows = reply.SerialResult["Data"];
+        Assert.Equal(new[] { 1001, 1002 }, rows.Select(r => (int)r["artikelid"]));
+        Assert.Equal("Rood", (string)rows[0]["Kleur"]);
+        Assert.True((bool)rows[0]["webartikel"]);
+    }
+
+    [Fact]
+    public async Task The_inspector_receives_monitor_output_and_its_settings_and_stop_work()
+    {
+        await using var s = await OpenAsync();
+        await s.Bocas.AskAsync<AnswerForAgentInspection>(s.Puerto.InspectFrame());
+        var inspector = await s.Puerto.NextInspector();
+
+        await inspector.Invoke<object>("WriteToMonitor", "hallo inspecteur");
+        await NextItem(s.Puerto, i => i.Text == "hallo inspecteur");
+        await inspector.Invoke<object>("SetInspectorSettings", new InspectorSettings { LogInfo = false, LogError = true });
+        var settings = await inspector.Invoke<InspectorSettings>("GetInspectorSettings");
+        // StopInspecting closes the channel, maybe before its answer leaves.
+        await inspector.Invoke<object>("StopInspecting").ContinueWith(_ => { });
+
+        Assert.False(settings.LogInfo);
+        Assert.True(settings.LogError);
+        await inspector.Rpc.Completion.ContinueWith(_ => { }).WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
+    private static async Task<InspectorItem> NextItem(PuertoPeer puerto, Func<InspectorItem, bool> wanted)
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        while (true)
+        {
+            var item = await puerto.InspectorItems.Reader.ReadAsync(timeout.Token);
+            if (wanted(item))
+                return item;
+        }
     }
 }
