@@ -2,6 +2,8 @@ using System.Security.Cryptography;
 using System.Text;
 using Garrera.Gateway.CloudContracts.Garrera5Commands;
 using Garrera.Gateway.CloudIntegration.DataChannel.Interfaces;
+using Garrera.Gateway.CloudIntegration.Processing;
+using StreamJsonRpc;
 using Xunit;
 using static Garrera.Gateway.CloudContracts.SocketFrames;
 
@@ -170,5 +172,84 @@ public class DataChannelTests
             if (wanted(item))
                 return item;
         }
+    }
+
+    [Fact]
+    public async Task GetDigitaalArchiefFile_answers_the_bytes_of_the_file_the_record_names()
+    {
+        await using var s = await OpenAsync();
+
+        var reply = await s.Channel.Invoke<GetDigitaalArchiefReply>("GetDigitaalArchiefFile", new GetDigitaalArchiefCommand { AdminCode = "Demoart", DigitaalArchiefId = 1 });
+        var missing = await s.Channel.Invoke<GetDigitaalArchiefReply>("GetDigitaalArchiefFile", new GetDigitaalArchiefCommand { AdminCode = "Demoart", DigitaalArchiefId = 2 });
+
+        Assert.True(reply.ExecutedSuccessfully, reply.ReasonFailed);
+        Assert.Equal("factuur-1001.txt", reply.FileName);
+        Assert.Equal(File.ReadAllBytes("/tmp/garrera-files/archief/factuur-1001.txt"), reply.FileInBytes);
+        Assert.Equal("The file linked to the digitaal archief does not exist", missing.ReasonFailed);
+    }
+
+    [Fact]
+    public async Task TransferFile_downloads_the_file_to_the_destination()
+    {
+        await using var s = await OpenAsync();
+        var target = Path.Combine(Work, Guid.NewGuid() + ".txt");
+
+        var reply = await s.Channel.Invoke<TransferFileCommandReply>("TransferFile", new TransferFileCommand { FileToTransfer = s.Puerto.FilesUri + "a.txt", DestinationPath = target });
+
+        Assert.Equal(target, reply.LocalPathOfFile);
+        Assert.Equal("inhoud van a.txt", File.ReadAllText(target));
+    }
+
+    [Fact]
+    public async Task MoveFile_moves_the_file_to_a_free_target()
+    {
+        await using var s = await OpenAsync();
+        var (source, target) = (NewFile("bron"), Path.Combine(Work, Guid.NewGuid().ToString(), "doel.txt"));
+
+        var (_, error) = await MoveAsync(s, source, target, FileAlreadyExistsActions.Overwrite);
+
+        Assert.Equal("bron", File.ReadAllText(target));
+        Assert.False(File.Exists(source));
+        // Then it resets the file's ACL, which only Windows has.
+        Assert.Contains("ACL", error);
+    }
+
+    [Fact]
+    public async Task MoveFile_onto_an_existing_file_does_what_the_action_says()
+    {
+        await using var s = await OpenAsync();
+        var target = NewFile("doel");
+
+        var (ignored, _) = await MoveAsync(s, NewFile("een"), target, FileAlreadyExistsActions.Ignore);
+        var (_, refused) = await MoveAsync(s, NewFile("twee"), target, FileAlreadyExistsActions.ReturnErrorOccurered);
+        Assert.Equal("doel", File.ReadAllText(target));
+        await MoveAsync(s, NewFile("drie"), target, FileAlreadyExistsActions.CreateNew);
+        await MoveAsync(s, NewFile("vier"), target, FileAlreadyExistsActions.Overwrite);
+
+        Assert.False(ignored.FileWasSuccessfullyCopied);
+        Assert.Equal("There was already an existent file on the target location.", ignored.FileNotCopiedReason);
+        Assert.Contains("A file already exists on the target location", refused);
+        Assert.Equal("drie", File.ReadAllText(Path.ChangeExtension(target, null) + " (1).txt"));
+        Assert.Equal("vier", File.ReadAllText(target));
+    }
+
+    private static async Task<(MoveFileOnProxyCommandReply reply, string error)> MoveAsync(Setup s, string source, string target, FileAlreadyExistsActions action)
+    {
+        var command = new MoveFileOnProxyCommand { FileToMove = source, TargetLocationForFile = target, ActionWhenTargetLocationAlreadyExists = (int)action };
+        try
+        {
+            return (await s.Channel.Invoke<MoveFileOnProxyCommandReply>("MoveFile", command), null);
+        }
+        catch (RemoteInvocationException e)
+        {
+            return (null, e.Message);
+        }
+    }
+
+    private static string NewFile(string content)
+    {
+        var path = Path.Combine(Work, Guid.NewGuid() + ".txt");
+        File.WriteAllText(path, content);
+        return path;
     }
 }

@@ -31,6 +31,7 @@ public sealed class PuertoPeer : IAsyncDisposable
     private PuertoPeer(WebApplication web) => _web = web;
 
     public string BaseUri { get; private set; }
+    public string FilesUri => BaseUri.Replace("ws://", "http://") + "/files/";
     public int MaxInlineKb { get; set; } = 512;
     public int MaxStreamUploadKb { get; set; } = 10240;
     /// <summary>Seconds between Puerto's pings; 0 sends none.</summary>
@@ -47,6 +48,7 @@ public sealed class PuertoPeer : IAsyncDisposable
         var peer = new PuertoPeer(web);
         web.UseWebSockets();
         web.Map("/puerto", context => peer.Accept(context, new PuertoTarget(peer), peer._dataChannels, "pingPong2"));
+        web.MapGet("/files/{name}", (string name) => Results.Text("inhoud van " + name));
         web.Map("/inspector", context => peer.Accept(context, new InspectorTarget(peer), peer._inspectors, "pingPong"));
         await web.StartAsync();
         peer.BaseUri = web.Urls.First().Replace("http://", "ws://");
