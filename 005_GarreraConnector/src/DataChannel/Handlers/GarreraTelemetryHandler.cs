@@ -43,7 +43,7 @@ internal class GarreraTelemetryHandler : IGarreraTelemetryHandler
         string lastFileName = "";
 
         // The pickup folder lies under the ERP database path, so it moves along with that path.
-        string pickUpFolder = Path.Combine(_context.GarreraErp.GarreraErpDatabasePath, @"Telemetry\Pickup");
+        string pickUpFolder = Path.Combine(_context.GarreraErp.GarreraErpDatabasePath, "Telemetry", "Pickup");
 
         string storageEndPoint = command.StorageEndPoint;
         string storageAccountName = command.StorageAccountName;
