@@ -1,6 +1,10 @@
 using System.Security.Cryptography;
 using System.Text;
+using Azure.Storage;
+using Azure.Storage.Blobs;
 using Garrera.Gateway.CloudContracts.Garrera5Commands;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
 using Garrera.Gateway.CloudIntegration.DataChannel.Interfaces;
 using Garrera.Gateway.CloudIntegration.Processing;
 using StreamJsonRpc;
@@ -251,5 +255,43 @@ public class DataChannelTests
         var path = Path.Combine(Work, Guid.NewGuid() + ".txt");
         File.WriteAllText(path, content);
         return path;
+    }
+
+    [Fact]
+    public async Task CallGarreraJob_runs_GarreraJob_in_the_install_directory_with_the_arguments()
+    {
+        File.WriteAllText(Path.Combine(Work, "GarreraJob.exe"), "#!/bin/sh\necho \"job $*\"\n");
+        File.SetUnixFileMode(Path.Combine(Work, "GarreraJob.exe"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        await using var s = await OpenAsync();
+
+        var reply = await s.Channel.Invoke<GarreraJobReply>("CallGarreraJob", new GarreraJobCommand { Arguments = "/taak=Export" });
+
+        Assert.True(reply.ExecutedSuccessfully, reply.Errors);
+        Assert.Equal("job /taak=Export", reply.Output.Trim());
+    }
+
+    /// <summary>Needs Azurite (stubs/azurite/start-azurite.sh).</summary>
+    [Fact]
+    public async Task CallGarreraTelemetry_uploads_the_pickup_files_to_the_blob_container()
+    {
+        await using var s = await OpenAsync();
+        // What SetConnectorIdentification would bring, without writing its file.
+        s.Bocas.ConnectorHost.Services.GetRequiredService<Garrera.Connector.Context.IContext>().Connector.Identification.IdentificationAsJson = new JObject { ["LicentieNummer"] = "L4711" };
+        var pickup = Directory.CreateDirectory(Path.Combine(Work, "Telemetry", "Pickup")).FullName;
+        File.WriteAllText(Path.Combine(pickup, "GarreraTelemetryLog1.txt"), "telemetrie");
+        var container = "telemetry" + Guid.NewGuid().ToString("N");
+
+        var reply = await s.Channel.Invoke<GarreraTelemetryReply>("CallGarreraTelemetry", new GarreraTelemetryCommand
+        {
+            StorageEndPoint = PuertoPeer.AzuriteBlobs, StorageAccountName = "devstoreaccount1", StorageAccountKey = PuertoPeer.AzuriteKey,
+            StorageContainerName = container, DeleteFiles = true,
+        });
+
+        Assert.Equal("", reply.Errors);
+        Assert.Equal(1u, reply.FileCount);
+        var blob = new BlobContainerClient(new Uri(PuertoPeer.AzuriteBlobs + "/" + container), new StorageSharedKeyCredential("devstoreaccount1", PuertoPeer.AzuriteKey))
+            .GetBlobClient("L4711/GarreraTelemetryLog1.txt");
+        Assert.Equal("telemetrie", (await blob.DownloadContentAsync()).Value.Content.ToString());
+        Assert.False(File.Exists(Path.Combine(pickup, "GarreraTelemetryLog1.txt")));
     }
 }
