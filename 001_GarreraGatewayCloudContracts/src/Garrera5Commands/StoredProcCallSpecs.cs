@@ -13,7 +13,7 @@ namespace Garrera.Gateway.CloudContracts.Garrera5Commands
     {
         Set,
         WebServicesCompatible,
-        DataSet = Set,
+        DataSet = WebServicesCompatible,
         Resultset_Plus = WebServicesCompatible
     }
 
