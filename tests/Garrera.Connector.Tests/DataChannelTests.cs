@@ -294,4 +294,34 @@ public class DataChannelTests
         Assert.Equal("telemetrie", (await blob.DownloadContentAsync()).Value.Content.ToString());
         Assert.False(File.Exists(Path.Combine(pickup, "GarreraTelemetryLog1.txt")));
     }
+
+    [Fact]
+    public async Task FetchParametersFromStoredProcedure_describes_the_parameters_of_the_procedure()
+    {
+        await using var s = await OpenAsync();
+        var database = new FetchParametersFromStoredProcedureContext { DatabaseName = "Demoart" };
+
+        var reply = await s.Channel.Invoke<FetchParametersFromStoredProcedureReply>("FetchParametersFromStoredProcedure", new FetchParametersFromStoredProcedureCommand { Name = "VoorbeeldParameters" }, database);
+        var unknown = await s.Channel.Invoke<FetchParametersFromStoredProcedureReply>("FetchParametersFromStoredProcedure", new FetchParametersFromStoredProcedureCommand { Name = "BestaatNiet" }, database);
+
+        Assert.True(reply.Succes, reply.ExceptionMessage);
+        Assert.Equal(new[] { "pTekst", "pAantal", "pPrijs", "pDatum", "pTijd", "pMoment" }, reply.Parameters.Select(p => p.ParameterName));
+        Assert.Equal(new[] { "AnsiString", "Int32", "Decimal", "Date", "Time", "DateTime" }, reply.Parameters.Select(p => p.DbType));
+        Assert.False(unknown.Succes);
+        Assert.NotEmpty(unknown.ExceptionMessage);
+    }
+
+    [Fact]
+    public async Task PlaceStoredProcedure_runs_the_script_so_the_procedure_answers_as_a_result_set()
+    {
+        await using var s = await OpenAsync();
+        var script = new PlaceStoredProcedureCommand { Name = "TestGeplaatst", SqlBody = "CREATE OR REPLACE PROCEDURE TestGeplaatst(IN pGetal INT) SELECT CONCAT('dubbel ', pGetal * 2) AS Dubbel" };
+
+        var reply = await s.Channel.Invoke<PlaceStoredProcedureReply>("PlaceStoredProcedure", script, new PlaceStoredProcedureContext { DatabaseName = "Demoart" });
+        var call = await s.Channel.Invoke<CallStoredProcedureReply>("CallStoredProcedure",
+            new CallStoredProcedureCommand { Name = "TestGeplaatst", Parameters = { Param("pGetal", "21") }, Result = ResultType.Resultset_Plus }, Demoart);
+
+        Assert.True(reply.Succes, reply.ExceptionMessage);
+        Assert.Equal("dubbel 42", (string)call.SerialResult["Dubbel"]);
+    }
 }
