@@ -35,9 +35,12 @@ public class DataChannelTests
         }
     }
 
-    private static async Task<Setup> OpenAsync(params string[] settings)
+    private static async Task<Setup> OpenAsync(params string[] settings) => await OpenAsync(_ => { }, settings);
+
+    private static async Task<Setup> OpenAsync(Action<PuertoPeer> arrange, params string[] settings)
     {
         var setup = new Setup { Puerto = await PuertoPeer.StartAsync() };
+        arrange(setup.Puerto);
         setup.Bocas = await BocasPeer.StartAsync(settings
             .Append("GarreraInstallDirectory=" + Work + "/")
             .Append("GarreraDatabasePath=" + Work)
@@ -323,5 +326,38 @@ public class DataChannelTests
 
         Assert.True(reply.Succes, reply.ExceptionMessage);
         Assert.Equal("dubbel 42", (string)call.SerialResult["Dubbel"]);
+    }
+
+    /// <summary>Needs Azurite (stubs/azurite/start-azurite.sh).</summary>
+    [Fact]
+    public async Task ExecuteQuery_converts_pictures_and_file_contents_inline_or_through_blob_storage()
+    {
+        var large = Path.Combine(Work, "groot.bin");
+        File.WriteAllBytes(large, Enumerable.Range(0, 3000).Select(i => (byte)i).ToArray());
+        await using var s = await OpenAsync(puerto => puerto.MaxInlineKb = 1);
+        s.Bocas.ConnectorHost.Services.GetRequiredService<Garrera.Connector.Context.IContext>().Connector.Identification.IdentificationAsJson = new JObject { ["LicentieNummer"] = "L4711" };
+        var command = new CallStoredProcedureCommand
+        {
+            SQLQueryFromClause = "tabArtikel where ArtGid = 1001",
+            Columns =
+            {
+                new() { ApiFieldName = "plaatje", ColumnExpression = "ArtAfbeeldingGroot", Type = ColumnType.ArticlePictureFromDiskResized },
+                new() { ApiFieldName = "factuur", ColumnExpression = "'/tmp/garrera-files/archief/factuur-1001.txt'", Type = ColumnType.FilePathToBase64JsonMessage },
+                new() { ApiFieldName = "groot", ColumnExpression = $"'{large}'", Type = ColumnType.FilePathToBase64JsonMessage },
+            },
+            Parameters = { new ProxyStoredProcParam { Name = "plaatje_WIDTH", Value = "10", Role = ParameterRole.ColumnWidth } },
+        };
+
+        var row = (await s.Channel.Invoke<CallStoredProcedureReply>("ExecuteQuery", command, Demoart)).SerialResult["Data"][0];
+
+        using var picture = SixLabors.ImageSharp.Image.Load(Convert.FromBase64String((string)row["plaatje"]));
+        Assert.Equal(10, picture.Width);
+        Assert.Equal(File.ReadAllBytes("/tmp/garrera-files/archief/factuur-1001.txt"), Convert.FromBase64String((string)row["factuur"]["Base64"]));
+        Assert.Null(row["groot"]["Base64"]);
+        var blob = new BlobContainerClient(new Uri(PuertoPeer.AzuriteBlobs + "/filecontent"), new StorageSharedKeyCredential("devstoreaccount1", PuertoPeer.AzuriteKey))
+            .GetBlobClient("L4711/" + (string)row["groot"]["DownloadId"]);
+        for (var i = 0; i < 100 && !(await blob.ExistsAsync()).Value; i++)
+            await Task.Delay(100);
+        Assert.Equal(File.ReadAllBytes(large), (await blob.DownloadContentAsync()).Value.Content.ToArray());
     }
 }
