@@ -3,7 +3,9 @@ using System.Text;
 using Azure.Storage;
 using Azure.Storage.Blobs;
 using Garrera.Gateway.CloudContracts.Garrera5Commands;
+using Garrera.Gateway.CloudContracts;
 using Microsoft.Extensions.DependencyInjection;
+using MySqlConnector;
 using Newtonsoft.Json.Linq;
 using Garrera.Gateway.CloudIntegration.DataChannel.Interfaces;
 using Garrera.Gateway.CloudIntegration.Processing;
@@ -359,5 +361,79 @@ public class DataChannelTests
         for (var i = 0; i < 100 && !(await blob.ExistsAsync()).Value; i++)
             await Task.Delay(100);
         Assert.Equal(File.ReadAllBytes(large), (await blob.DownloadContentAsync()).Value.Content.ToArray());
+    }
+
+    [Fact]
+    public async Task The_query_builder_puts_filter_order_paging_and_custom_fields_into_the_SQL()
+    {
+        await using var s = await OpenAsync();
+        await s.Bocas.AskAsync<AnswerForAgentInspection>(s.Puerto.InspectFrame());
+        await s.Puerto.NextInspector();
+        var query = ArticleQuery(filter: "contains(artikelcode,'-0') and artikelid gt 1000", order: "artikelid desc", skip: "1", take: "1");
+
+        var reply = await s.Channel.Invoke<CallStoredProcedureReply>("ExecuteQuery", query, Demoart);
+        var sql = (await NextItem(s.Puerto, i => i.Text.StartsWith("SQL "))).Text;
+
+        Assert.Contains("select top 1  start at 2", sql);
+        Assert.Contains("left outer join VrApiGetContent('ART', 0, 0, 'VrArtKleur') with (VrRecordId integer, VrArtKleur varchar(40)) tabVr on VrRecordId = ArtGid", sql);
+        Assert.Contains("where artsoort = 2 \nand \n(artikelcode like :PN1 and ArtGid > 1000)", sql.Replace("\r", ""));
+        Assert.EndsWith("order by ArtGid desc", sql.TrimEnd());
+        Assert.Equal(new[] { 1001 }, reply.SerialResult["Data"].Select(r => (int)r["artikelid"]));
+    }
+
+    [Fact]
+    public async Task Missing_rights_a_user_without_access_and_a_blocked_administration_are_refused()
+    {
+        await using var s = await OpenAsync();
+        var call = new CallStoredProcedureCommand { Name = "VoorbeeldArtikelen", Parameters = { Param("pArtSoort", "2") } };
+        using var qsysteem = new MySqlConnection("Server=127.0.0.1;Database=QSysteem;User ID=sysdba;Password=SysDba1");
+        await qsysteem.OpenAsync();
+        await new MySqlCommand("delete from qtabAdmin where qAdmGid = 99; insert into qtabAdmin values (99, 'TestGeblokkeerd', 'Geblokkeerd voor de test', 1)", qsysteem).ExecuteNonQueryAsync();
+        CallStoredProcedureReply blocked;
+        try
+        {
+            blocked = await s.Channel.Invoke<CallStoredProcedureReply>("CallStoredProcedure", call, new CallDatabaseContext { DatabaseName = "TestGeblokkeerd", Garrera5User = "Beheerder" });
+        }
+        finally
+        {
+            await new MySqlCommand("delete from qtabAdmin where qAdmGid = 99", qsysteem).ExecuteNonQueryAsync();
+        }
+
+        call.RequiredRights = "ART_LEZEN,FACTUUR_MAKEN";
+        var noRights = await s.Channel.Invoke<CallStoredProcedureReply>("CallStoredProcedure", call, Demoart);
+        var noAccess = await s.Channel.Invoke<CallStoredProcedureReply>("ExecuteQuery", ArticleQuery(), new CallDatabaseContext { DatabaseName = "Demoart", Garrera5User = "Gast" });
+
+        Assert.Equal(1, blocked.AccessBlockageCode);
+        Assert.Null(blocked.SerialResult);
+        Assert.Equal((false, 1, "Onvoldoende rechten"), (noRights.ExecutedSuccessfully, noRights.ErrorCode, noRights.Melding));
+        Assert.Equal(AdminBlockade.UserHasNoAccess, noAccess.AccessBlockageCode);
+        Assert.Null(noAccess.SerialResult);
+    }
+
+    [Fact]
+    public async Task A_filter_that_does_not_parse_or_an_unknown_field_is_answered_with_an_error()
+    {
+        await using var s = await OpenAsync();
+
+        var badFilter = await Assert.ThrowsAsync<RemoteInvocationException>(() => s.Channel.Invoke<CallStoredProcedureReply>("ExecuteQuery", ArticleQuery(filter: "artikelcode eq"), Demoart));
+        var unknownField = await Assert.ThrowsAsync<RemoteInvocationException>(() => s.Channel.Invoke<CallStoredProcedureReply>("ExecuteQuery", ArticleQuery(filter: "prijs gt 5"), Demoart));
+        var unknownSort = await Assert.ThrowsAsync<RemoteInvocationException>(() => s.Channel.Invoke<CallStoredProcedureReply>("ExecuteQuery", ArticleQuery(order: "prijs desc"), Demoart));
+
+        Assert.StartsWith("Filter error", badFilter.Message);
+        Assert.Equal("Filter error Unknown field(s) in filter: prijs ", unknownField.Message);
+        Assert.StartsWith("Sorting error", unknownSort.Message);
+    }
+
+    [Fact]
+    public async Task A_procedure_that_raises_an_error_or_does_not_exist_is_answered_with_its_message()
+    {
+        await using var s = await OpenAsync();
+
+        var raised = await s.Channel.Invoke<CallStoredProcedureReply>("CallStoredProcedure", new CallStoredProcedureCommand { Name = "VoorbeeldFout", Parameters = { Param("pCode", "7") } }, Demoart);
+        var unknown = await s.Channel.Invoke<CallStoredProcedureReply>("CallStoredProcedure", new CallStoredProcedureCommand { Name = "BestaatNiet" }, Demoart);
+
+        Assert.Equal((false, "Voorbeeldfout met code 7"), (raised.ExecutedSuccessfully, raised.Melding));
+        Assert.False(unknown.ExecutedSuccessfully);
+        Assert.Contains("BestaatNiet", unknown.Melding);
     }
 }
