@@ -436,4 +436,19 @@ public class DataChannelTests
         Assert.False(unknown.ExecutedSuccessfully);
         Assert.Contains("BestaatNiet", unknown.Melding);
     }
+
+    [Fact]
+    public async Task A_channel_whose_pings_stop_reconnects_under_the_same_id_and_closing_ends_it()
+    {
+        await using var s = await OpenAsync();
+        s.Channel.StopPinging = true;
+
+        var second = await s.Puerto.NextDataChannel(60);
+        await s.Bocas.AskAsync<AnswerForCloseDataChannels>(new AskForCloseDataChannels());
+
+        Assert.True(s.Channel.PingsFromConnector > 0);
+        Assert.Single(s.Puerto.DataChannelIds.Distinct());
+        await second.Rpc.Completion.ContinueWith(_ => { }).WaitAsync(TimeSpan.FromSeconds(10));
+        await Assert.ThrowsAsync<TimeoutException>(() => s.Puerto.NextDataChannel(3));
+    }
 }

@@ -71,9 +71,9 @@ public sealed class PuertoPeer : IAsyncDisposable
     public AskForAgentInspection InspectFrame() => new() { ConnectUri = new Uri(BaseUri + "/inspector"), AccessToken = Token };
 
     /// <summary>The next data channel the Connector opens, once it has said hello and fetched the limits.</summary>
-    public async Task<Connection> NextDataChannel()
+    public async Task<Connection> NextDataChannel(int seconds = 20)
     {
-        var connection = await _dataChannels.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(20));
+        var connection = await _dataChannels.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(seconds));
         await connection.Ready.Task.WaitAsync(TimeSpan.FromSeconds(20));
         return connection;
     }
