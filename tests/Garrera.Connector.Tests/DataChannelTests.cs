@@ -2,13 +2,13 @@ using System.Security.Cryptography;
 using System.Text;
 using Azure.Storage;
 using Azure.Storage.Blobs;
-using Garrera.Gateway.CloudContracts.Garrera5Commands;
 using Garrera.Gateway.CloudContracts;
+using Garrera.Gateway.CloudContracts.Garrera5Commands;
+using Garrera.Gateway.CloudIntegration.DataChannel.Interfaces;
+using Garrera.Gateway.CloudIntegration.Processing;
 using Microsoft.Extensions.DependencyInjection;
 using MySqlConnector;
 using Newtonsoft.Json.Linq;
-using Garrera.Gateway.CloudIntegration.DataChannel.Interfaces;
-using Garrera.Gateway.CloudIntegration.Processing;
 using StreamJsonRpc;
 using Xunit;
 using static Garrera.Gateway.CloudContracts.SocketFrames;
@@ -30,6 +30,10 @@ public class DataChannelTests
         public PuertoPeer Puerto;
         public PuertoPeer.Connection Channel;
 
+        /// <summary>The licence number as SetConnectorIdentification would bring it, without writing its file.</summary>
+        public void SetLicence(string licentieNummer) =>
+            Bocas.ConnectorHost.Services.GetRequiredService<Garrera.Connector.Context.IContext>().Connector.Identification.IdentificationAsJson = new JObject { ["LicentieNummer"] = licentieNummer };
+
         public async ValueTask DisposeAsync()
         {
             await Bocas.DisposeAsync();
@@ -37,16 +41,11 @@ public class DataChannelTests
         }
     }
 
-    private static async Task<Setup> OpenAsync(params string[] settings) => await OpenAsync(_ => { }, settings);
-
-    private static async Task<Setup> OpenAsync(Action<PuertoPeer> arrange, params string[] settings)
+    private static async Task<Setup> OpenAsync(Action<PuertoPeer> arrange = null)
     {
         var setup = new Setup { Puerto = await PuertoPeer.StartAsync() };
-        arrange(setup.Puerto);
-        setup.Bocas = await BocasPeer.StartAsync(settings
-            .Append("GarreraInstallDirectory=" + Work + "/")
-            .Append("GarreraDatabasePath=" + Work)
-            .ToArray());
+        arrange?.Invoke(setup.Puerto);
+        setup.Bocas = await BocasPeer.StartAsync("GarreraInstallDirectory=" + Work + "/", "GarreraDatabasePath=" + Work);
         await setup.Bocas.AskAsync<AnswerSetAccess>(new SetAccess
         {
             SysteemDba = "sysdba", SysteemDbaPwd = Encrypt("SysDba1"),
@@ -280,8 +279,7 @@ public class DataChannelTests
     public async Task CallGarreraTelemetry_uploads_the_pickup_files_to_the_blob_container()
     {
         await using var s = await OpenAsync();
-        // What SetConnectorIdentification would bring, without writing its file.
-        s.Bocas.ConnectorHost.Services.GetRequiredService<Garrera.Connector.Context.IContext>().Connector.Identification.IdentificationAsJson = new JObject { ["LicentieNummer"] = "L4711" };
+        s.SetLicence("L4711");
         var pickup = Directory.CreateDirectory(Path.Combine(Work, "Telemetry", "Pickup")).FullName;
         File.WriteAllText(Path.Combine(pickup, "GarreraTelemetryLog1.txt"), "telemetrie");
         var container = "telemetry" + Guid.NewGuid().ToString("N");
@@ -337,7 +335,7 @@ public class DataChannelTests
         var large = Path.Combine(Work, "groot.bin");
         File.WriteAllBytes(large, Enumerable.Range(0, 3000).Select(i => (byte)i).ToArray());
         await using var s = await OpenAsync(puerto => puerto.MaxInlineKb = 1);
-        s.Bocas.ConnectorHost.Services.GetRequiredService<Garrera.Connector.Context.IContext>().Connector.Identification.IdentificationAsJson = new JObject { ["LicentieNummer"] = "L4711" };
+        s.SetLicence("L4711");
         var command = new CallStoredProcedureCommand
         {
             SQLQueryFromClause = "tabArtikel where ArtGid = 1001",
