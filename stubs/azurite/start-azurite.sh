@@ -21,7 +21,7 @@ if [ ! -x "$here/node_modules/.bin/azurite-blob" ]; then
 fi
 mkdir -p "$data"
 nohup "$here/node_modules/.bin/azurite-blob" --blobHost 127.0.0.1 --blobPort "$port" --location "$data" \
-    --silent --loose --skipApiVersionCheck >"$data/azurite.log" 2>&1 &
+    --silent --loose --skipApiVersionCheck --disableTelemetry >"$data/azurite.log" 2>&1 &
 echo $! >"$data/pid"
 for _ in $(seq 1 60); do
     if answers; then

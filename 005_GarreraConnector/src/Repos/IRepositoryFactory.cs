@@ -27,7 +27,7 @@ namespace Garrera.Connector.Repos
         AsWebServiceUser,
         AsDba,
         AsDBA = AsDba,
-        True = AsUser,
-        False = AsWebServiceUser
+        True = AsWebServiceUser,
+        False = AsUser
     }
 }
