@@ -374,7 +374,7 @@ public class DataChannelTests
 
         Assert.Contains("select top 1  start at 2", sql);
         Assert.Contains("left outer join VrApiGetContent('ART', 0, 0, 'VrArtKleur') with (VrRecordId integer, VrArtKleur varchar(40)) tabVr on VrRecordId = ArtGid", sql);
-        Assert.Contains("where artsoort = 2 \nand \n(artikelcode like :PN1 and ArtGid > 1000)", sql.Replace("\r", ""));
+        Assert.Matches(@"where artsoort = 2 \nand \n\(CL\d+ like :PN1 and ArtGid > 1000\)", sql.Replace("\r", ""));
         Assert.EndsWith("order by ArtGid desc", sql.TrimEnd());
         Assert.Equal(new[] { 1001 }, reply.SerialResult["Data"].Select(r => (int)r["artikelid"]));
     }

@@ -82,13 +82,11 @@ namespace Garrera.Gateway.CloudContracts.Garrera5Commands
 
     public class QueryColumn
     {
-        private string _columnName;
-
         public string ApiFieldName { get; set; }
         /// <summary>
-        /// The column's name in the SQL; the API field name when none is given.
+        /// The column's alias in the SQL; the query builder makes one (CLn) when none is given.
         /// </summary>
-        public string ColumnName { get => _columnName ?? ApiFieldName; set => _columnName = value; }
+        public string ColumnName { get; set; }
         public string ColumnExpression { get; set; }
         public string BooleanExpression { get; set; }
         public string IntegerExpression { get; set; }
