@@ -10,6 +10,9 @@ using Newtonsoft.Json.Linq;
 using Xunit;
 using static Garrera.Gateway.CloudContracts.SocketFrames;
 
+// The tests share one database, the process-wide connection pools and environment variables.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Garrera.Connector.Tests;
 
 public class StartTests
