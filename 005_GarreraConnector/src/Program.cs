@@ -66,8 +66,7 @@ namespace Garrera.Connector
 
         internal static IHost BuildHost(RunCommandLineOptions options, string[] args)
         {
-            return Host.CreateDefaultBuilder()
-                .ConfigureAppConfiguration(builder => builder.Sources.Clear())
+            return new HostBuilder()
                 .ConfigureAppConfiguration(builder => builder.AddGatewayDefaultConfiguration(ConfigurationArguments(args)))
                 .UseSerilog((_, loggerConfiguration) => ConfigureSerilog(loggerConfiguration, options.ConsoleLogging, options.Verbose))
                 .UseServiceProviderFactory(new AutofacServiceProviderFactory())

@@ -51,8 +51,14 @@ public class DatachannelResult
 /// </summary>
 public abstract class Datachannel : IDisposable
 {
-	/// <summary>The remote's legacy ping; the subclass may answer it, the base only records it.</summary>
-	private const string LegacyPingMethod = "pingPong";
+	/// <summary>The ping notified on the remote; the remote's own pings under this name are recorded too (the subclass may answer them).</summary>
+	private const string PingMethodOnRemote = "pingPong";
+
+	/// <summary>The local method the remote pings with (the agent announces it as PingMethodToUse).</summary>
+	private const string PingMethodFromRemote = "pingPong2";
+
+	/// <summary>How long a close of our own waits for the remote's close frame.</summary>
+	private static readonly TimeSpan CloseTimeout = TimeSpan.FromSeconds(5);
 
 	private readonly TaskCompletionSource<DatachannelResult> _ended = new(TaskCreationOptions.RunContinuationsAsynchronously);
 	private readonly TaskCompletionSource _closed = new(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -71,16 +77,7 @@ public abstract class Datachannel : IDisposable
 	protected virtual TimeSpan IntervalPingsToRemote => TimeSpan.FromSeconds(30);
 
 	/// <summary>Longest allowed silence between two pings of the remote, once its first ping has arrived.</summary>
-	protected virtual TimeSpan MaximumGapPingsFromRemote => IntervalPingsToRemote * 3;
-
-	/// <summary>The method notified on the remote as ping.</summary>
-	protected virtual string PingMethodOnRemote => "pingPong";
-
-	/// <summary>The local method the remote pings with (the agent announces it as PingMethodToUse).</summary>
-	protected virtual string PingMethodFromRemote => "pingPong2";
-
-	/// <summary>How long a close of our own waits for the remote's close frame.</summary>
-	protected virtual TimeSpan CloseTimeout => TimeSpan.FromSeconds(5);
+	private TimeSpan MaximumGapPingsFromRemote => IntervalPingsToRemote * 3;
 
 	/// <summary>The JSON-RPC conversation; set by <see cref="ConfigureWebsocket"/>.</summary>
 	protected JsonRpc Conversation { get; private set; }
@@ -89,7 +86,7 @@ public abstract class Datachannel : IDisposable
 	protected DateTime LastTimeUtcMessageSentOrReceived => new(Interlocked.Read(ref _lastMessageTicks), DateTimeKind.Utc);
 
 	/// <summary>UTC time of the last ping from the remote (either ping method); MinValue until the first.</summary>
-	protected DateTime LastTimeUtcPingFromRemote => new(Interlocked.Read(ref _lastPingFromRemoteTicks), DateTimeKind.Utc);
+	private DateTime LastTimeUtcPingFromRemote => new(Interlocked.Read(ref _lastPingFromRemoteTicks), DateTimeKind.Utc);
 
 	/// <summary>Opens the socket; exceptions of <see cref="ConnectWebsocketAsync"/> pass through.</summary>
 	public async Task ConnectAsync(CancellationToken cancellationToken)
@@ -185,7 +182,7 @@ public abstract class Datachannel : IDisposable
 	private void OnMessageReceived(JsonRpcMessage message)
 	{
 		Touch();
-		if (message is JsonRpcRequest request && (request.Method == PingMethodFromRemote || request.Method == LegacyPingMethod))
+		if (message is JsonRpcRequest request && (request.Method == PingMethodFromRemote || request.Method == PingMethodOnRemote))
 			Interlocked.Exchange(ref _lastPingFromRemoteTicks, DateTime.UtcNow.Ticks);
 	}
 
