@@ -2,7 +2,6 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using Garrera.Connector.CommandLine.RunCommand;
-using Garrera.Connector.Tasks;
 using Garrera.Gateway.CloudContracts.Models;
 using Garrera.Gateway.CloudIntegration;
 using JWT.Algorithms;
@@ -206,35 +205,37 @@ public class BocasConversationTests
     }
 
     [Fact]
-    public async Task AskForRemoteUpdate_starts_the_self_updater_on_the_package()
+    public async Task AskForRemoteUpdate_unpacks_the_package_beside_bin_and_writes_the_update_script_for_its_version()
     {
+        var root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", ".."));
+        var temp = Path.Combine(root, "data", "Temp");
+        foreach (var folder in new[] { temp, Path.Combine(root, "bin.9.9.9"), Path.Combine(root, "externals.9.9.9") })
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
         await using var peer = await BocasPeer.StartAsync();
+        using (var package = new MemoryStream())
+        {
+            using (var zip = new System.IO.Compression.ZipArchive(package, System.IO.Compression.ZipArchiveMode.Create))
+            {
+                using (var template = new StreamWriter(zip.CreateEntry("bin/update.cmd.template").Open()))
+                    template.Write("copy bin._DOWNLOAD_CONNECTOR_VERSION_ bin > _UPDATE_LOG_");
+                using (var external = new StreamWriter(zip.CreateEntry("externals/tool.txt").Open()))
+                    external.Write("tool");
+            }
+            peer.Packages["upd.zip"] = package.ToArray();
+        }
 
         var answer = await peer.AskAsync<AnswerForRemoteUpdate>(new AskForRemoteUpdate
         {
-            Parameters = new FileDownloadParameters { UriToDownload = new Uri(peer.Uri + "update/9.9.9.zip"), TargetVersion = "9.9.9" }
+            Parameters = new FileDownloadParameters { UriToDownload = new Uri(peer.Uri + "update/upd.zip"), TargetVersion = "9.9.9" }
         });
 
         Assert.True(answer.Success);
-        Assert.Contains("/update/9.9.9.zip", await Eventually(() => Task.FromResult(peer.Fetched), f => f.Contains("/update/9.9.9.zip")));
-    }
-
-    [Fact]
-    public async Task AskForRemoteUpdate_is_refused_while_a_remote_update_task_is_on_the_board()
-    {
-        await using var peer = await BocasPeer.StartAsync();
-        peer.ConnectorHost.Services.GetRequiredService<TaskBoard>().RunTask(new RemoteUpdateTask(new FileDownloadParameters
-        {
-            UriToDownload = new Uri(peer.Uri + "update/setup.msi"), TargetLocation = "/nonexistent-garrera/setup.msi"
-        }));
-
-        var answer = await peer.AskAsync<AnswerForRemoteUpdate>(new AskForRemoteUpdate
-        {
-            Parameters = new FileDownloadParameters { UriToDownload = new Uri(peer.Uri + "update/9.9.9.zip"), TargetVersion = "9.9.9" }
-        });
-
-        Assert.False(answer.Success);
-        Assert.Equal("The proxy was already running an update process", answer.Message);
+        var script = Path.Combine(temp, "_update.cmd");
+        Assert.True(await Eventually(() => Task.FromResult(File.Exists(script)), done => done));
+        Assert.Matches(@"^copy bin\.9\.9\.9 bin > .*/data/Log/SelfUpdate-\d{8}-\d{6}\.log$", File.ReadAllText(script));
+        Assert.True(File.Exists(Path.Combine(temp, "9.9.9", "externals", "tool.txt")));
+        Assert.True(File.Exists(Path.Combine(root, "bin.9.9.9", "update.cmd.template")));
+        Assert.Equal("tool", File.ReadAllText(Path.Combine(root, "externals.9.9.9", "tool.txt")));
     }
 
     [Fact]

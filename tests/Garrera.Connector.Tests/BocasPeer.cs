@@ -44,6 +44,9 @@ public sealed class BocasPeer : IAsyncDisposable
     /// <summary>The paths the Connector fetched over HTTP; GET /files/{name} answers "content of {name}", others 404.</summary>
     public ConcurrentQueue<string> Fetched { get; } = new();
 
+    /// <summary>What GET /update/{name} answers; other names 404.</summary>
+    public ConcurrentDictionary<string, byte[]> Packages { get; } = new();
+
     /// <summary>Every call the conversation made on the monitor, as "Method arguments".</summary>
     public ConcurrentQueue<string> Monitored => ((Recorder)(object)_monitor).Calls;
 
@@ -75,6 +78,7 @@ public sealed class BocasPeer : IAsyncDisposable
         var peer = new BocasPeer(web);
         web.Use(async (context, next) => { peer.Fetched.Enqueue(context.Request.Path); await next(); });
         web.MapGet("/files/{name}", (string name) => "content of " + name);
+        web.MapGet("/update/{name}", (string name) => peer.Packages.TryGetValue(name, out var package) ? Results.Bytes(package) : Results.NotFound());
         web.MapPost("/api/gate/login", (Login login) => string.IsNullOrEmpty(login.UserName) || string.IsNullOrEmpty(login.Password)
             ? Results.Unauthorized() : Results.Ok(new { Token = "token" }));
         web.UseWebSockets();

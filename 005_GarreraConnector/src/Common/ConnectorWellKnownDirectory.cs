@@ -6,6 +6,7 @@ namespace Garrera.Connector.Common.FileSytem
     /// <summary>
     /// The folders of a Connector installation. The executable runs from {root}\bin\Connector, so
     /// the root is two levels above the base directory; updates land beside bin as bin.{version}.
+    /// The folders under data exist once asked for.
     /// </summary>
     internal enum ConnectorWellKnownDirectory
     {
@@ -35,7 +36,7 @@ namespace Garrera.Connector.Common.FileSytem
                 ConnectorWellKnownDirectory.Connector or ConnectorWellKnownDirectory.WindowsService =>
                     Path.Combine(ConnectorWellKnownDirectory.Bin.GetDirectory(), directory.GetDirectoryName()),
                 ConnectorWellKnownDirectory.ConnectorDataRootPath => Path.Combine(root, directory.GetDirectoryName()),
-                _ => Path.Combine(ConnectorWellKnownDirectory.ConnectorDataRootPath.GetDirectory(), directory.GetDirectoryName())
+                _ => Directory.CreateDirectory(Path.Combine(ConnectorWellKnownDirectory.ConnectorDataRootPath.GetDirectory(), directory.GetDirectoryName())).FullName
             };
         }
 
