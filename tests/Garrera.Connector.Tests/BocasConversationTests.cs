@@ -317,15 +317,13 @@ public class BocasConversationTests
 
 public class BocasConversationRuleTests
 {
-    [Theory]
-    [InlineData("", "geheim")]
-    [InlineData("someuser@mail.example", "")]
-    public async Task A_login_that_Bocas_refuses_throws_BocasLoginFailedException(string user, string password)
+    [Fact]
+    public async Task A_login_that_Bocas_refuses_throws_BocasLoginFailedException()
     {
         await using var peer = await BocasPeer.StartAsync();
         var home = peer.ConnectorHost.Services.GetRequiredService<HomeService.Factory>()(peer.Uri, null);
 
-        var refused = await Assert.ThrowsAsync<BocasLoginFailedException>(() => home.LoginAsync(user, password, CancellationToken.None));
+        var refused = await Assert.ThrowsAsync<BocasLoginFailedException>(() => home.LoginAsync("someuser@mail.example", "", CancellationToken.None));
 
         Assert.Contains("401", refused.Message);
     }

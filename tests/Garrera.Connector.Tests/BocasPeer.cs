@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Reflection;
 using Garrera.Connector.CommandLine.RunCommand;
-using Garrera.Connector.Conversation;
 using Garrera.Gateway.CloudIntegration;
 using Garrera.Gateway.CloudIntegration.Protocols;
 using Microsoft.AspNetCore.Builder;
@@ -13,15 +12,16 @@ using Microsoft.Extensions.Hosting;
 namespace Garrera.Connector.Tests;
 
 /// <summary>
-/// Plays Bocas for a test: a WebSocket endpoint on 127.0.0.1 that the Connector's conversation,
-/// built by the program's own host, connects to. Frames go both ways through BocasProtocol.
+/// Plays Bocas for a test: a login and a WebSocket endpoint on 127.0.0.1 that the Connector, run
+/// as Main runs it, logs in to and converses with. Frames go both ways through BocasProtocol.
 /// </summary>
 public sealed class BocasPeer : IAsyncDisposable
 {
     private readonly WebApplication _web;
     private readonly TaskCompletionSource<BocasProtocol> _connected = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private readonly TaskCompletionSource _done = new(TaskCreationOptions.RunContinuationsAsynchronously);
-    private readonly CancellationTokenSource _stop = new();
+    private readonly string _token = Guid.NewGuid().ToString("N");
+    private Task<int> _run;
 
     /// <summary>
     /// %LOCALAPPDATA% (XDG_DATA_HOME on Linux), where the identification file lives, points at a scratch folder while tests run.
@@ -80,10 +80,15 @@ public sealed class BocasPeer : IAsyncDisposable
         web.MapGet("/files/{name}", (string name) => "content of " + name);
         web.MapGet("/update/{name}", (string name) => peer.Packages.TryGetValue(name, out var package) ? Results.Bytes(package) : Results.NotFound());
         web.MapPost("/api/gate/login", (Login login) => string.IsNullOrEmpty(login.UserName) || string.IsNullOrEmpty(login.Password)
-            ? Results.Unauthorized() : Results.Ok(new { Token = "token" }));
+            ? Results.Unauthorized() : Results.Ok(new { Token = peer._token }));
         web.UseWebSockets();
         web.Map("/api/gate/get", async (HttpContext context) =>
         {
+            if (context.Request.Headers.Authorization != "Bearer " + peer._token)
+            {
+                context.Response.StatusCode = StatusCodes.Status401Unauthorized;
+                return;
+            }
             using var socket = await context.WebSockets.AcceptWebSocketAsync();
             peer._connected.TrySetResult(new BocasProtocol(socket, CancellationToken.None, 30));
             await peer._done.Task;
@@ -94,8 +99,7 @@ public sealed class BocasPeer : IAsyncDisposable
         peer.ConnectorHost = Program.BuildHost(new RunCommandLineOptions { StartupType = "interactive" },
             settings.Append("BocasConversation:Endpoint=" + peer.Uri).ToArray());
         peer.ConnectorHost.Services.GetRequiredService<IMonitorManager>().RegisterMonitor(peer._monitor);
-        var conversation = peer.ConnectorHost.Services.GetRequiredService<ProxyTalksToBocas.Factory>()(peer.Uri, peer._stop.Token, "token");
-        _ = conversation.ListenAsync();
+        peer._run = new RunHandler().RunAsync(peer.ConnectorHost);
         return peer;
     }
 
@@ -113,9 +117,10 @@ public sealed class BocasPeer : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        _stop.Cancel();
         _done.TrySetResult();
-        ConnectorHost?.Dispose();
+        ConnectorHost.Services.GetRequiredService<IHostApplicationLifetime>().StopApplication();
+        await _run;
+        ConnectorHost.Dispose();
         await _web.DisposeAsync();
     }
 }

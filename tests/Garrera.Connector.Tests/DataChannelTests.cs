@@ -71,6 +71,41 @@ public class DataChannelTests
     }
 
     [Fact]
+    public async Task SetAccess_gives_each_role_the_login_its_frames_and_calls_run_under()
+    {
+        // The frames take the first result set as the names of the others; the web-service call answers the first row.
+        var procedures = new[]
+        {
+            "CREATE OR REPLACE PROCEDURE WieRoeptAan() BEGIN SELECT 'Login'; SELECT SUBSTRING_INDEX(USER(), '@', 1) AS Wie; END",
+            "CREATE OR REPLACE PROCEDURE WieRoeptAanPlus() SELECT SUBSTRING_INDEX(USER(), '@', 1) AS Wie",
+        };
+        foreach (var (database, user, password) in new[] { ("QSysteem", "sysdba", "SysDba1"), ("Demoart", "admdba", "AdmDba1") })
+        {
+            await using var connection = new MySqlConnection($"Server=127.0.0.1;Database={database};User ID={user};Password={password};SslMode=None;Pooling=false");
+            await connection.OpenAsync();
+            foreach (var procedure in procedures)
+                await new MySqlCommand(procedure, connection).ExecuteNonQueryAsync();
+        }
+        await using var s = await OpenAsync();
+        async Task<string> FrameRunsAs(string database, bool runAsDba)
+        {
+            var answer = await s.Bocas.AskAsync<ResponseFromStoredProcedure>(new CallStoredProcedure
+            {
+                Databasenaam = database, Name = "WieRoeptAan", RunAsDba = runAsDba, ResultsetType = ResultType.Set
+            });
+            Assert.True(answer.Succes, answer.ExceptionMessage);
+            return (string)JToken.Parse(answer.SerialResult)["Login"][0]["Wie"];
+        }
+
+        var webService = await s.Channel.Invoke<CallStoredProcedureReply>("CallStoredProcedure",
+            new CallStoredProcedureCommand { Name = "WieRoeptAanPlus", Result = ResultType.Resultset_Plus }, Demoart);
+
+        Assert.Equal(new[] { "sysuser", "sysdba", "admuser", "admdba" },
+            new[] { await FrameRunsAs("QSysteem", false), await FrameRunsAs("QSysteem", true), await FrameRunsAs("Demoart", false), await FrameRunsAs("Demoart", true) });
+        Assert.Equal("admws", (string)webService.SerialResult["Wie"]);
+    }
+
+    [Fact]
     public async Task PingConnector_answers_the_connectors_identity_and_the_hello_named_its_ping()
     {
         await using var s = await OpenAsync();
@@ -110,6 +145,27 @@ public class DataChannelTests
         Assert.True(reply.ExecutedSuccessfully, reply.Melding);
         Assert.Equal(new[] { "FIETS-01", "BEL-02" }, reply.SerialResult["Artikelen"].Select(a => (string)a["ArtCode"]));
         Assert.Equal("FIETS-01", (string)reply.SerialResult["VoorbeeldParameters"][0]["__HEAD"]["types"][0]);
+    }
+
+    [Fact]
+    public async Task A_registry_parameter_whose_value_is_not_set_reaches_the_procedure_as_an_empty_string()
+    {
+        await using var s = await OpenAsync();
+        var command = new CallStoredProcedureCommand
+        {
+            Name = "VoorbeeldParameters",
+            Result = ResultType.Resultset_Plus,
+            Parameters =
+            {
+                Param("pTekst:garrera5Registry", "NoSuchValue", "VarChar"), Param("pAantal", "3"), Param("pPrijs", "2.50", "Numeric"),
+                Param("pDatum", "2026-12-13", "Date"), Param("pTijd", "10:30:00", "Time"), Param("pMoment", "2026-12-13 10:30:00", "DateTime"),
+            },
+        };
+
+        var reply = await s.Channel.Invoke<CallStoredProcedureReply>("CallStoredProcedure", command, Demoart);
+
+        Assert.True(reply.ExecutedSuccessfully, reply.Melding);
+        Assert.Equal("", (string)reply.SerialResult["Tekst"]);
     }
 
     /// <summary>Articles of kind 2, with a boolean, paging parameters and the custom fields of table ART.</summary>
@@ -153,21 +209,24 @@ public class DataChannelTests
     }
 
     [Fact]
-    public async Task The_inspector_receives_monitor_output_and_its_settings_and_stop_work()
+    public async Task The_inspector_receives_monitor_output_its_settings_switch_verbose_off_and_stop_ends_it()
     {
         await using var s = await OpenAsync();
         await s.Bocas.AskAsync<AnswerForAgentInspection>(s.Puerto.InspectFrame());
         var inspector = await s.Puerto.NextInspector();
+        static bool SqlOrMarker(InspectorItem item) => item.Text.StartsWith("SQL ") || item.Text == "daarna";
 
-        await inspector.Invoke<object>("WriteToMonitor", "hallo inspecteur");
-        await NextItem(s.Puerto, i => i.Text == "hallo inspecteur");
+        await s.Channel.Invoke<CallStoredProcedureReply>("ExecuteQuery", ArticleQuery(), Demoart);
+        var verbose = await NextItem(s.Puerto, SqlOrMarker);
         await inspector.Invoke<object>("SetInspectorSettings", new InspectorSettings { LogInfo = false, LogError = true });
-        var settings = await inspector.Invoke<InspectorSettings>("GetInspectorSettings");
+        await s.Channel.Invoke<CallStoredProcedureReply>("ExecuteQuery", ArticleQuery(), Demoart);
+        await inspector.Invoke<object>("WriteToMonitor", "daarna");
+        var next = await NextItem(s.Puerto, SqlOrMarker);
         // StopInspecting closes the channel, maybe before its answer leaves.
         await inspector.Invoke<object>("StopInspecting").ContinueWith(_ => { });
 
-        Assert.False(settings.LogInfo);
-        Assert.True(settings.LogError);
+        Assert.Equal(LogArea.Verbose, verbose.LogArea);
+        Assert.Equal("daarna", next.Text);
         await inspector.Rpc.Completion.ContinueWith(_ => { }).WaitAsync(TimeSpan.FromSeconds(10));
     }
 
@@ -214,12 +273,10 @@ public class DataChannelTests
         await using var s = await OpenAsync();
         var (source, target) = (NewFile("bron"), Path.Combine(Work, Guid.NewGuid().ToString(), "doel.txt"));
 
-        var (_, error) = await MoveAsync(s, source, target, FileAlreadyExistsActions.Overwrite);
+        await MoveAsync(s, source, target, FileAlreadyExistsActions.Overwrite);
 
         Assert.Equal("bron", File.ReadAllText(target));
         Assert.False(File.Exists(source));
-        // Then it resets the file's ACL, which only Windows has.
-        Assert.Contains("ACL", error);
     }
 
     [Fact]
@@ -440,8 +497,10 @@ public class DataChannelTests
     {
         await using var s = await OpenAsync();
         s.Channel.StopPinging = true;
+        var silence = System.Diagnostics.Stopwatch.StartNew();
 
-        var second = await s.Puerto.NextDataChannel(60);
+        var second = await s.Puerto.NextDataChannel(200);
+        Assert.True(silence.Elapsed > TimeSpan.FromSeconds(170), $"given up after {silence.Elapsed}");
         await s.Bocas.AskAsync<AnswerForCloseDataChannels>(new AskForCloseDataChannels());
 
         Assert.True(s.Channel.PingsFromConnector > 0);

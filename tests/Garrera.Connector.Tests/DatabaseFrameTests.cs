@@ -86,21 +86,6 @@ public class DatabaseFrameTests
     // ---- one test per frame -------------------------------------------------------------------------
 
     [Fact]
-    public async Task SetAccess_gives_each_role_its_own_login()
-    {
-        await using var peer = await ConnectedAsync();
-        var factory = Repositories(peer);
-        var monitor = Monitor(peer);
-
-        // sysuser may not use Demoart and admuser/admws may not use QSysteem: a swapped credential fails to open.
-        using (factory.BuildEnvironmentRepoForQSysteem(monitor)) { }
-        using (factory.BuildStoredProcCaller("QSysteem", monitor, Impersonate.AsUser)) { }
-        using (factory.BuildManagementRepoForAdmin(Admin, monitor)) { }
-        using (factory.BuildStoredProcCaller(Admin, monitor, Impersonate.AsUser)) { }
-        using (factory.BuildStoredProcCaller(Admin, monitor, Impersonate.AsWebServiceUser)) { }
-    }
-
-    [Fact]
     public async Task AskForGarreraInfo_reads_Garrera_Info_of_QSysteem()
     {
         await using var peer = await ConnectedAsync();

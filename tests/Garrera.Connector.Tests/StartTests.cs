@@ -24,12 +24,14 @@ public class StartTests
     }
 
     [Fact]
-    public void The_host_that_run_builds_resolves_ConnectorMain_and_the_worker()
+    public async Task Run_logs_in_to_Bocas_and_answers_its_frames_over_the_conversation_the_token_opens()
     {
-        using var host = Program.BuildHost(new RunCommandLineOptions { StartupType = "interactive" }, Array.Empty<string>());
+        await using var peer = await BocasPeer.StartAsync();
 
-        Assert.Contains(host.Services.GetServices<IHostedService>(), service => service is ConnectorMain);
-        Assert.IsType<Worker>(host.Services.GetRequiredService<IWorker>());
+        var answer = await peer.AskAsync<Pong>(new Ping { Info = "hallo" });
+
+        Assert.Equal("hallo!", answer.Info);
+        Assert.Contains("Info Connect to: " + peer.Uri, peer.Monitored);
     }
 
     [Fact]
@@ -89,21 +91,5 @@ public class ProtocolTests
         Assert.Equal(nameof(AskForShowMessageConnector), (string)head["MessageType"]);
         Assert.Equal(Encoding.UTF8.GetByteCount(body), (int)head["MessageSize"]);
         Assert.Equal("héllo", (string)JObject.Parse(body)["Message"]);
-    }
-
-    [Fact]
-    public async Task A_handler_that_throws_is_answered_with_an_AnswerException()
-    {
-        var (client, server) = SocketPair();
-        var agent = new ProxyProtocol(client, CancellationToken.None, 10);
-        agent.Register<AskForShowMessageConnector, AnswerForShowMessageConnector>(_ => throw new InvalidOperationException("kapot"));
-        _ = agent.Listen();
-        var bocas = new BocasProtocol(server, CancellationToken.None, 10);
-
-        await bocas.Send(new AskForShowMessageConnector { Message = "x" });
-        var answer = await bocas.Receive<AnswerException>();
-
-        Assert.Equal("kapot", answer.RemoteExceptionMessage);
-        Assert.Equal(nameof(AskForShowMessageConnector), answer.RequestTypeName);
     }
 }

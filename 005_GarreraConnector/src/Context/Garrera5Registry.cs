@@ -34,7 +34,7 @@ internal class Garrera5Registry
     {
         get
         {
-            var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var result = new RegistrySettings();
             try
             {
                 using RegistryKey? rk = Registry.LocalMachine.OpenSubKey(RegistryKey);
@@ -48,6 +48,20 @@ internal class Garrera5Registry
                 // No registry: no settings.
             }
             return result;
+        }
+    }
+
+    /// <summary>
+    /// The settings by name, without case; a name that is not set reads as null.
+    /// </summary>
+    private class RegistrySettings : Dictionary<string, string>, IDictionary<string, string>
+    {
+        public RegistrySettings() : base(StringComparer.OrdinalIgnoreCase) { }
+
+        string IDictionary<string, string>.this[string name]
+        {
+            get => TryGetValue(name, out var value) ? value : null;
+            set => this[name] = value;
         }
     }
 

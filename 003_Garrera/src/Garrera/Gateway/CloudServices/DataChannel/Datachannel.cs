@@ -76,8 +76,8 @@ public abstract class Datachannel : IDisposable
 	/// <summary>How often the remote is pinged, the late-ping check runs and the idle event is raised.</summary>
 	protected virtual TimeSpan IntervalPingsToRemote => TimeSpan.FromSeconds(30);
 
-	/// <summary>Longest allowed silence between two pings of the remote, once its first ping has arrived.</summary>
-	private TimeSpan MaximumGapPingsFromRemote => IntervalPingsToRemote * 3;
+	/// <summary>Longest allowed silence between two pings of the remote, once its first ping has arrived: three minutes.</summary>
+	private static readonly TimeSpan MaximumGapPingsFromRemote = TimeSpan.FromMinutes(3);
 
 	/// <summary>The JSON-RPC conversation; set by <see cref="ConfigureWebsocket"/>.</summary>
 	protected JsonRpc Conversation { get; private set; }
