@@ -449,4 +449,20 @@ public class DataChannelTests
         await second.Rpc.Completion.ContinueWith(_ => { }).WaitAsync(TimeSpan.FromSeconds(10));
         await Assert.ThrowsAsync<TimeoutException>(() => s.Puerto.NextDataChannel(3));
     }
+
+    [Fact]
+    public async Task A_data_channel_and_an_inspector_whose_token_Puerto_refuses_are_not_retried()
+    {
+        await using var puerto = await PuertoPeer.StartAsync();
+        // One Connector each: a refused token also ends the conversation that asked.
+        await using var forData = await BocasPeer.StartAsync("GarreraInstallDirectory=" + Work + "/", "GarreraDatabasePath=" + Work);
+        await using var forInspector = await BocasPeer.StartAsync("GarreraInstallDirectory=" + Work + "/", "GarreraDatabasePath=" + Work);
+
+        await (await forData.Bocas).Send(nameof(AskForOpenDataChannel), puerto.OpenFrame("wrong-token"));
+        await (await forInspector.Bocas).Send(nameof(AskForAgentInspection), puerto.InspectFrame("wrong-token"));
+        // Retries would come after 0.2 s (data channel) and 4 s (inspector).
+        await Task.Delay(TimeSpan.FromSeconds(6));
+
+        Assert.Equal(new[] { "/inspector", "/puerto" }, puerto.Attempts.Order());
+    }
 }

@@ -38,6 +38,8 @@ public sealed class PuertoPeer : IAsyncDisposable
     public int PingSeconds { get; set; } = 2;
     public ConcurrentQueue<string> Calls { get; } = new();
     public ConcurrentQueue<string> DataChannelIds { get; } = new();
+    /// <summary>The path of every connection attempt, refused ones too.</summary>
+    public ConcurrentQueue<string> Attempts { get; } = new();
     public Channel<InspectorItem> InspectorItems { get; } = Channel.CreateUnbounded<InspectorItem>();
 
     public static async Task<PuertoPeer> StartAsync()
@@ -68,7 +70,7 @@ public sealed class PuertoPeer : IAsyncDisposable
         },
     };
 
-    public AskForAgentInspection InspectFrame() => new() { ConnectUri = new Uri(BaseUri + "/inspector"), AccessToken = Token };
+    public AskForAgentInspection InspectFrame(string token = Token) => new() { ConnectUri = new Uri(BaseUri + "/inspector"), AccessToken = token };
 
     /// <summary>The next data channel the Connector opens, once it has said hello and fetched the limits.</summary>
     public async Task<Connection> NextDataChannel(int seconds = 20)
@@ -82,6 +84,7 @@ public sealed class PuertoPeer : IAsyncDisposable
 
     private async Task Accept(HttpContext context, Target target, Channel<Connection> connections, string pingMethod)
     {
+        Attempts.Enqueue(context.Request.Path);
         if (context.Request.Headers.Authorization.ToString() != "Bearer " + Token)
         {
             context.Response.StatusCode = StatusCodes.Status401Unauthorized;

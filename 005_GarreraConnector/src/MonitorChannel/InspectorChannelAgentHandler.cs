@@ -281,6 +281,8 @@ namespace Garrera.Connector.MonitorChannel
             ClientWebSocket clientWebSocket = new ClientWebSocket();
 
             clientWebSocket.Options.SetRequestHeader("Authorization", "Bearer " + _monitorToConnectTo.AccessToken);
+            // Keeps the status code of a refused upgrade on the socket (HttpStatusCode below).
+            clientWebSocket.Options.CollectHttpResponseDetails = true;
 
             var dataChannelTimeoutInSeconds = _dataChannelOptions.Value.KeepAliveInSeconds;
             // KeepAliveInterval comes from options; zero turns off the socket's own keep-alive
@@ -318,8 +320,12 @@ namespace Garrera.Connector.MonitorChannel
             }
             catch (WebSocketException exc)
             {
-                // Only a 401 found in the inner WebException becomes the non-retried exception;
-                // other status codes rethrow and are retried.
+                // Only a 401 (on the socket, or in the inner WebException of .NET Framework)
+                // becomes the non-retried exception; other status codes rethrow and are retried.
+                if (clientWebSocket.HttpStatusCode == HttpStatusCode.Unauthorized)
+                {
+                    throw new InspectorChannelUnAuthorizedException();
+                }
                 if (exc.InnerException is WebException webException)
                 {
                     if (webException.Response is HttpWebResponse webResponse)
