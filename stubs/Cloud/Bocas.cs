@@ -17,6 +17,9 @@ namespace Garrera.Cloud.StandIn;
 internal static class Bocas
 {
     private static readonly ConcurrentDictionary<string, string> IssuedTokens = new();
+    // The AccessTokens of the AskForOpenDataChannel and AskForAgentInspection frames sent: the only
+    // bearer tokens Puerto and the inspector accept (RpcChannels.Accept).
+    private static readonly ConcurrentDictionary<string, bool> ChannelTokens = new();
     private static readonly SemaphoreSlim SendLock = new(1, 1);
     private static WebSocket _current;
     private static int _connections;
@@ -27,6 +30,8 @@ internal static class Bocas
         public string MessageType { get; set; }
         public int MessageSize { get; set; }
     }
+
+    public static bool SentChannelToken(string token) => ChannelTokens.ContainsKey(token);
 
     public static string BearerToken(HttpContext ctx)
     {
@@ -150,16 +155,26 @@ internal static class Bocas
             Program.Out("BOCAS !! no Connector is connected on api/gate/get");
             return;
         }
-        string body;
+        JToken frame;
         try
         {
-            body = string.IsNullOrWhiteSpace(json) ? "{}" : JToken.Parse(json).ToString(Formatting.None);
+            frame = string.IsNullOrWhiteSpace(json) ? new JObject() : JToken.Parse(json);
         }
         catch (JsonException ex)
         {
             Program.Out($"BOCAS !! not JSON: {ex.Message}");
             return;
         }
+        var body = frame.ToString(Formatting.None);
+        var tokenPath = frameType switch
+        {
+            "AskForOpenDataChannel" => "ConnectionsToOpen[*].AccessToken",
+            "AskForAgentInspection" => "AccessToken",
+            _ => null,
+        };
+        if (tokenPath != null)
+            foreach (var token in frame.SelectTokens(tokenPath))
+                ChannelTokens[token.ToString()] = true;
         var bodyBytes = Encoding.UTF8.GetBytes(body);
         var headBytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new HeadOfMessage { MessageType = frameType, MessageSize = bodyBytes.Length }));
         await SendLock.WaitAsync();

@@ -1,6 +1,7 @@
 // Stand-in for the Garrera cloud (Bocas, Puerto, inspector): the Puerto data channel and the
 // inspector channel. Both are JSON-RPC (StreamJsonRpc, WebSocketMessageHandler, the default
-// JsonMessageFormatter) over a WebSocket the Connector opens with a Bearer token. Each serves what
+// JsonMessageFormatter) over a WebSocket the Connector opens with a Bearer token (one Bocas sent
+// in AskForOpenDataChannel or AskForAgentInspection). Each serves what
 // the Connector calls there, pings the Connector, and invokes the Connector's methods from
 // standard-input lines "PUERTO|INSPECTOR <method> <json-args-array>".
 using System.Collections.Concurrent;
@@ -82,12 +83,12 @@ internal static class RpcChannels
 
     public static async Task Accept(HttpContext ctx, string kind)
     {
-        // Any non-empty bearer token is accepted; the token "invalid" gets a 401 so the Connector's
-        // unauthorised path can be tried.
+        // Only the access tokens Bocas sent in AskForOpenDataChannel or AskForAgentInspection are
+        // accepted; any other gets a 401.
         var token = Bocas.BearerToken(ctx);
-        if (token == "" || token == "invalid")
+        if (token == "" || !Bocas.SentChannelToken(token))
         {
-            Program.Out($"{kind} refused: {(token == "" ? "no bearer token" : "token 'invalid'")} (401)");
+            Program.Out($"{kind} refused: {(token == "" ? "no bearer token" : $"token '{token}' was not sent in a frame")} (401)");
             ctx.Response.StatusCode = StatusCodes.Status401Unauthorized;
             return;
         }
