@@ -26,24 +26,23 @@ namespace ApiQuery.Core.FilterParser
 
     public sealed class ValidationContext
     {
+        private readonly Func<string, string> _lookupFieldSqlEquivalent;
+        private readonly Func<string, string> _obtainSqlParameterForConstantText;
+
         /// <param name="lookupFieldSqlEquivalent">API field name → SQL expression (null or blank: unknown field).</param>
         /// <param name="obtainSqlParameterForConstantText">constant text → name of a new SQL parameter holding it.
         /// A bare name is written as ":name" in the SQL; a name starting with ':' or '@', or "?", is written as given.</param>
         public ValidationContext(Func<string, string> lookupFieldSqlEquivalent, Func<string, string> obtainSqlParameterForConstantText)
         {
-            LookupFieldSqlEquivalent = lookupFieldSqlEquivalent ?? throw new ArgumentNullException(nameof(lookupFieldSqlEquivalent));
-            ObtainSqlParameterForConstantText = obtainSqlParameterForConstantText ?? throw new ArgumentNullException(nameof(obtainSqlParameterForConstantText));
+            _lookupFieldSqlEquivalent = lookupFieldSqlEquivalent ?? throw new ArgumentNullException(nameof(lookupFieldSqlEquivalent));
+            _obtainSqlParameterForConstantText = obtainSqlParameterForConstantText ?? throw new ArgumentNullException(nameof(obtainSqlParameterForConstantText));
         }
-
-        public Func<string, string> LookupFieldSqlEquivalent { get; }
-
-        public Func<string, string> ObtainSqlParameterForConstantText { get; }
 
         internal List<string> UnknownFields { get; } = new List<string>();
 
         internal string Field(string name)
         {
-            string sql = LookupFieldSqlEquivalent(name);
+            string sql = _lookupFieldSqlEquivalent(name);
             if (string.IsNullOrWhiteSpace(sql))
             {
                 UnknownFields.Add(name);
@@ -55,7 +54,7 @@ namespace ApiQuery.Core.FilterParser
 
         internal string Parameter(string text)
         {
-            string name = ObtainSqlParameterForConstantText(text);
+            string name = _obtainSqlParameterForConstantText(text);
             if (string.IsNullOrWhiteSpace(name))
             {
                 throw new InvalidOperationException("obtainSqlParameterForConstantText gave no parameter name");

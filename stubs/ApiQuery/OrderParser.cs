@@ -11,10 +11,6 @@ namespace ApiQuery.Core.FilterParser
 {
     public sealed class OrderFragment
     {
-        public OrderFragment()
-        {
-        }
-
         public OrderFragment(string field, bool desc)
         {
             Field = field;
@@ -22,12 +18,10 @@ namespace ApiQuery.Core.FilterParser
         }
 
         /// <summary>The API field name as written.</summary>
-        public string Field { get; set; }
+        public string Field { get; }
 
         /// <summary>True for descending order.</summary>
-        public bool Desc { get; set; }
-
-        public override string ToString() => Desc ? Field + " desc" : Field;
+        public bool Desc { get; }
     }
 
     public static class OrderParser

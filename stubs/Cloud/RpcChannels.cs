@@ -61,8 +61,6 @@ public sealed class PuertoTarget
     // Pings from the Connector: its answer to a Puerto "pingPong" and its own periodic ping. When
     // sent as a request (as the 004 Connector did) the reply is the seconds until its next ping.
     public int pingPong() { Channel.PingArrived("pingPong"); return Program.PingSeconds; }
-
-    public int pingPong2() { Channel.PingArrived("pingPong2"); return Program.PingSeconds; }
 }
 
 /// <summary>What the Connector calls on the inspector (IAgentLogger) plus the ping method.</summary>

@@ -3,9 +3,9 @@
 // Only the members the Connector calls (InstallHandler, UninstallHandler, GarreraErpContext):
 //   ServiceController.GetServices()  -> always an empty array
 //   new ServiceController(name), ServiceName
-//   Status, Start(), Stop(), WaitForStatus(...) -> InvalidOperationException "Service X was not found
+//   Status, Start(), Stop(), WaitForStatus(status) -> InvalidOperationException "Service X was not found
 //     on computer '.'.", as the real class does for a service that is not installed
-//   Refresh(), Dispose() (from Component)
+//   Dispose() (from Component)
 
 using System;
 using System.ComponentModel;
@@ -49,22 +49,13 @@ namespace System.ServiceProcess
 
         /// <summary>Waits without a time limit; the service cannot be found, so this throws at once.</summary>
         public void WaitForStatus(ServiceControllerStatus desiredStatus)
-            => WaitForStatus(desiredStatus, TimeSpan.MaxValue);
-
-        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
         {
             if (!Enum.IsDefined(desiredStatus))
             {
                 throw new ArgumentException($"Invalid value '{(int)desiredStatus}' for parameter 'desiredStatus'.", nameof(desiredStatus));
             }
 
-            Refresh();
             throw NotFound();
-        }
-
-        /// <summary>Drops any cached status. Nothing is cached here.</summary>
-        public void Refresh()
-        {
         }
 
         private InvalidOperationException NotFound()

@@ -13,12 +13,7 @@ namespace Garrera.Gateway.CloudIntegration
     public class SocketClosedByRemotePartyException : Exception
     {
         public SocketClosedByRemotePartyException(WebSocketCloseStatus? closeStatus, string closeStatusDescription)
-            : base($"Socket closed by remote party: {closeStatus} {closeStatusDescription}")
-        {
-            CloseStatus = closeStatus;
-        }
-
-        public WebSocketCloseStatus? CloseStatus { get; }
+            : base($"Socket closed by remote party: {closeStatus} {closeStatusDescription}") { }
     }
 
     public class ProtocolErrorException : Exception

@@ -28,18 +28,12 @@ public enum DatachannelEndReasons
 /// </summary>
 public class DatachannelResult
 {
-	public DatachannelResult(DatachannelEndReasons endedReason, string description = null)
+	public DatachannelResult(DatachannelEndReasons endedReason)
 	{
 		EndedReason = endedReason;
-		Description = description;
 	}
 
 	public DatachannelEndReasons EndedReason { get; }
-
-	/// <summary>Free text for the logs, e.g. the disconnect description of StreamJsonRpc.</summary>
-	public string Description { get; }
-
-	public override string ToString() => Description is null ? EndedReason.ToString() : $"{EndedReason}: {Description}";
 }
 
 /// <summary>
@@ -248,7 +242,7 @@ public abstract class Datachannel : IDisposable
 	/// <summary>Records the first end reason and closes the channel in the background. False if it had already ended.</summary>
 	private bool End(DatachannelEndReasons reason, string description)
 	{
-		if (!_ended.TrySetResult(new DatachannelResult(reason, description)))
+		if (!_ended.TrySetResult(new DatachannelResult(reason)))
 			return false;
 		Logger.LogInformation("Datachannel to {remoteName} ended: {reason} {description}", RemoteName, reason, description);
 		_ = Task.Run(CloseAsync);
@@ -296,7 +290,7 @@ public abstract class Datachannel : IDisposable
 		_disposed = true;
 		if (disposing)
 		{
-			_ended.TrySetResult(new DatachannelResult(DatachannelEndReasons.Cancelled, "disposed"));
+			_ended.TrySetResult(new DatachannelResult(DatachannelEndReasons.Cancelled));
 			_pingerCancellation.Cancel();
 			_watchdog?.Dispose();
 			Conversation?.Dispose();
