@@ -1,6 +1,7 @@
 // Stand-in for the Garrera cloud (Bocas, Puerto, inspector): the Puerto data channel and the
 // inspector channel. Both are JSON-RPC (StreamJsonRpc, WebSocketMessageHandler, the default
-// JsonMessageFormatter) over a WebSocket the Connector opens with a Bearer token. Each serves what
+// JsonMessageFormatter) over a WebSocket the Connector opens with a Bearer token (one Bocas sent
+// in AskForOpenDataChannel or AskForAgentInspection). Each serves what
 // the Connector calls there, pings the Connector, and invokes the Connector's methods from
 // standard-input lines "PUERTO|INSPECTOR <method> <json-args-array>".
 using System.Collections.Concurrent;
@@ -60,8 +61,6 @@ public sealed class PuertoTarget
     // Pings from the Connector: its answer to a Puerto "pingPong" and its own periodic ping. When
     // sent as a request (as the 004 Connector did) the reply is the seconds until its next ping.
     public int pingPong() { Channel.PingArrived("pingPong"); return Program.PingSeconds; }
-
-    public int pingPong2() { Channel.PingArrived("pingPong2"); return Program.PingSeconds; }
 }
 
 /// <summary>What the Connector calls on the inspector (IAgentLogger) plus the ping method.</summary>
@@ -82,12 +81,12 @@ internal static class RpcChannels
 
     public static async Task Accept(HttpContext ctx, string kind)
     {
-        // Any non-empty bearer token is accepted; the token "invalid" gets a 401 so the Connector's
-        // unauthorised path can be tried.
+        // Only the access tokens Bocas sent in AskForOpenDataChannel or AskForAgentInspection are
+        // accepted; any other gets a 401.
         var token = Bocas.BearerToken(ctx);
-        if (token == "" || token == "invalid")
+        if (token == "" || !Bocas.SentChannelToken(token))
         {
-            Program.Out($"{kind} refused: {(token == "" ? "no bearer token" : "token 'invalid'")} (401)");
+            Program.Out($"{kind} refused: {(token == "" ? "no bearer token" : $"token '{token}' was not sent in a frame")} (401)");
             ctx.Response.StatusCode = StatusCodes.Status401Unauthorized;
             return;
         }
