@@ -2,6 +2,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using Garrera.Connector.CommandLine.RunCommand;
+using Garrera.Connector.Common.FileSytem;
 using Garrera.Gateway.CloudContracts.Models;
 using Garrera.Gateway.CloudIntegration;
 using JWT.Algorithms;
@@ -207,7 +208,7 @@ public class BocasConversationTests
     [Fact]
     public async Task AskForRemoteUpdate_unpacks_the_package_beside_bin_and_writes_the_update_script_for_its_version()
     {
-        var root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", ".."));
+        var root = ConnectorWellKnownDirectory.ConnectorRootPath.GetDirectory();
         var temp = Path.Combine(root, "data", "Temp");
         foreach (var folder in new[] { temp, Path.Combine(root, "bin.9.9.9"), Path.Combine(root, "externals.9.9.9") })
             if (Directory.Exists(folder)) Directory.Delete(folder, true);

@@ -7,7 +7,6 @@ using Garrera.Gateway.CloudContracts.Garrera5Commands;
 using Garrera.Gateway.CloudIntegration.DataChannel.Interfaces;
 using Garrera.Gateway.CloudIntegration.Processing;
 using Microsoft.Extensions.DependencyInjection;
-using MySqlConnector;
 using Newtonsoft.Json.Linq;
 using StreamJsonRpc;
 using Xunit;
@@ -74,17 +73,10 @@ public class DataChannelTests
     public async Task SetAccess_gives_each_role_the_login_its_frames_and_calls_run_under()
     {
         // The frames take the first result set as the names of the others; the web-service call answers the first row.
-        var procedures = new[]
+        foreach (var database in new[] { "QSysteem", "Demoart" })
         {
-            "CREATE OR REPLACE PROCEDURE WieRoeptAan() BEGIN SELECT 'Login'; SELECT SUBSTRING_INDEX(USER(), '@', 1) AS Wie; END",
-            "CREATE OR REPLACE PROCEDURE WieRoeptAanPlus() SELECT SUBSTRING_INDEX(USER(), '@', 1) AS Wie",
-        };
-        foreach (var (database, user, password) in new[] { ("QSysteem", "sysdba", "SysDba1"), ("Demoart", "admdba", "AdmDba1") })
-        {
-            await using var connection = new MySqlConnection($"Server=127.0.0.1;Database={database};User ID={user};Password={password};SslMode=None;Pooling=false");
-            await connection.OpenAsync();
-            foreach (var procedure in procedures)
-                await new MySqlCommand(procedure, connection).ExecuteNonQueryAsync();
+            await DatabaseFrameTests.ScalarAsync(database, "CREATE OR REPLACE PROCEDURE WieRoeptAan() BEGIN SELECT 'Login'; SELECT SUBSTRING_INDEX(USER(), '@', 1) AS Wie; END");
+            await DatabaseFrameTests.ScalarAsync(database, "CREATE OR REPLACE PROCEDURE WieRoeptAanPlus() SELECT SUBSTRING_INDEX(USER(), '@', 1) AS Wie");
         }
         await using var s = await OpenAsync();
         async Task<string> FrameRunsAs(string database, bool runAsDba)
@@ -441,9 +433,7 @@ public class DataChannelTests
     {
         await using var s = await OpenAsync();
         var call = new CallStoredProcedureCommand { Name = "VoorbeeldArtikelen", Parameters = { Param("pArtSoort", "2") } };
-        using var qsysteem = new MySqlConnection("Server=127.0.0.1;Database=QSysteem;User ID=sysdba;Password=SysDba1");
-        await qsysteem.OpenAsync();
-        await new MySqlCommand("delete from qtabAdmin where qAdmGid = 99; insert into qtabAdmin values (99, 'TestGeblokkeerd', 'Geblokkeerd voor de test', 1)", qsysteem).ExecuteNonQueryAsync();
+        await DatabaseFrameTests.ScalarAsync("QSysteem", "delete from qtabAdmin where qAdmGid = 99; insert into qtabAdmin values (99, 'TestGeblokkeerd', 'Geblokkeerd voor de test', 1)");
         CallStoredProcedureReply blocked;
         try
         {
@@ -451,7 +441,7 @@ public class DataChannelTests
         }
         finally
         {
-            await new MySqlCommand("delete from qtabAdmin where qAdmGid = 99", qsysteem).ExecuteNonQueryAsync();
+            await DatabaseFrameTests.ScalarAsync("QSysteem", "delete from qtabAdmin where qAdmGid = 99");
         }
 
         call.RequiredRights = "ART_LEZEN,FACTUUR_MAKEN";

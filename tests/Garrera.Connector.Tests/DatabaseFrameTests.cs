@@ -63,7 +63,7 @@ public class DatabaseFrameTests
         peer.ConnectorHost.Services.GetRequiredService<OperationalContext>().Monitor;
 
     /// <summary>Checks the database beside the Connector, as the role's own login.</summary>
-    private static async Task<object> ScalarAsync(string database, string sql, params (string, object)[] values)
+    internal static async Task<object> ScalarAsync(string database, string sql, params (string, object)[] values)
     {
         var (user, pwd) = database == Admin ? ("admdba", "AdmDba1") : ("sysdba", "SysDba1");
         await using var connection = new MySqlConnection($"Server=127.0.0.1;Database={database};User ID={user};Password={pwd};SslMode=None;Pooling=false");
