@@ -97,11 +97,16 @@ namespace Garrera.Connector
             // Tasks still running from an earlier conversation are stopped before a new one
             // starts.
             await _taskBoard.StopAllRunningTasksAsync();
-            await home.StartConversation(cancellationToken, _operationalContext).ListenAsync();
-            // Reached only when ListenAsync returns normally. If it throws, the channels are not
-            // closed here before the retry.
-            _operationalContext.DataChannelsToPuerto.CloseAllRunningDataChannels();
-            _operationalContext.InspectorChannels.CloseAllRunningMonitorChannels();
+            try
+            {
+                await home.StartConversation(cancellationToken, _operationalContext).ListenAsync();
+            }
+            finally
+            {
+                // Also when ListenAsync throws, so the channels are closed before the retry.
+                _operationalContext.DataChannelsToPuerto.CloseAllRunningDataChannels();
+                _operationalContext.InspectorChannels.CloseAllRunningMonitorChannels();
+            }
             _monitor.Info("End of socket conversation");
         }
 

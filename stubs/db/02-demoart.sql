@@ -46,7 +46,8 @@ INSERT INTO tabVrijeRubrieken VALUES
     ('ART', 0, 0, 1, 'VrArtGewicht',    'Gewicht',    2),
     ('ART', 0, 0, 2, 'VrArtLeverdatum', 'Leverdatum', 0),
     ('ART', 0, 0, 3, 'VrArtLevertijd',  'Levertijd',  0),
-    ('ART', 0, 0, 4, 'VrArtBiologisch', 'Biologisch', 0);
+    ('ART', 0, 0, 4, 'VrArtBiologisch', 'Biologisch', 0),
+    ('ART', 0, 1, 0, 'VrArtMaat',       'Maat',       0);
 
 -- The values of table ART, group 0, subgroup 0; the record id is the article's ArtGid.
 CREATE TABLE tabVrART000000 (
@@ -60,6 +61,13 @@ CREATE TABLE tabVrART000000 (
 INSERT INTO tabVrART000000 VALUES
     (1001, 'Rood', 1.25, '2025-03-14', '09:30:00', 1),
     (1002, 'Blauw', NULL, NULL, '14:00:00', 0);
+
+-- Group 0, subgroup 1.
+CREATE TABLE tabVrART000001 (
+    vrART000001RecordId INT NOT NULL PRIMARY KEY,
+    VrArtMaat           VARCHAR(10) NULL
+);
+INSERT INTO tabVrART000001 VALUES (1001, 'XL'), (1002, 'S');
 
 -- ---------------------------------------------------------------------------------------------------
 -- Business tables named by the API samples (Tests/QuerySamples.cs). Only the columns read there, plus

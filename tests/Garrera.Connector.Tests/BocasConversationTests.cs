@@ -5,6 +5,7 @@ using Garrera.Connector.CommandLine.RunCommand;
 using Garrera.Connector.Common.FileSytem;
 using Garrera.Gateway.CloudContracts.Models;
 using Garrera.Gateway.CloudIntegration;
+using Garrera.Gateway.CloudIntegration.Protocols;
 using JWT.Algorithms;
 using JWT.Builder;
 using Microsoft.Extensions.DependencyInjection;
@@ -218,7 +219,7 @@ public class BocasConversationTests
             using (var zip = new System.IO.Compression.ZipArchive(package, System.IO.Compression.ZipArchiveMode.Create))
             {
                 using (var template = new StreamWriter(zip.CreateEntry("bin/update.cmd.template").Open()))
-                    template.Write("copy bin._DOWNLOAD_CONNECTOR_VERSION_ bin > _UPDATE_LOG_");
+                    template.Write("copy bin._DOWNLOAD_CONNECTOR_VERSION_ bin > _UPDATE_LOG_ & rd bin._EXIST_CONNECTOR_VERSION_");
                 using (var external = new StreamWriter(zip.CreateEntry("externals/tool.txt").Open()))
                     external.Write("tool");
             }
@@ -233,7 +234,7 @@ public class BocasConversationTests
         Assert.True(answer.Success);
         var script = Path.Combine(temp, "_update.cmd");
         Assert.True(await Eventually(() => Task.FromResult(File.Exists(script)), done => done));
-        Assert.Matches(@"^copy bin\.9\.9\.9 bin > .*/data/Log/SelfUpdate-\d{8}-\d{6}\.log$", File.ReadAllText(script));
+        Assert.Matches(@"^copy bin\.9\.9\.9 bin > .*/data/Log/SelfUpdate-\d{8}-\d{6}\.log & rd bin\." + Regex.Escape(ThisAssembly.AssemblyFileVersion) + "$", File.ReadAllText(script));
         Assert.True(File.Exists(Path.Combine(temp, "9.9.9", "externals", "tool.txt")));
         Assert.True(File.Exists(Path.Combine(root, "bin.9.9.9", "update.cmd.template")));
         Assert.Equal("tool", File.ReadAllText(Path.Combine(root, "externals.9.9.9", "tool.txt")));
@@ -382,10 +383,11 @@ public class BocasConversationRuleTests
     }
 
     [Fact]
-    public async Task A_download_to_a_file_that_exists_fails_and_leaves_the_file_alone()
+    public async Task A_download_to_a_file_that_exists_or_that_the_server_does_not_have_fails_and_writes_nothing()
     {
         await using var peer = await BocasPeer.StartAsync();
         var target = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
+        var notFound = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
         File.WriteAllText(target, "already here");
         try
         {
@@ -395,14 +397,42 @@ public class BocasConversationRuleTests
             });
             var pong = await BocasConversationTests.Eventually(() => peer.AskAsync<Pong>(new Ping { Info = "?" }),
                 p => p.TaskStatusses[download.TaskId].TaskStatus >= TaskStatus.RanToCompletion);
+            await peer.AskAsync<AnswerForFileDownload>(new AskForFileDownload
+            {
+                Parameters = new FileDownloadParameters { UriToDownload = new Uri(peer.Uri + "update/ontbreekt.txt"), TargetLocation = notFound }
+            });
+            await BocasConversationTests.Eventually(() => Task.FromResult(peer.Fetched.Contains("/update/ontbreekt.txt")), fetched => fetched);
+            await Task.Delay(500);
 
             Assert.Equal(TaskStatus.Faulted, pong.TaskStatusses[download.TaskId].TaskStatus);
             Assert.Equal("already here", File.ReadAllText(target));
+            Assert.False(File.Exists(notFound));
         }
         finally
         {
             File.Delete(target);
+            File.Delete(notFound);
         }
+    }
+
+    [Fact]
+    public async Task Frames_sent_at_the_same_time_arrive_each_head_followed_by_its_own_body()
+    {
+        using var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        using var client = new System.Net.Sockets.TcpClient();
+        await client.ConnectAsync(System.Net.IPAddress.Loopback, ((System.Net.IPEndPoint)listener.LocalEndpoint).Port);
+        using var server = await listener.AcceptTcpClientAsync();
+        var sender = new BocasProtocol(System.Net.WebSockets.WebSocket.CreateFromStream(client.GetStream(), false, null, TimeSpan.Zero), CancellationToken.None, 30);
+        var receiver = new BocasProtocol(System.Net.WebSockets.WebSocket.CreateFromStream(server.GetStream(), true, null, TimeSpan.Zero), CancellationToken.None, 30);
+        var messages = Enumerable.Range(0, 300).Select(i => "bericht " + new string('x', i % 7) + i).ToList();
+
+        await Task.WhenAll(messages.Select(m => Task.Run(() => sender.Send(new AskForShowMessageConnector { Message = m })))).WaitAsync(TimeSpan.FromSeconds(10));
+        var received = new List<string>();
+        foreach (var _ in messages)
+            received.Add((await receiver.Receive<AskForShowMessageConnector>().WaitAsync(TimeSpan.FromSeconds(10))).Message);
+
+        Assert.Equal(messages.Order(), received.Order());
     }
 
     [Fact]

@@ -115,6 +115,9 @@ public sealed class BocasPeer : IAsyncDisposable
         return await bocas.Receive<TReply>(throwOnError: true).WaitAsync(TimeSpan.FromSeconds(30));
     }
 
+    /// <summary>Ends the conversation's socket without a close handshake, as a dropped connection does.</summary>
+    public void DropConversation() => _done.TrySetResult();
+
     public async ValueTask DisposeAsync()
     {
         _done.TrySetResult();

@@ -140,6 +140,26 @@ public class DataChannelTests
     }
 
     [Fact]
+    public async Task A_procedure_called_again_in_the_tree_gets_only_the_values_of_its_own_call()
+    {
+        await using var s = await OpenAsync();
+        var command = new CallStoredProcedureCommand
+        {
+            Name = "VoorbeeldParameters",
+            Result = ResultType.Resultset_Plus,
+            Parameters = { Param("pTekst", "eerste", "VarChar(300)"), Param("pAantal", "3") },
+            Details = { new NestedCallGroup { Name = "VoorbeeldParameters", Result = ResultType.Resultset_Plus, Parameters = { Param("pAantal", "4") } } },
+        };
+
+        var reply = await s.Channel.Invoke<CallStoredProcedureReply>("CallStoredProcedure", command, Demoart);
+
+        Assert.True(reply.ExecutedSuccessfully, reply.Melding);
+        Assert.Equal("eerste", (string)reply.SerialResult["Tekst"]);
+        Assert.Null((string)reply.SerialResult["VoorbeeldParameters"][0]["Tekst"]);
+        Assert.Equal(4, (int)reply.SerialResult["VoorbeeldParameters"][0]["Aantal"]);
+    }
+
+    [Fact]
     public async Task A_registry_parameter_whose_value_is_not_set_reaches_the_procedure_as_an_empty_string()
     {
         await using var s = await OpenAsync();
@@ -238,7 +258,10 @@ public class DataChannelTests
     {
         await using var s = await OpenAsync();
 
-        var reply = await s.Channel.Invoke<GetDigitaalArchiefReply>("GetDigitaalArchiefFile", new GetDigitaalArchiefCommand { AdminCode = "Demoart", DigitaalArchiefId = 1 });
+        GetDigitaalArchiefReply reply;
+        // The file open in another program, for reading and writing.
+        using (File.Open("/tmp/garrera-files/archief/factuur-1001.txt", FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
+            reply = await s.Channel.Invoke<GetDigitaalArchiefReply>("GetDigitaalArchiefFile", new GetDigitaalArchiefCommand { AdminCode = "Demoart", DigitaalArchiefId = 1 });
         var missing = await s.Channel.Invoke<GetDigitaalArchiefReply>("GetDigitaalArchiefFile", new GetDigitaalArchiefCommand { AdminCode = "Demoart", DigitaalArchiefId = 2 });
 
         Assert.True(reply.ExecutedSuccessfully, reply.ReasonFailed);
@@ -254,9 +277,12 @@ public class DataChannelTests
         var target = Path.Combine(Work, Guid.NewGuid() + ".txt");
 
         var reply = await s.Channel.Invoke<TransferFileCommandReply>("TransferFile", new TransferFileCommand { FileToTransfer = s.Puerto.FilesUri + "a.txt", DestinationPath = target });
+        var notFound = Path.Combine(Work, Guid.NewGuid() + ".txt");
+        await Assert.ThrowsAsync<RemoteInvocationException>(() => s.Channel.Invoke<TransferFileCommandReply>("TransferFile", new TransferFileCommand { FileToTransfer = s.Puerto.FilesUri.Replace("/files/", "/nergens/") + "a.txt", DestinationPath = notFound }));
 
         Assert.Equal(target, reply.LocalPathOfFile);
         Assert.Equal("inhoud van a.txt", File.ReadAllText(target));
+        Assert.False(File.Exists(notFound));
     }
 
     [Fact]
@@ -383,6 +409,8 @@ public class DataChannelTests
     {
         var large = Path.Combine(Work, "groot.bin");
         File.WriteAllBytes(large, Enumerable.Range(0, 3000).Select(i => (byte)i).ToArray());
+        using (var landscape = new SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32>(200, 100))
+            await SixLabors.ImageSharp.ImageExtensions.SaveAsPngAsync(landscape, "/tmp/garrera-files/plaatjes/liggend.png");
         await using var s = await OpenAsync(puerto => puerto.MaxInlineKb = 1);
         s.SetLicence("L4711");
         var command = new CallStoredProcedureCommand
@@ -391,16 +419,24 @@ public class DataChannelTests
             Columns =
             {
                 new() { ApiFieldName = "plaatje", ColumnExpression = "ArtAfbeeldingGroot", Type = ColumnType.ArticlePictureFromDiskResized },
+                new() { ApiFieldName = "liggend", ColumnExpression = "'liggend.png'", Type = ColumnType.ArticlePictureFromDiskResized },
                 new() { ApiFieldName = "factuur", ColumnExpression = "'/tmp/garrera-files/archief/factuur-1001.txt'", Type = ColumnType.FilePathToBase64JsonMessage },
                 new() { ApiFieldName = "groot", ColumnExpression = $"'{large}'", Type = ColumnType.FilePathToBase64JsonMessage },
             },
-            Parameters = { new ProxyStoredProcParam { Name = "plaatje_WIDTH", Value = "10", Role = ParameterRole.ColumnWidth } },
+            Parameters =
+            {
+                new ProxyStoredProcParam { Name = "plaatje_WIDTH", Value = "10", Role = ParameterRole.ColumnWidth },
+                new ProxyStoredProcParam { Name = "liggend_WIDTH", Value = "50", Role = ParameterRole.ColumnWidth },
+                new ProxyStoredProcParam { Name = "liggend_HEIGHT", Value = "10", Role = ParameterRole.ColumnHeight },
+            },
         };
 
         var row = (await s.Channel.Invoke<CallStoredProcedureReply>("ExecuteQuery", command, Demoart)).SerialResult["Data"][0];
 
         using var picture = SixLabors.ImageSharp.Image.Load(Convert.FromBase64String((string)row["plaatje"]));
         Assert.Equal(10, picture.Width);
+        using var landscapePicture = SixLabors.ImageSharp.Image.Load(Convert.FromBase64String((string)row["liggend"]));
+        Assert.Equal((20, 10), (landscapePicture.Width, landscapePicture.Height));
         Assert.Equal(File.ReadAllBytes("/tmp/garrera-files/archief/factuur-1001.txt"), Convert.FromBase64String((string)row["factuur"]["Base64"]));
         Assert.Null(row["groot"]["Base64"]);
         var blob = new BlobContainerClient(new Uri(PuertoPeer.AzuriteBlobs + "/filecontent"), new StorageSharedKeyCredential("devstoreaccount1", PuertoPeer.AzuriteKey))
@@ -426,6 +462,59 @@ public class DataChannelTests
         Assert.Matches(@"where artsoort = 2 \nand \n\(CL\d+ like :PN1 and ArtGid > 1000\)", sql.Replace("\r", ""));
         Assert.EndsWith("order by ArtGid desc", sql.TrimEnd());
         Assert.Equal(new[] { 1001 }, reply.SerialResult["Data"].Select(r => (int)r["artikelid"]));
+    }
+
+    [Fact]
+    public async Task Detail_levels_take_their_custom_fields_per_parent_row_from_the_parents_group_and_subgroup()
+    {
+        await using var s = await OpenAsync();
+        static ProxyStoredProcParam FromParent() => new() { Name = "ArtGid", SADbTypeAsText = "Integer", Source = ParameterSource.RecordIdLag1 };
+        var query = new CallStoredProcedureCommand
+        {
+            Request = RequestType.StandardRequest,
+            SQLQueryFromClause = "tabArtikel",
+            SQLQueryWhereClause = " where artsoort = 2",
+            Columns =
+            {
+                new() { ApiFieldName = "artikelid", ColumnExpression = "ArtGid", ColumnName = "ArtGid" },
+                new() { ApiFieldName = "code", ColumnExpression = "ArtCode", Publish = false },
+                new() { ApiFieldName = "groep", ColumnExpression = "0", ColumnName = "VrG" },
+                new() { ApiFieldName = "subgroep", ColumnExpression = "1", ColumnName = "VrS" },
+            },
+            // Sorted on a column that is not published.
+            OrderBy = { new OrderByDescriptor { ApiFieldName = "code", Number = 1, Direction = OrderByClauseDirection.Asc } },
+            Details =
+            {
+                new NestedCallGroup
+                {
+                    Name = "kleur",
+                    SQLQueryFromClause = "tabArtikel", SQLQueryWhereClause = " where ArtGid = :ArtGid",
+                    Parameters = { FromParent() },
+                    Columns = { new() { ApiFieldName = "id", ColumnExpression = "ArtGid", ColumnName = "ArtGid" }, new() { ApiFieldName = "Kleur", VrijeRubriek = true } },
+                    CustomFields = new CustomFieldsDescriptor { TableId = "ART", RecordId = "ArtGid" },
+                    VrijeRubriekenApiName = "vr", VrijeRubriekenTableId = "ART", VrijeRubriekenRecordId = "ArtGid",
+                    VrijeRubriekenGroupId = "VrG", VrijeRubriekenGroupIdSource = VrijeRubriekGroupSource.RecordIdLag1,
+                    VrijeRubriekenSubGroupId = "VrS", VrijeRubriekenSubGroupIdSource = VrijeRubriekGroupSource.RecordIdLag1,
+                },
+                new NestedCallGroup
+                {
+                    Name = "prijs", ScaleSingle = true, ApiGeneration = 5,
+                    SQLQueryFromClause = "tabPrijsAfspraak", SQLQueryWhereClause = " where PraArtGid = :ArtGid",
+                    Parameters = { FromParent() },
+                    Columns = { new() { ApiFieldName = "soort", ColumnExpression = "PraCombisoort" } },
+                },
+            },
+        };
+
+        var reply = await s.Channel.Invoke<CallStoredProcedureReply>("ExecuteQuery", query, Demoart);
+
+        Assert.True(reply.ExecutedSuccessfully, reply.Melding);
+        var rows = reply.SerialResult["Data"];
+        Assert.Equal(new[] { 1002, 1001 }, rows.Select(r => (int)r["artikelid"]));
+        Assert.Equal(new[] { "S", "XL" }, rows.Select(r => (string)r["kleur"][0]["vr"]["Maat"]));
+        Assert.Equal(new[] { "Blauw", "Rood" }, rows.Select(r => (string)r["kleur"][0]["Kleur"]));
+        Assert.Equal("{}", rows[0]["prijs"].ToString());
+        Assert.Equal(0, (int)rows[1]["prijs"]["soort"]);
     }
 
     [Fact]
@@ -513,5 +602,15 @@ public class DataChannelTests
         await Task.Delay(TimeSpan.FromSeconds(6));
 
         Assert.Equal(new[] { "/inspector", "/puerto" }, puerto.Attempts.Order());
+    }
+
+    [Fact]
+    public async Task A_dropped_Bocas_conversation_closes_the_data_channels_before_it_is_retried()
+    {
+        await using var s = await OpenAsync();
+
+        s.Bocas.DropConversation();
+
+        await s.Channel.Rpc.Completion.ContinueWith(_ => { }).WaitAsync(TimeSpan.FromSeconds(10));
     }
 }

@@ -1,7 +1,9 @@
+using System.Globalization;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using Garrera.Connector.Repos;
+using Garrera.Connector.Repos.Framework;
 using Garrera.Connector.Repos.Security;
 using Garrera.Gateway.CloudContracts.BocasCommands;
 using Garrera.Gateway.CloudContracts.Exceptions;
@@ -254,11 +256,14 @@ public class DatabaseFrameTests
         await using var peer = await ConnectedAsync();
 
         var answer = await peer.AskAsync<ResponseFromStoredProcedure>(Call("VoorbeeldArtikelen", ("pArtSoort", "2")));
+        var none = await peer.AskAsync<ResponseFromStoredProcedure>(Call("VoorbeeldArtikelen", ("pArtSoort", "9")));
 
         Assert.True(answer.Succes, answer.ExceptionMessage);
         var json = JObject.Parse(answer.SerialResult);
         Assert.Equal(new[] { "FIETS-01", "BEL-02" }, json["Artikelen"]!.Select(r => (string)r["ArtCode"]));
         Assert.Equal(3, json["EanCodes"]!.Count());
+        Assert.True(none.Succes, none.ExceptionMessage);
+        Assert.Equal("OkNoData", (string)JObject.Parse(none.SerialResult)["__HEAD"]!["result"]);
     }
 
     // ---- the rules they rest on ---------------------------------------------------------------------
@@ -322,6 +327,22 @@ public class DatabaseFrameTests
         Assert.True(fits.Succes, fits.ExceptionMessage);
         Assert.Contains("Wrong value type for parameter pPrijs '1.255'", rounded.ExceptionMessage);
         Assert.Contains("Wrong value type for parameter pPrijs '12345678.9'", tooLong.ExceptionMessage);
+    }
+
+    [Fact]
+    public void A_date_and_time_is_read_the_same_whatever_the_culture_of_the_machine()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        try
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("nl-NL");
+            Assert.True(DateTimeFormatHelper.IsValidDateTimeString("03/07/2024 10:00:00", out var value));
+            Assert.Equal(new DateTime(2024, 3, 7, 10, 0, 0), value);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]

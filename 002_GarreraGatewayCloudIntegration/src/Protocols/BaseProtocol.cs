@@ -30,6 +30,7 @@ namespace Garrera.Gateway.CloudIntegration.Protocols
         private DateTime _lastCommunication;
         protected ISimpleMonitor _monitor;
         private bool _sending;
+        private readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
         private readonly int _websocketReceiveTimeoutInSeconds;
 
         public BaseProtocol(WebSocket socket, CancellationToken websocketCloseCancellationToken, int websocketReceiveTimeoutInSeconds, ISimpleMonitor monitor = null)
@@ -69,8 +70,16 @@ namespace Garrera.Gateway.CloudIntegration.Protocols
             var headJson = JsonConvert.SerializeObject(head);
             var headbuffer = new ArraySegment<byte>(Encoding.UTF8.GetBytes(headJson));
 
-            await QueuedSend(headbuffer);
-            await QueuedSend(bodybuffer);
+            await _sendLock.WaitAsync();
+            try
+            {
+                await QueuedSend(headbuffer);
+                await QueuedSend(bodybuffer);
+            }
+            finally
+            {
+                _sendLock.Release();
+            }
         }
 
         private async Task QueuedSend(ArraySegment<byte> body)
@@ -82,15 +91,21 @@ namespace Garrera.Gateway.CloudIntegration.Protocols
             }
 
             _sending = true;
-            while (!_sendQueue.IsEmpty)
+            try
             {
-                ArraySegment<byte> msg;
-                if (_sendQueue.TryDequeue(out msg))
+                while (!_sendQueue.IsEmpty)
                 {
-                    await DirectSend(msg);
+                    ArraySegment<byte> msg;
+                    if (_sendQueue.TryDequeue(out msg))
+                    {
+                        await DirectSend(msg);
+                    }
                 }
             }
-            _sending = false;
+            finally
+            {
+                _sending = false;
+            }
         }
 
         private async Task DirectSend(ArraySegment<byte> body)

@@ -83,7 +83,7 @@ internal class HostContext : IHostContext
     {
         try
         {
-            RegistryKey? rk = Registry.LocalMachine.OpenSubKey(path);
+            using RegistryKey? rk = Registry.LocalMachine.OpenSubKey(path);
 
             if (rk is null)
             {

@@ -583,7 +583,7 @@ namespace Garrera.Connector.Conversation
 
             _baseProtocol.Register<AskForRemoteGarreraJobExecution, AnswerForRemoteGarreraJobExecution>(frame =>
             {
-                var proc = new Process();
+                using var proc = new Process();
                 var pathToGarreraJob = Path.Combine(_context.GarreraErp.GarreraErpInstallDirectory, "GarreraJob.exe");
                 proc.StartInfo.FileName = pathToGarreraJob;
                 proc.StartInfo.Arguments = frame.Arguments;

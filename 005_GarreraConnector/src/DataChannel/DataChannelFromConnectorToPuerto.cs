@@ -82,8 +82,8 @@ internal class DataChannelFromConnectorToPuerto : Datachannel
 	/// </summary>
 	protected override async Task<WebSocket> ConnectWebsocketAsync(CancellationToken cancellationToken)
 	{
-		// The socket is disposed on every failure path except a retriable WebSocketException. On
-		// success it is returned to the base class.
+		// The socket is disposed on every failure path. On success it is returned to the base
+		// class.
 		var ws = new ClientWebSocket();
 		// Capture detailed HTTP handshake info on failures
 		ws.Options.CollectHttpResponseDetails = true;
@@ -130,6 +130,8 @@ internal class DataChannelFromConnectorToPuerto : Datachannel
 		{
 			// Status code from the HTTP response during upgrade
 			var status = ws.HttpStatusCode;
+			// Disposed here, as exceptions thrown from this catch skip the catch-all below.
+			ws.Dispose();
 
 			// 401 or 403 turns into DataChannelUnAuthorizedException. The retry policy does not
 			// handle it, so the loop ends and the channel is not retried.
@@ -284,7 +286,7 @@ internal class DataChannelFromConnectorToPuerto : Datachannel
 	{
 		// Links the caller's token with the force-reconnect source, so a late-ping cancel can be
 		// told apart from a stop.
-		var linkedCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _forceReconnectCancellationTokenSource.Token);
+		using var linkedCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _forceReconnectCancellationTokenSource.Token);
 		var datachannelResult = await base.ListenAsync(linkedCancellationTokenSource.Token);
 
 		switch (datachannelResult.EndedReason)

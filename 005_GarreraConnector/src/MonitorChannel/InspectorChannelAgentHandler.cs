@@ -303,9 +303,9 @@ namespace Garrera.Connector.MonitorChannel
                 ));
             }
 
-            var timingOut = new CancellationTokenSource(TimeSpan.FromSeconds(_dataChannelOptions.Value.ConnectTimeoutInSeconds));
+            using var timingOut = new CancellationTokenSource(TimeSpan.FromSeconds(_dataChannelOptions.Value.ConnectTimeoutInSeconds));
             // Fires on either the connect timeout or the caller's cancellation.
-            var timingOutOrAborted = CancellationTokenSource.CreateLinkedTokenSource(timingOut.Token, cancelled);
+            using var timingOutOrAborted = CancellationTokenSource.CreateLinkedTokenSource(timingOut.Token, cancelled);
 
             try
             {
@@ -316,13 +316,16 @@ namespace Garrera.Connector.MonitorChannel
             {
                 // Caller cancellation is also reported as a timeout here, which the policy treats
                 // as retryable.
+                clientWebSocket.Dispose();
                 throw new InspectorChannelConnectTimeOutException();
             }
             catch (WebSocketException exc)
             {
                 // Only a 401 (on the socket, or in the inner WebException of .NET Framework)
                 // becomes the non-retried exception; other status codes rethrow and are retried.
-                if (clientWebSocket.HttpStatusCode == HttpStatusCode.Unauthorized)
+                var status = clientWebSocket.HttpStatusCode;
+                clientWebSocket.Dispose();
+                if (status == HttpStatusCode.Unauthorized)
                 {
                     throw new InspectorChannelUnAuthorizedException();
                 }
@@ -342,6 +345,7 @@ namespace Garrera.Connector.MonitorChannel
             }
             catch (Exception)
             {
+                clientWebSocket.Dispose();
                 throw;
             }
         }

@@ -19,6 +19,7 @@ namespace Garrera.Connector.Monitoring
 
         private TextWriter _threadSafeWriter;
         private DateTimeOffset _date;
+        private readonly object _writeLock = new object();
 
         public MonitorToFile(MonitorDispatcher dispatcher, IConfiguration config)
         {
@@ -68,7 +69,7 @@ namespace Garrera.Connector.Monitoring
 
         /// <summary>
         /// Opens a new appending UTF-8 writer whenever the UTC date changes, so each day writes to
-        /// that day's file. The previous writer is replaced without being disposed.
+        /// that day's file. The previous writer is disposed first. Callers hold _writeLock.
         /// </summary>
         private TextWriter ThreadSafeWriter
         {
@@ -79,6 +80,8 @@ namespace Garrera.Connector.Monitoring
                 if (_threadSafeWriter == null || _date.Date != DateTimeOffset.UtcNow.Date)
                 {
                     _date = DateTimeOffset.UtcNow;
+                    _threadSafeWriter?.Dispose();
+                    _threadSafeWriter = null;
                     // Synchronized wraps the writer so concurrent callers do not interleave within
                     // one line.
                     _threadSafeWriter = TextWriter.Synchronized(new StreamWriter(LogFile, true, Encoding.UTF8));
@@ -92,34 +95,39 @@ namespace Garrera.Connector.Monitoring
         {
             if (!string.IsNullOrWhiteSpace(LogFile))
             {
-                try
+                // One caller at a time opens, writes and flushes, so two threads cannot open the
+                // same file at once and a writer is never disposed while another thread uses it.
+                lock (_writeLock)
                 {
-                    // Sortable "s" format in invariant culture keeps timestamps identical across
-                    // machine locales; padding keeps the level and text columns aligned.
-                    var timestamp = DateTime.UtcNow.ToString("s", CultureInfo.InvariantCulture);
-                    ThreadSafeWriter.WriteLine($"{timestamp.PadRight(24)} {level.PadRight(20)} {text}");
-                }
-                catch (DirectoryNotFoundException ex)
-                {
-                    // Unregister before reporting: ExceptionThrown goes through the dispatcher,
-                    // and if this monitor were still registered it would try the failing file
-                    // again.
-                    _dispatcher.UnRegisterMonitor(this);
-                    _dispatcher.ExceptionThrown(ex, "Write to LogFile fails. Logging to file switched off.");
-                }
-                catch(Exception ex)
-                {
-                    _dispatcher.UnRegisterMonitor(this);
-                    _dispatcher.ExceptionThrown(ex, "Write to LogFile fails. Logging to file switched off.");
-                }
+                    try
+                    {
+                        // Sortable "s" format in invariant culture keeps timestamps identical across
+                        // machine locales; padding keeps the level and text columns aligned.
+                        var timestamp = DateTime.UtcNow.ToString("s", CultureInfo.InvariantCulture);
+                        ThreadSafeWriter.WriteLine($"{timestamp.PadRight(24)} {level.PadRight(20)} {text}");
+                    }
+                    catch (DirectoryNotFoundException ex)
+                    {
+                        // Unregister before reporting: ExceptionThrown goes through the dispatcher,
+                        // and if this monitor were still registered it would try the failing file
+                        // again.
+                        _dispatcher.UnRegisterMonitor(this);
+                        _dispatcher.ExceptionThrown(ex, "Write to LogFile fails. Logging to file switched off.");
+                    }
+                    catch(Exception ex)
+                    {
+                        _dispatcher.UnRegisterMonitor(this);
+                        _dispatcher.ExceptionThrown(ex, "Write to LogFile fails. Logging to file switched off.");
+                    }
 #pragma warning disable ERP022
-                finally
-                {
-                    // Flushes after every line so the file stays current if the process stops; a
-                    // null writer here means opening the file failed.
-                    _threadSafeWriter?.Flush();
-                }
+                    finally
+                    {
+                        // Flushes after every line so the file stays current if the process stops; a
+                        // null writer here means opening the file failed.
+                        _threadSafeWriter?.Flush();
+                    }
 #pragma warning restore ERP022
+                }
             }
         }
 

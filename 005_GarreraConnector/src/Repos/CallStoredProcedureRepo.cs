@@ -275,7 +275,8 @@ namespace Garrera.Connector.Repos
             {
                 if (reply.AccessBlockageCode != 0)
                 {
-                    string.Format(AdminBlockade.GetReason(reply.AccessBlockageCode), context.DatabaseName);
+                    reply.Melding ??= string.Format(AdminBlockade.GetReason(reply.AccessBlockageCode), context.DatabaseName);
+                    reply.ExecutedSuccessfully = false;
                 }
             }
         }

@@ -255,7 +255,8 @@ namespace Garrera.Connector.Repos
             {
                 if (reply.AccessBlockageCode != AdminBlockade.None)
                 {
-                    var resultMsg = string.Format(AdminBlockade.GetReason(reply.AccessBlockageCode), context.DatabaseName);
+                    reply.Melding ??= string.Format(AdminBlockade.GetReason(reply.AccessBlockageCode), context.DatabaseName);
+                    reply.ExecutedSuccessfully = false;
                 }
             }
         }
@@ -448,7 +449,7 @@ namespace Garrera.Connector.Repos
                                 // The current row is pushed onto the stack so the nested query can
                                 // take its parameters from it while this reader is still
                                 // positioned on the row.
-                                if (QueryWalker(workStack.Push((callspec, dataReader)), detail, writer, repo, context, statistics) == 0 && detail.ScaleSingle)
+                                if (QueryWalker(workStack.Push((callspec, dataReader)), detail, writer, repo, context, statistics) == 0 && detail.ScaleSingle && (int)detail.ApiGeneration < 5)
                                 {
                                     writer.WriteNull();
                                 }
@@ -518,11 +519,10 @@ namespace Garrera.Connector.Repos
                 VrijeRubriekenSubGroepIdValue = VrijeRubriekenGroepIdValue;
             }
 
-            // Parent always reads the group-id column name, even when resolving the subgroup.
-            int Parent(int depth)
+            int Parent(int depth, string dbName)
             {
                 var parent = parents[depth];
-                var ord = parent.datareader.GetOrdinal(callspec.VrijeRubriekenGroupId);
+                var ord = parent.datareader.GetOrdinal(dbName);
                 return parent.datareader.GetFieldValue<int>(ord);
             }
 
@@ -536,16 +536,16 @@ namespace Garrera.Connector.Repos
                         case VrijeRubriekGroupSource.Direct:
                             break;
                         case VrijeRubriekGroupSource.RecordIdLag1:
-                            return Parent(0);
+                            return Parent(0, dbName);
                         case VrijeRubriekGroupSource.RecordIdLag2:
-                            return Parent(1);
+                            return Parent(1, dbName);
                         case VrijeRubriekGroupSource.RecordIdLag3:
-                            return Parent(2);
+                            return Parent(2, dbName);
 
                         case VrijeRubriekGroupSource.RecordIdLag4:
-                            return Parent(3);
+                            return Parent(3, dbName);
                         case VrijeRubriekGroupSource.RecordIdLag5:
-                            return Parent(parents.Length - 1);
+                            return Parent(parents.Length - 1, dbName);
                     }
 
                     var ord = datareader.GetOrdinal(dbName);
@@ -1365,9 +1365,7 @@ namespace Garrera.Connector.Repos
                 // VrApiGetContent call both take this same pair.
                 var subgroup = groupId;
                 var vrMetaData = _vrijeRubriekenCacheService2.GetMeta(_repo, new VrijeRubriekMetaKey(_databaseName, group.CustomFields.TableId, groupId, subgroup));
-                // Dictionary.Add throws when the same callspec is built twice, so BuildSQL may run
-                // only once per callspec per repo instance.
-                vrijeRubriekenMetaCacheHash.Add(group, vrMetaData);
+                vrijeRubriekenMetaCacheHash[group] = vrMetaData;
 
                 var vrCol = new StringBuilder(); // tabVr<nr>000000 RecordId,veld zonder panelen. veld1, veld2, (LET OP GEEN PANEELNAAM, WELL TAB PREFIX, DUS OOK GEEN12 PREFIX)
                 var vrType = new StringBuilder();
@@ -1632,9 +1630,9 @@ namespace Garrera.Connector.Repos
                     var orderbyStrings = new List<string>();
                     foreach (var orderByClause in @group.OrderBy.OrderBy(x => x.Number))
                     {
-                        // Only published columns can be sorted through the API order-by; unmatched
-                        // fields are dropped silently. When none match, "order by " is left empty.
-                        var column = group.Columns.FirstOrDefault(c => c.Publish && orderByClause.ApiFieldName.Equals(c.ApiFieldName));
+                        // Unpublished columns are selected for the sort as well; unmatched fields
+                        // are dropped silently.
+                        var column = group.Columns.FirstOrDefault(c => orderByClause.ApiFieldName.Equals(c.ApiFieldName));
                         if (column != null)
                         {
                             orderbyStrings.Add(column.ColumnName + " " + (orderByClause.Direction == OrderByClauseDirection.Asc ? "ASC" : "DESC"));
@@ -1642,7 +1640,10 @@ namespace Garrera.Connector.Repos
                     }
 
                     var orderBySql = string.Join(",", orderbyStrings);
-                    sql = sql + " " + linebreak + "order by " + orderBySql;
+                    if (orderbyStrings.Any())
+                    {
+                        sql = sql + " " + linebreak + "order by " + orderBySql;
+                    }
                 }
 
                 _monitor.Verbose($"SQL {group.Name}{Environment.NewLine}{sql}");

@@ -106,7 +106,9 @@ namespace Garrera.Connector.Repos
         {
             StringWriter sw = new StringWriter();
             JsonWriter writer = new JsonTextWriter(sw);
+            writer.WriteStartObject();
             OkNoDataToJSon(writer);
+            writer.WriteEndObject();
 
             writer.Flush();
             return sw.ToString();

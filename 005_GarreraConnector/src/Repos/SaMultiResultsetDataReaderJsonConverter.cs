@@ -34,6 +34,7 @@ namespace Garrera.Connector.Repos
             writer.WriteStartObject();
 
             Write(writer, dr, null, null);
+            writer.WriteEndObject();
         }
 
         /// <summary>

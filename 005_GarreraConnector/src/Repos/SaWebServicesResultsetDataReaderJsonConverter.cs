@@ -26,10 +26,6 @@ namespace Garrera.Connector.Repos
             _types = new[] { typeof(SADataReader) };
         }
 
-        /// <summary>
-        /// Opens the JSON object but never closes it, so the caller must write the matching end of
-        /// object.
-        /// </summary>
         public override void WriteJson(JsonWriter writer, object reader, JsonSerializer serializer)
         {
 
@@ -43,6 +39,7 @@ namespace Garrera.Connector.Repos
             writer.WriteStartObject();
 
             Write(writer, odata, null);
+            writer.WriteEndObject();
 
         }
 

@@ -278,12 +278,10 @@ namespace Garrera.Connector.Repos
                     {
                         throw new Exception($"Unable to derive parameters for stored procedure '{group.Name}'", inner);
                     }
-                    // Add throws if the same procedure name turns up twice in the tree, including
-                    // repeats among the details.
-                    _parameterCache.Add(group.Name, command.Parameters);
+                    _parameterCache[group.Name] = command.Parameters;
             }
             // Grouping by name keeps same-named details next to each other but still visits each
-            // one, so duplicates reach the Add above.
+            // one; a duplicate derives again and replaces the cached parameters.
             foreach (var detailsgroup in group.Details.GroupBy(d => d.Name))
             {
                 foreach (var detail in detailsgroup)
@@ -297,7 +295,7 @@ namespace Garrera.Connector.Repos
         {
             string json;
 
-            using (SACommand cmd = new SACommand(callStoredProcedure.Name, Connection))
+            using (SACommand cmd = new SACommand(callStoredProcedure.Name, Connection, _transaction))
             {
                 cmd.CommandType = CommandType.StoredProcedure;
                 // Legacy-connector gebruikt "true" voor de parameter HasResultSet.
@@ -365,9 +363,11 @@ namespace Garrera.Connector.Repos
                 {
                     string[] numbers = parameterString[1].Split(',');
                     // Example: "varchar(20)" leaves "20)", so the ")" is removed and precision
-                    // becomes 20 with no scale.
-                    var precision = byte.Parse(numbers[0].Replace(")", ""));
-                    parameter.Precision = precision;
+                    // becomes 20 with no scale; a length beyond a byte leaves precision unset.
+                    if (byte.TryParse(numbers[0].Replace(")", ""), out var precision))
+                    {
+                        parameter.Precision = precision;
+                    }
                     if (numbers.Length > 1)
                     {
                         var scale = byte.Parse(numbers[1].Split(')')[0]);
@@ -408,12 +408,13 @@ namespace Garrera.Connector.Repos
 
         private void AssignParametersWebservice(SACommand cmd, IEnumerable<ProxyStoredProcParam> requestParameters)
         {
-            // The cached SAParameter objects themselves are added, so values set here stay on them
-            // for the next call of the same procedure.
+            // The cached SAParameter objects themselves are added; their values are cleared first,
+            // so a value of an earlier call of the same procedure is not sent again.
             if (_parameterCache.TryGetValue(cmd.CommandText, out var chachedParameters))
             {
                 foreach (SAParameter cachedParam in chachedParameters)
                 {
+                    cachedParam.Value = null;
                     cmd.Parameters.Add(cachedParam);
                 }
             }
@@ -440,8 +441,7 @@ namespace Garrera.Connector.Repos
                         //dates, datetime, and time will need to be handled differently.
                         if (requestParameter.Value == null)
                         {
-                            // DBNull is needed here because the cached parameters may still hold a
-                            // value from an earlier call.
+                            // DBNull sends NULL for a parameter given without a value.
                             message.Value = DBNull.Value;
                             continue;
                         }
@@ -453,8 +453,10 @@ namespace Garrera.Connector.Repos
                         if (parameterString.Length > 1)
                         {
                             string[] numbers = parameterString[1].Split(',');
-                            var precision = byte.Parse(numbers[0].Replace(")", ""));
-                            message.Precision = precision;
+                            if (byte.TryParse(numbers[0].Replace(")", ""), out var precision))
+                            {
+                                message.Precision = precision;
+                            }
                             if (numbers.Length > 1)
                             {
                                 var scale = byte.Parse(numbers[1].Split(')')[0]);

@@ -162,7 +162,7 @@ namespace Garrera.Connector.SelfUpdater
             output = output.Replace("_PROCESS_ID_", processId.ToString());
             output = output.Replace("_CONNECTOR_PROCESS_NAME_", "Garrera.Connector.exe");
             output = output.Replace("_ROOT_FOLDER_", rootDirectory);
-            output = output.Replace("_EXIST_CONNECTOR_VERSION_", "4.23.72.40579");
+            output = output.Replace("_EXIST_CONNECTOR_VERSION_", _connectorContext.AssemblyFileVersion);
             output = output.Replace("_DOWNLOAD_CONNECTOR_VERSION_", targetVersion);
             output = output.Replace("_UPDATE_LOG_", updateLogFile);
             output = output.Replace("_RESTART_INTERACTIVE_CONNECTOR_", (ShouldGARRERAConnectorBeRestartedAfterUpgrade ? "1" : "0"));

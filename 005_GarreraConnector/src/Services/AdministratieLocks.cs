@@ -5,7 +5,7 @@ namespace Garrera.Connector.Services
 {
     public class AdministratieLocks : IAdministratieLocks
     {
-        private readonly IDictionary<string, ReaderWriterLockSlim> _administratieLocks;
+        private readonly ConcurrentDictionary<string, ReaderWriterLockSlim> _administratieLocks;
 
         public AdministratieLocks()
         {
@@ -17,9 +17,9 @@ namespace Garrera.Connector.Services
             adminCode = adminCode.ToUpper();
             if (_administratieLocks.ContainsKey(adminCode))
             {
-                _administratieLocks.Remove(adminCode);
+                _administratieLocks.TryRemove(adminCode, out _);
             }
-            _administratieLocks.Add(adminCode.ToUpper(), new ReaderWriterLockSlim(LockRecursionPolicy.NoRecursion));
+            _administratieLocks[adminCode.ToUpper()] = new ReaderWriterLockSlim(LockRecursionPolicy.NoRecursion);
         }
 
         public ReaderWriterLockSlim GetAdministrationLocker(string adminCode)
@@ -28,8 +28,7 @@ namespace Garrera.Connector.Services
             { 
                 return locker;
             }
-            RegisterAdministratie(adminCode);
-            return _administratieLocks[adminCode.ToUpper()];
+            return _administratieLocks.GetOrAdd(adminCode.ToUpper(), _ => new ReaderWriterLockSlim(LockRecursionPolicy.NoRecursion));
         }
     }
 }

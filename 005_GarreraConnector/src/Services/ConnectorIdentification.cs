@@ -141,7 +141,17 @@ namespace Garrera.Connector.Services
             {
                 if (_publicKey != null && File.Exists(PathToIdentificationJwtFile))
                 {
-                    var jwt = File.ReadAllText(PathToIdentificationJwtFile);
+                    string jwt;
+                    try
+                    {
+                        jwt = File.ReadAllText(PathToIdentificationJwtFile);
+                    }
+                    catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                    {
+                        var error = $"Error occured while reading the file {PathToIdentificationJwtFile}.";
+                        _logger.LogError(ex, error);
+                        return (false, error);
+                    }
                     if (!string.IsNullOrEmpty(jwt))
                     {
                         try

@@ -107,13 +107,13 @@ namespace Garrera.Connector.Services
                 double ratio = Math.Min(ratioW, ratioH);
                 if (width > height)
                 {
-                    newWidth = maxWidth;
+                    newWidth = (int)Math.Round(ratio * width, 0);
                     newHeight = (int)Math.Round(ratio * height, 0);
                 }
                 else
                 {
                     newWidth = (int)Math.Round(ratio * width, 0);
-                    newHeight = maxHeight;
+                    newHeight = (int)Math.Round(ratio * height, 0);
                 }
             }
             return true;

@@ -24,7 +24,17 @@ namespace Garrera.Connector.Services
         {
             if (_processId != -1)
             {
-                var p = Process.GetProcessById(_processId);
+                Process p = null;
+                try
+                {
+                    p = Process.GetProcessById(_processId);
+                }
+                catch (ArgumentException)
+                {
+                    // The parent process has already exited, so shut down as if it exited now.
+                    _logger.LogWarning("Parent process {parentProcessId} has exited, this application will therefor shutdown", _processId);
+                    _parentProcessKilledCancellationSource.Cancel();
+                }
                 if (p != null)
                 {
                     p.EnableRaisingEvents = true;

@@ -36,6 +36,7 @@ namespace Garrera.Connector.Tasks
 
         // This will download to memory so this may use too much memory
         HttpResponseMessage response = await client.GetAsync(uri, token);
+        response.EnsureSuccessStatusCode();
 
         token.ThrowIfCancellationRequested();
 

@@ -65,13 +65,22 @@ namespace Garrera.Connector.Tasks
 
       _taskBoard._monitor.Request("GarreraJobTask called. Running GarreraJob with following arguments: " + _command.Arguments);
 
-      bool successful = cmd.WaitForExit((int)_timeout.TotalMilliseconds);
+      bool successful = true;
+      try
+      {
+        await cmd.WaitForExitAsync(token).WaitAsync(_timeout);
+      }
+      catch ( Exception e ) when ( e is TimeoutException || e is OperationCanceledException )
+      {
+        successful = false;
+      }
 
       executionTime.Stop();
 
       if ( !successful )
       {
         cmd.Kill();
+        token.ThrowIfCancellationRequested();
         _monitor($"{ChildProgram} exceeded timeout {_timeout}");
         return new GarreraJobTaskResult
         {

@@ -157,6 +157,7 @@ namespace Garrera.Connector.Tasks
 	        using var request = new HttpRequestMessage(HttpMethod.Get, _command.FileToTransfer);
 
 	        var response = await client.SendAsync(request);
+	        response.EnsureSuccessStatusCode();
 	        using var contentStream = await response.Content.ReadAsStreamAsync();
             using var md5 = System.Security.Cryptography.MD5.Create();
 	        await using var file = File.Create(resolvedPath);

@@ -269,7 +269,7 @@ namespace Garrera.Connector.CommandLine.InstallCommand
         private static int SetDisplayName(string svcName, string displayName)
         {
             var proc = Process.Start(Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.SystemX86), "sc.exe"),
-                $"config {svcName} DisplayName=\"Garrera Connector\"");
+                $"config {svcName} DisplayName=\"{displayName}\"");
             proc.WaitForExit();
 
             return proc.ExitCode;

@@ -77,9 +77,9 @@ internal class ConnectorMain : BackgroundService
                 // This exit code is not critical
                 _runCommandExitCode.ExitCodeToEndApplicationWith = 1;
 
-                // StopApplication only requests shutdown. Execution continues past this point and
-                // the worker still starts.
+                // StopApplication only requests shutdown, so the worker is not started.
                 _hostApplicationLifetime.StopApplication();
+                return;
             }
 
             _logger.LogDebug("Validated read and write permissions on the root folder");

@@ -90,11 +90,13 @@ internal class UninstallHandler
 
         // The SystemX86 folder is used, which on 64-bit Windows is SysWOW64, the folder that holds
         // the 32-bit sc.exe.
-        Process process = Process.Start(Path.Combine(windowsPath, "sc.exe"), "delete " + svcName);
+        using Process process = Process.Start(Path.Combine(windowsPath, "sc.exe"), "delete " + svcName);
         process.WaitForExit();
-        // This message is printed before the exit code is checked, so it appears even when
-        // deletion failed.
-        Console.WriteLine("Uninstalled Garrera Connector Windows Service");
+        // Success is only reported when sc.exe returns 0.
+        if (process.ExitCode == 0)
+        {
+            Console.WriteLine("Uninstalled Garrera Connector Windows Service");
+        }
 
         return process.ExitCode;
     }

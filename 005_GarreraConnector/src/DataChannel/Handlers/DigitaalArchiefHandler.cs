@@ -85,14 +85,12 @@ namespace Garrera.Connector.DataChannel.Handlers
 
             byte[] fileInBytes;
 
-            using (FileStream SourceStream = File.Open(digitaalArchief.Bestandsnaam, FileMode.Open))
+            using (FileStream SourceStream = File.Open(digitaalArchief.Bestandsnaam, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 // The whole file is loaded into memory; the int cast limits the read length to
                 // int.MaxValue bytes.
                 fileInBytes = new byte[SourceStream.Length];
-                // A single ReadAsync is assumed to fill the buffer; its returned byte count is not
-                // checked.
-                await SourceStream.ReadAsync(fileInBytes, 0, (int)SourceStream.Length);
+                await SourceStream.ReadExactlyAsync(fileInBytes, 0, (int)SourceStream.Length);
             }
 
             return new GetDigitaalArchiefReply

@@ -41,6 +41,7 @@ internal class GarreraTelemetryHandler : IGarreraTelemetryHandler
 
         string lastErrors = "";
         string lastFileName = "";
+        bool executedSuccessfully = true;
 
         // The pickup folder lies under the ERP database path, so it moves along with that path.
         string pickUpFolder = Path.Combine(_context.GarreraErp.GarreraErpDatabasePath, "Telemetry", "Pickup");
@@ -102,9 +103,9 @@ internal class GarreraTelemetryHandler : IGarreraTelemetryHandler
         }
         catch (Exception ex)
         {
-            // Errors are returned as text while ExecutedSuccessfully stays true, so callers must
-            // read Errors to detect a failure.
+            // Errors are returned as text and ExecutedSuccessfully is set to false.
             lastErrors = "exception " + ex.ToString();
+            executedSuccessfully = false;
         }
 
         watch.Stop();
@@ -130,7 +131,7 @@ internal class GarreraTelemetryHandler : IGarreraTelemetryHandler
             Duration = watch.Elapsed.ToString(),
             Errors = lastErrors,
             Statistics = statistics,
-            ExecutedSuccessfully = true
+            ExecutedSuccessfully = executedSuccessfully
         };
 
         return Task.FromResult(reply);

@@ -43,22 +43,22 @@ namespace Garrera.Proxy
             // in-memory values above for any key both define.
             cfgBuilder.AddGatewayDefaultConfiguration();
 
+            ProxyMonitorSettings monitorSettings = new ProxyMonitorSettings();
             try
             {
-                // A malformed value can surface here as a FormatException; the agent then prints
-                // the reason and exits without starting the host.
+                // A malformed value can surface here as a FormatException (Build) or an
+                // InvalidOperationException (Bind); the agent then prints the reason and exits
+                // without starting the host.
                 _configuration = cfgBuilder.Build();
+                // Bind fills only settings whose names match configuration keys; Outputs is derived
+                // from ProxyLogOutput and is never bound directly.
+                _configuration.Bind(monitorSettings);
             }
-            catch (System.FormatException fe)
+            catch (Exception fe) when (fe is FormatException || fe is InvalidOperationException)
             {
                 System.Console.WriteLine($"Configuration error. {fe.Message} {fe.InnerException?.Message}");
                 return;
             }
-
-            ProxyMonitorSettings monitorSettings = new ProxyMonitorSettings();
-            // Bind fills only settings whose names match configuration keys; Outputs is derived
-            // from ProxyLogOutput and is never bound directly.
-            _configuration.Bind(monitorSettings);
 
             //Create monitors based on config setting and register on the monitor dispatcher.
             _monitorDispatcher = new MonitorDispatcher();
@@ -196,7 +196,7 @@ namespace Garrera.Proxy
                 }
             }
             /// <summary>
-            /// Binding fails with a FormatException if the configured value is not a valid GUID.
+            /// Binding fails (reported as a configuration error) if the configured value is not a valid GUID.
             /// </summary>
             public Guid ApplicationInsightInstrumentationKeyProxy { get; set; }
             public bool DeveloperMode { get; set; }

@@ -201,11 +201,12 @@ namespace Garrera.Connector.Repos.DataAccess
         private WatchedConnection CreateOpenConnection(SACredential credential, Gateway.CloudIntegration.Domain.GarreraAdminCode garreraAdminCode)
         {
             var databaseConnectionInfo = new DatabaseConnectionInfo(garreraAdminCode, _config, _context);
+            SAConnection connection = null;
             try
             {
                 string link = databaseConnectionInfo.CreateConnectionString(_authenticationString, garreraAdminCode);
                 var stopwatch = Stopwatch.StartNew();
-                SAConnection connection = new SAConnection(link, credential);
+                connection = new SAConnection(link, credential);
                 connection.Open();
                 stopwatch.Stop();
                 _monitor.PerformanceCounter("OpenConnection",
@@ -227,6 +228,8 @@ namespace Garrera.Connector.Repos.DataAccess
 
             catch (SAException ex)
             {
+                // The connection that failed to open is not returned, so it is disposed here.
+                connection?.Dispose();
                 // Known native codes are mapped to typed exceptions so callers can tell a bad
                 // login or a full server from other failures; -103 and -83 both become an invalid
                 // login.

@@ -76,9 +76,8 @@ namespace Garrera.Connector.Repos.Framework
             value = null;
             bool result = false;
             DateTime parsedDatetime;
-            // A culture-dependent free parse is tried first, so any format the current culture
-            // accepts wins before the strict formats below.
-            if (DateTime.TryParse(inputDatetime, out parsedDatetime))
+            // A free parse with the invariant culture is tried first, before the strict formats below.
+            if (DateTime.TryParse(inputDatetime, CultureInfo.InvariantCulture, DateTimeStyles.None, out parsedDatetime))
             {
                 value = parsedDatetime;
                 return true;

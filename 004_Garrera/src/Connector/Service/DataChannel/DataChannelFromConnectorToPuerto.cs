@@ -124,8 +124,8 @@ namespace Garrera.Connector.Service.DataChannel
                                            // calls run on the thread pool instead of any captured
                                            // context.
                                            conversation.SynchronizationContext = new SynchronizationContext();
-                                           // if cancelled we dispose the conversation
-                                           _dataChannelCancellationToken.Token.Register(() =>
+                                           // if cancelled we dispose the conversation; the registration ends with this attempt
+                                           using var cancelRegistration = _dataChannelCancellationToken.Token.Register(() =>
                                            {
                                                try
                                                {
@@ -365,10 +365,10 @@ namespace Garrera.Connector.Service.DataChannel
             // carries it.
             ws.Options.Cookies.Add(new Cookie(_puertoToConnectTo.ARRCookie.Name, _puertoToConnectTo.ARRCookie.Value, "/", _puertoToConnectTo.ConnectUri.Host));
 
-            var connectTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(_operationalContext.Config.GetValue<int>("DataChannelConnectTimeoutInSeconds", 30)));
+            using var connectTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(_operationalContext.Config.GetValue<int>("DataChannelConnectTimeoutInSeconds", 30)));
             // Ends the connect when either the configured timeout (default 30s) or the caller's
             // token fires.
-            var connectTimeoutTokenSource = CancellationTokenSource.CreateLinkedTokenSource(connectTimeout.Token, cancelled);
+            using var connectTimeoutTokenSource = CancellationTokenSource.CreateLinkedTokenSource(connectTimeout.Token, cancelled);
             try
             {
                 await ws.ConnectAsync(_puertoToConnectTo.ConnectUri, connectTimeoutTokenSource.Token);
@@ -376,11 +376,13 @@ namespace Garrera.Connector.Service.DataChannel
             }
             catch (OperationCanceledException)
             {
+                ws.Dispose();
                 // A connect timeout becomes a retried exception instead of stopping the loop.
                 throw new DataChannelForceReconnectException();
             }
             catch (WebSocketException ex)
             {
+                ws.Dispose();
                 var messagecode = ex.WebSocketErrorCode.ToString("G");
                 _operationalContext.Monitor.ExceptionThrown(ex, "Connect datachannel failed -  " + messagecode);
                 // Two forms of 401 are recognised: an inner WebException with an HTTP response,
@@ -399,6 +401,7 @@ namespace Garrera.Connector.Service.DataChannel
             }
             catch (Exception ex)
             {
+                ws.Dispose();
                 throw ex;
             }
         }

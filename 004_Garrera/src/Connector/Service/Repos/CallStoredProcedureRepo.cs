@@ -221,7 +221,8 @@ namespace Garrera.Connector.Service.Repos
             {
                 if (reply.AccessBlockageCode != 0)
                 {
-                    string.Format(AdminBlockade.GetReason(reply.AccessBlockageCode), context.DatabaseName);
+                    reply.Melding = reply.Melding ?? string.Format(AdminBlockade.GetReason(reply.AccessBlockageCode), context.DatabaseName);
+                    reply.ExecutedSuccessfully = false;
                 }
             }
         }

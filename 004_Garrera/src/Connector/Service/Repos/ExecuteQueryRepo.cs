@@ -217,7 +217,8 @@ namespace Garrera.Connector.Service.Repos
             {
                 if (reply.AccessBlockageCode != AdminBlockade.None)
                 {
-                    var msg = string.Format(AdminBlockade.GetReason(reply.AccessBlockageCode), context.DatabaseName);
+                    reply.Melding = reply.Melding ?? string.Format(AdminBlockade.GetReason(reply.AccessBlockageCode), context.DatabaseName);
+                    reply.ExecutedSuccessfully = false;
                 }
             }
         }
@@ -438,31 +439,31 @@ namespace Garrera.Connector.Service.Repos
                         case VrijeRubriekGroupSource.ParentLevel:
                             var parent = parents[0];
                             {
-                                int index = parent.Item2.GetOrdinal(callspec.VrijeRubriekenGroupId);
+                                int index = parent.Item2.GetOrdinal(dbName);
                                 return parent.Item2.GetFieldValue<int>(index);
                             }
                         case VrijeRubriekGroupSource.GrandParentLevel:
                             var grandparent = parents[1];
                             {
-                                int index = grandparent.Item2.GetOrdinal(callspec.VrijeRubriekenGroupId);
+                                int index = grandparent.Item2.GetOrdinal(dbName);
                                 return grandparent.Item2.GetFieldValue<int>(index);
                             }
                         case VrijeRubriekGroupSource.GreatGrandParentLevel:
                             var greatgrandparent = parents[2];
                             {
-                                int index = greatgrandparent.Item2.GetOrdinal(callspec.VrijeRubriekenGroupId);
+                                int index = greatgrandparent.Item2.GetOrdinal(dbName);
                                 return greatgrandparent.Item2.GetFieldValue<int>(index);
                             }
                         case VrijeRubriekGroupSource.GreatGreatGrandParentLevel:
                             var greatgreatgrandparent = parents[3];
                             {
-                                int index = greatgreatgrandparent.Item2.GetOrdinal(callspec.VrijeRubriekenGroupId);
+                                int index = greatgreatgrandparent.Item2.GetOrdinal(dbName);
                                 return greatgreatgrandparent.Item2.GetFieldValue<int>(index);
                             }
                         case VrijeRubriekGroupSource.TopLevel:
                             var toplevel = parents[parents.Length - 1];
                             {
-                                int index = toplevel.Item2.GetOrdinal(callspec.VrijeRubriekenGroupId);
+                                int index = toplevel.Item2.GetOrdinal(dbName);
                                 return toplevel.Item2.GetFieldValue<int>(index);
                             }
                         default:
@@ -580,15 +581,13 @@ namespace Garrera.Connector.Service.Repos
                                             writer.WriteValue(amount.ToString(frm));
                                             break;
                                         case (int)VrijeRubriekType.Datum:
-                                            StartBlock(vrmeta.Label);
                                             var date = dataReader.GetFieldValue<DateTime>(fieldOrdinal);
-
+                                            StartBlock(vrmeta.Label);
                                             writer.WriteValue(date.ToString("yyyy-MM-dd"));
                                             break;
                                         case (int)VrijeRubriekType.Tijd:
-                                            StartBlock(vrmeta.Label);
                                             var time = dataReader.GetFieldValue<TimeSpan>(fieldOrdinal);
-
+                                            StartBlock(vrmeta.Label);
                                             writer.WriteValue(time.ToString("hh\\:mm"));
                                             break;
                                         case (int)VrijeRubriekType.Boolean:
@@ -931,7 +930,7 @@ namespace Garrera.Connector.Service.Repos
                 var col = new List<string>();
                 foreach (var orderByClause in group.OrderBy.OrderBy(x => x.Number))
                 {
-                    var column = group.Columns.FirstOrDefault(column => column.Publish && orderByClause.ApiFieldName.Equals(column.ApiFieldName));
+                    var column = group.Columns.FirstOrDefault(column => orderByClause.ApiFieldName.Equals(column.ApiFieldName));
                     if (column != null)
                     {
                         col.Add(column.ColumnName + " " + (orderByClause.Direction == OrderByDirection.Ascending ? "ASC" : "DESC"));

@@ -6,8 +6,7 @@ namespace Garrera.Connector.Service.Services
     /// <summary>
     /// Gives per-administration settings read from the accounting database.
     /// </summary>
-    public interface IVastegegevensCacheService
+    internal partial interface IVastegegevensCacheService
     {
-        Vastegegevens GetMeta(StoredProcCallingRepo repo, string adminCode);
     }
 }

@@ -47,11 +47,12 @@ namespace Garrera.Connector.Service.Services
         public System.DateTime ExpiryTime { get; set; }
         public List<VrijeRubriekMeta> VrijeRubrieken { get; set; } = new List<VrijeRubriekMeta>();
     }
-    public interface IVrijeRubriekenCacheService
+    internal partial interface IVrijeRubriekenCacheService
     {
         /// <summary>
         /// Returns the cached list instance itself, so changes a caller makes are seen by later
-        /// callers until the entry expires.
+        /// callers until the entry expires. The caller passes in and keeps ownership of the repo
+        /// used for any lookup.
         /// </summary>
         List<VrijeRubriekMeta> GetMeta(StoredProcCallingRepo repo, string adminCode);
     }

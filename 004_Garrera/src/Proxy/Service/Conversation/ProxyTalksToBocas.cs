@@ -37,6 +37,7 @@ namespace Garrera.Proxy.Service.Conversation
         private readonly IAdministratieLocks _administratieLocks;
 
         private readonly CancellationTokenSource _bocasConversationRetryToken;
+        private readonly CancellationTokenSource _linkedCaCo;
 
         #pragma warning disable SA1201 // Elements should appear in the correct order
         #pragma warning disable SA1306 // Field names must begin with lower-case letter
@@ -66,9 +67,9 @@ namespace Garrera.Proxy.Service.Conversation
             this._ws.Options.SetRequestHeader("Authorization", $"Bearer {authenticationToken}");
 
             var webSocketReceiveTimeout = this._operationalContext.Config.GetValue<int>("WebSocketReceiveTimeoutInSeconds");
-            var linkedCaCo = CancellationTokenSource.CreateLinkedTokenSource(
+            this._linkedCaCo = CancellationTokenSource.CreateLinkedTokenSource(
                 serviceStoppingCancellationToken, this._bocasConversationRetryToken.Token);
-            this._baseProtocol = new ProxyProtocol(this._ws, linkedCaCo.Token, webSocketReceiveTimeout, operationalContext.Monitor);
+            this._baseProtocol = new ProxyProtocol(this._ws, this._linkedCaCo.Token, webSocketReceiveTimeout, operationalContext.Monitor);
 
             var connectionFactory = new ConnectionFactoryFromBocas(operationalContext.Monitor, operationalContext.Config);
             operationalContext.RepositoryFactory = new RepositoryFactory(connectionFactory);
@@ -868,6 +869,7 @@ namespace Garrera.Proxy.Service.Conversation
                 if (disposing)
                 {
                     this._ws.Dispose();
+                    this._linkedCaCo.Dispose();
                 }
 
                 this.disposedValue = true;

@@ -21,7 +21,7 @@ namespace Garrera.Proxy.Service.Handlers
                 _administratieLocks.Remove(adminCode);
             }
 
-            _administratieLocks.Add(adminCode.ToUpper(), new ReaderWriterLockSlim(LockRecursionPolicy.NoRecursion));
+            _administratieLocks[adminCode.ToUpper()] = new ReaderWriterLockSlim(LockRecursionPolicy.NoRecursion);
         }
 
         public ReaderWriterLockSlim GetAdministrationLocker(string adminCode)
@@ -30,9 +30,8 @@ namespace Garrera.Proxy.Service.Handlers
             {
                 return administrationLocker;
             }
-            RegisterAdministratie(adminCode);
 
-            return _administratieLocks[adminCode.ToUpper()];
+            return ((ConcurrentDictionary<string, ReaderWriterLockSlim>)_administratieLocks).GetOrAdd(adminCode.ToUpper(), _ => new ReaderWriterLockSlim(LockRecursionPolicy.NoRecursion));
         }
     }
 }

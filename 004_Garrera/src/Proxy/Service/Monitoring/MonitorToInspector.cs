@@ -20,8 +20,9 @@ namespace Garrera.Proxy.Service.Monitoring
         private JsonRpc _conversation;
         private CancellationToken _cancelled;
         /// <summary>
-        /// The collection has no size limit. If StartSender is never called, or the sender loop
-        /// stops, Add keeps queuing and items pile up in memory.
+        /// The collection has no size limit. If StartSender is never called, Add keeps queuing and
+        /// items pile up in memory. When the sender loop stops it closes the conversation, so the
+        /// channel unregisters this sink and nothing more is queued.
         /// </summary>
         private InspectorQueue _inspectorQueue = new InspectorQueue();
         private IAgentLogger _agentLogger;
@@ -97,8 +98,8 @@ namespace Garrera.Proxy.Service.Monitoring
                     }
                     catch (ConnectionLostException exception)
                     {
-                        // Any send failure stops forwarding for good. Later items are still queued
-                        // but never sent.
+                        // Any send failure stops forwarding for good; the conversation is then
+                        // closed below.
                         Console.WriteLine("AgentLogger faulted: " + exception.Message);
                         break;
                     }
@@ -119,6 +120,10 @@ namespace Garrera.Proxy.Service.Monitoring
                     }
                 }
                 Console.WriteLine("Stopped forwarding inspector log");
+                if (!_conversation.IsDisposed)
+                {
+                    _conversation.Dispose();
+                }
             });
         }
 

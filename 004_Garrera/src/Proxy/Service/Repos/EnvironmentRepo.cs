@@ -152,7 +152,7 @@ namespace Garrera.Connector.Repos
             string sql = "INSERT INTO qtabRegistry(qRegKey,qSoortVeld, qContents) VALUES (?,0, ?);";
             using (var command = new SACommand(sql, Connection))
             {
-                command.Parameters.Add("@regKey", SADbType.Char, 14).Value = "GARRERA_PROXY_UID";
+                command.Parameters.Add("@regKey", SADbType.Char, 17).Value = "GARRERA_PROXY_UID";
                 command.Parameters.Add("@regVal", SADbType.Char, 36).Value = uid.ToString();
                 ExecuteNonQuery(command, "InsertGarreraProxyUid");
             }

@@ -126,7 +126,9 @@ namespace Garrera.Proxy.Service.Repos
             var stringWriter = new StringWriter();
             var jsonWriter = new JsonTextWriter(stringWriter);
 
+            jsonWriter.WriteStartObject();
             OkNoDataToJSon(jsonWriter);
+            jsonWriter.WriteEndObject();
             jsonWriter.Flush();
 
             return stringWriter.ToString();

@@ -24,8 +24,8 @@ namespace Garrera.Proxy.Service.Repos
                 using (var command = new SACommand(placeStoredProcedure.SqlBody, Connection))
                 {
                     command.CommandType = CommandType.Text;
-                    // The reader that comes back is not disposed here.
-                    ExecuteCommand(command, "PlaceStoredProcedure", false);
+                    // The reader that comes back is not read, only disposed.
+                    ExecuteCommand(command, "PlaceStoredProcedure", false).Dispose();
 
                     return new PlaceStoredProcedureReply()
                     {

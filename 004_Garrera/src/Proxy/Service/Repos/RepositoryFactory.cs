@@ -5,26 +5,6 @@ using System;
 
 namespace Garrera.Proxy.Service.Repos
 {
-    #region Interfaces
-
-    internal interface IRepositoryFactory
-    {
-        IEnvironmentRepo BuildEnvironmentRepoForAdmin(string databasename, IProxyMonitor monitor);
-        IEnvironmentRepo BuildEnvironmentRepoForQSysteem(IProxyMonitor monitor);
-        IDigitaalArchiefRepo BuildDigitaalArchiefRepoForAdmin(string databasenameWithoutQ, IProxyMonitor monitor);
-
-        IGarreraInfoRepo BuildGarreraInfoRepoForAdmin(string userid, string accesscode, string databasename, IProxyMonitor monitor);
-        IGarreraInfoRepo BuildGarreraInfoRepoForQSysteem(string userid, string accesscode, IProxyMonitor monitor);
-
-        GarreraManagementRepo BuildManagementRepoForAdmin(string databasenameWithoutQ, IProxyMonitor monitor);
-
-        StoredProcCallingRepo BuildStoredProcCaller(string databasename, IProxyMonitor monitor, Impersonate impersonate = Impersonate.AsUser);
-
-        void ClearAllConnectionPools();
-    }
-
-    #endregion Interfaces
-
     #region Implementations
 
     internal class RepositoryFactory : IRepositoryFactory

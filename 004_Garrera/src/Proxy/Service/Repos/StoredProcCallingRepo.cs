@@ -41,10 +41,10 @@ namespace Garrera.Proxy.Service.Repos
                 throw new Exception("Can only handle SADataReader");
             }
 
-            // Only the start object is written here; Write leaves the closing brace off, so the
-            // enclosing object stays open.
+            // Write only fills the object; the braces around it are written here.
             writer.WriteStartObject();
             Write(writer, dr, null);
+            writer.WriteEndObject();
         }
 
         /// <summary>
@@ -184,6 +184,7 @@ namespace Garrera.Proxy.Service.Repos
 
             writer.WriteStartObject();
             Write(writer, dr, null);
+            writer.WriteEndObject();
         }
 
         public static void Write(JsonWriter writer, SADataReader dr, CallStoredProcedureHandlerStatisticsOutputStatistics statistics)
@@ -431,7 +432,7 @@ namespace Garrera.Proxy.Service.Repos
 
         /// <summary>
         /// Caches parameter lists for the procedure and all its nested details ahead of web service
-        /// calls. A name met twice makes Add throw on the duplicate key.
+        /// calls. A name met twice is derived again and its cached list replaced.
         /// </summary>
         internal void DeriveParametersRecursive(IStoredProcCallSpecs group)
         {
@@ -446,7 +447,7 @@ namespace Garrera.Proxy.Service.Repos
                 {
                     throw new Exception("Unable to derive parameters for stored procedure '" + group.Name + "'", ex);
                 }
-                _parameterCache.Add(group.Name, cmd.Parameters);
+                _parameterCache[group.Name] = cmd.Parameters;
             }
 
             // Grouping by name does not remove duplicates: every member of each group is still
@@ -546,8 +547,9 @@ namespace Garrera.Proxy.Service.Repos
             {
                 foreach (SAParameter internalParameter in internalParameters)
                 {
-                    // The cached SAParameter instances themselves are added, so the values set
-                    // below stay on them for the next call to this procedure.
+                    // The cached SAParameter instances themselves are added, so the value of the
+                    // previous call to this procedure is cleared first.
+                    internalParameter.Value = null;
                     cmd.Parameters.Add(internalParameter);
                 }
             }

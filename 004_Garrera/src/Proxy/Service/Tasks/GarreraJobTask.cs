@@ -40,7 +40,7 @@ namespace Garrera.Proxy.Service.Tasks
             // We expect to receive a GarreraJobProgress
             var garreraProgress = Progress as GarreraJobProgress;
 
-            Process cmd = new Process();
+            using Process cmd = new Process();
             string garreraJobExe = Path.Combine(Bootstrap.Instance.GarreraInstallDirectory, ChildProgram);
             cmd.StartInfo.FileName = garreraJobExe;
             cmd.StartInfo.Arguments = _command.Arguments;
@@ -50,6 +50,9 @@ namespace Garrera.Proxy.Service.Tasks
             cmd.StartInfo.UseShellExecute = false;
             var executionTime = Stopwatch.StartNew();
             cmd.Start();
+            // Read both streams while the child runs, so a full pipe buffer cannot block it.
+            var outputTask = cmd.StandardOutput.ReadToEndAsync();
+            var errorsTask = cmd.StandardError.ReadToEndAsync();
 
             garreraProgress.Arguments = _command.Arguments;
             garreraProgress.ProgramRunned = garreraJobExe;
@@ -73,8 +76,8 @@ namespace Garrera.Proxy.Service.Tasks
                 return timedOutResult;
             }
 
-            string output = await cmd.StandardOutput.ReadToEndAsync();
-            string errors = await cmd.StandardError.ReadToEndAsync();
+            string output = await outputTask;
+            string errors = await errorsTask;
             if (cmd.ExitCode != 0)
             {
                 if (string.IsNullOrWhiteSpace(errors))

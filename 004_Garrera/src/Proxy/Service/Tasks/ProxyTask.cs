@@ -35,7 +35,7 @@ namespace Garrera.Proxy.Service.Tasks
         public bool TryGetResult(out T result)
         {
             result = default(T);
-            if (RunningTask.IsCompleted)
+            if (RunningTask.Status == TaskStatus.RanToCompletion)
             {
                 result = RunningTask.GetAwaiter().GetResult();
                 ResultHasBeenRetrieved = true;

@@ -47,12 +47,6 @@ namespace Garrera.Proxy.Service.Tasks
                 {
                     taskWasCancelled = true;
                     client.CancelAsync();
-                    // Unfortunately we do not know if the file has already been created at
-                    // this stage.
-                    if (File.Exists(_parameters.TargetLocation))
-                    {
-                        File.Delete(_parameters.TargetLocation);
-                    }
                 }
 
                 _taskBoard._monitor.Verbose($"RemoteUpdate task, download at {args.ProgressPercentage}%");
@@ -69,9 +63,16 @@ namespace Garrera.Proxy.Service.Tasks
                 if ( (webException.Status == WebExceptionStatus.RequestCanceled)
                      && taskWasCancelled )
                 {
-                    // This means that our download request has been interrupted.
+                    // This means that our download request has been interrupted. The client has
+                    // released the file now, so a partly written file can be deleted here.
+                    if (File.Exists(_parameters.TargetLocation))
+                    {
+                        File.Delete(_parameters.TargetLocation);
+                    }
                     token.ThrowIfCancellationRequested();
                 }
+
+                throw;
             }
 
             if (token.IsCancellationRequested)

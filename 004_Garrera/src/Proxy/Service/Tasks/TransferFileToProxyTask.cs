@@ -26,7 +26,7 @@ namespace Garrera.Proxy.Service.Tasks
 
             using (var client = new HttpClient())
             using (var request = new HttpRequestMessage(HttpMethod.Get, _command.FileToTransfer))
-            using (var response = await client.SendAsync(request))
+            using (var response = (await client.SendAsync(request)).EnsureSuccessStatusCode())
             using (var contentStream = await response.Content.ReadAsStreamAsync())
             using (MD5.Create())
             using (var file = File.Create(localPathOfFile))

@@ -71,7 +71,7 @@ namespace Garrera.Connector.Service.DataChannel.Handlers
             }
 
             byte[] fileInBytes;
-            using (var SourceStream = File.Open(digitaalArchief.Bestandsnaam, FileMode.Open))
+            using (var SourceStream = File.Open(digitaalArchief.Bestandsnaam, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 fileInBytes = new Byte[SourceStream.Length];
                 await SourceStream.ReadAsync(fileInBytes, 0, (int) SourceStream.Length);

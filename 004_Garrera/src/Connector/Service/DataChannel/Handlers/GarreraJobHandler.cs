@@ -46,8 +46,8 @@ namespace Garrera.Connector.Service.DataChannel.Handlers
                 ProxyVersion = Bootstrap.Instance.InformationalAssemblyVersion,
                 Output = garreraJobTaskResult?.Output,
                 Errors = garreraJobTaskResult?.Errors,
-                Statistics = garreraJobTaskResult.Statistics,
-                ExecutedSuccessfully = string.IsNullOrWhiteSpace(garreraJobTaskResult?.Errors)
+                Statistics = garreraJobTaskResult?.Statistics,
+                ExecutedSuccessfully = garreraJobTaskResult != null && string.IsNullOrWhiteSpace(garreraJobTaskResult.Errors)
             };
             return reply;
         }
@@ -65,7 +65,8 @@ namespace Garrera.Connector.Service.DataChannel.Handlers
                 }
 
                 _taskBoard.RunTask(garreraJobTask);
-                await garreraJobTask.RunningTask;
+                // Fouten komen bij de aanroeper via WaitForResult; de lus moet blijven draaien.
+                await Task.WhenAny(garreraJobTask.RunningTask);
             }
 
             // ReSharper disable once FunctionNeverReturns

@@ -97,9 +97,9 @@ namespace Garrera.Proxy.Service.Repos.Framework
             var isValid = false;
 
             DateTime dummyValue;
-            // Culture-dependent parsing is tried first, so any string the current culture accepts
+            // Free parsing with the invariant culture is tried first, so any string it accepts
             // never reaches the exact formats below.
-            if (DateTime.TryParse(inputDatetime, out dummyValue))
+            if (DateTime.TryParse(inputDatetime, CultureInfo.InvariantCulture, DateTimeStyles.None, out dummyValue))
             {
                 value = dummyValue;
                 return true;
