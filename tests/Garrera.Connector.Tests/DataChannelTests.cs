@@ -343,7 +343,12 @@ public class DataChannelTests
         File.SetUnixFileMode(Path.Combine(Work, "GarreraJob.exe"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
         await using var s = await OpenAsync();
 
-        var reply = await s.Channel.Invoke<GarreraJobReply>("CallGarreraJob", new GarreraJobCommand { Arguments = "/taak=Export" });
+        // A job that cannot start fails; the jobs after it still run.
+        File.SetUnixFileMode(Path.Combine(Work, "GarreraJob.exe"), UnixFileMode.UserRead);
+        await Assert.ThrowsAsync<RemoteInvocationException>(() => s.Channel.Invoke<GarreraJobReply>("CallGarreraJob", new GarreraJobCommand { Arguments = "/taak=Import" }));
+        File.SetUnixFileMode(Path.Combine(Work, "GarreraJob.exe"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+
+        var reply = await s.Channel.Invoke<GarreraJobReply>("CallGarreraJob", new GarreraJobCommand { Arguments = "/taak=Export" }).WaitAsync(TimeSpan.FromSeconds(20));
 
         Assert.True(reply.ExecutedSuccessfully, reply.Errors);
         Assert.Equal("job /taak=Export", reply.Output.Trim());

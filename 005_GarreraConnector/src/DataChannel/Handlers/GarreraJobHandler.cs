@@ -54,14 +54,13 @@ internal class GarreraJobHandler : IGarreraJobHandler
         // directly to the caller's wait.
         GarreraJobTaskResult result = await task.WaitForResultAsync();
 
-        // Success means an empty or whitespace error text; Statistics is read without a null
-        // check, so a null result throws here.
+        // Success means an empty or whitespace error text.
         GarreraJobReply reply = new()
         {
             ProxyVersion = _context.Connector.AssemblyInformationalVersion,
             Output = result?.Output,
             Errors = result?.Errors,
-            Statistics = result.Statistics,
+            Statistics = result?.Statistics,
             ExecutedSuccessfully = string.IsNullOrWhiteSpace(result?.Errors)
         };
         return reply;
@@ -75,7 +74,8 @@ internal class GarreraJobHandler : IGarreraJobHandler
             if (_queue.TryDequeue(out var task))
             {
                 _taskBoard.RunTask(task);
-                await task.RunningTask;
+                // A failed job reaches its caller through WaitForResultAsync; the loop goes on.
+                await Task.WhenAny(task.RunningTask);
             }
             else
             {
