@@ -15,10 +15,6 @@ namespace Garrera.Connector.Services
         public void RegisterAdministratie(string adminCode)
         {
             adminCode = adminCode.ToUpper();
-            if (_administratieLocks.ContainsKey(adminCode))
-            {
-                _administratieLocks.TryRemove(adminCode, out _);
-            }
             _administratieLocks[adminCode.ToUpper()] = new ReaderWriterLockSlim(LockRecursionPolicy.NoRecursion);
         }
 

@@ -105,16 +105,8 @@ namespace Garrera.Connector.Services
             else
             {
                 double ratio = Math.Min(ratioW, ratioH);
-                if (width > height)
-                {
-                    newWidth = (int)Math.Round(ratio * width, 0);
-                    newHeight = (int)Math.Round(ratio * height, 0);
-                }
-                else
-                {
-                    newWidth = (int)Math.Round(ratio * width, 0);
-                    newHeight = (int)Math.Round(ratio * height, 0);
-                }
+                newWidth = (int)Math.Round(ratio * width, 0);
+                newHeight = (int)Math.Round(ratio * height, 0);
             }
             return true;
         }

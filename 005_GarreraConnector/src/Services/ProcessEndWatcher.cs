@@ -24,6 +24,12 @@ namespace Garrera.Connector.Services
         {
             if (_processId != -1)
             {
+                void ParentExited()
+                {
+                    _logger.LogWarning("Parent process {parentProcessId} has exited, this application will therefor shutdown", _processId);
+                    _parentProcessKilledCancellationSource.Cancel(); 
+                }
+
                 Process p = null;
                 try
                 {
@@ -32,17 +38,12 @@ namespace Garrera.Connector.Services
                 catch (ArgumentException)
                 {
                     // The parent process has already exited, so shut down as if it exited now.
-                    _logger.LogWarning("Parent process {parentProcessId} has exited, this application will therefor shutdown", _processId);
-                    _parentProcessKilledCancellationSource.Cancel();
+                    ParentExited();
                 }
                 if (p != null)
                 {
                     p.EnableRaisingEvents = true;
-                    p.Exited += (s, e) => 
-                    {
-                        _logger.LogWarning("Parent process {parentProcessId} has exited, this application will therefor shutdown", _processId);
-                        _parentProcessKilledCancellationSource.Cancel(); 
-                    };
+                    p.Exited += (s, e) => ParentExited();
                 }
             }
 
