@@ -112,6 +112,11 @@ namespace Garrera.Connector.Tasks
       {
         fileToCheck = Path.Combine(_parameters.TargetLocation, Path.GetRandomFileName());
       }
+      else if ( File.Exists(fileToCheck) )
+      {
+        // Probing an existing target would delete it (DeleteOnClose) before the download succeeds; probe beside it
+        fileToCheck = Path.Combine(Path.GetDirectoryName(fileToCheck), Path.GetRandomFileName());
+      }
 
       // Will throw when the path doesnt exist as a directory,
       // throw when the user has no access
