@@ -95,7 +95,7 @@ namespace Garrera.Gateway.CloudContracts.BocasCommands
 
             // All four checks must pass. For example, blocked and opted out gives false with two
             // reasons.
-            AdminUsableInGateway = (((usableByVersion && usableByBlocked) && usableByGarreraInfoCall) && !IsAdminOptedOut);
+            AdminUsableInGateway = usableByVersion && usableByBlocked && usableByGarreraInfoCall && !IsAdminOptedOut;
 
             return (AdminUsableInGateway, notUsableReasons);
         }

@@ -1,3 +1,0 @@
-namespace Garrera.Gateway.CloudContracts.Garrera5Commands
-{
-}
