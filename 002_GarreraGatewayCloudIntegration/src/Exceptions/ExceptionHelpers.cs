@@ -24,11 +24,11 @@ namespace Garrera.Gateway.CloudIntegration.Exceptions
 
         public static string ExceptionDetails(this AggregateException exception)
         {
-            var result = (exception.Flatten().InnerExceptions.Aggregate("",
-            (s, ex) => s + ", " + ex.Message));
-            var result2 = (exception.Flatten().InnerExceptions.Where(e => e.GetType() == typeof(ProxyCommandException)).Cast<ProxyCommandException>().Aggregate("",
-                (s, ex) => s + ex.ExceptionResponse.RemoteExceptionMessage + ": " + ex.ExceptionResponse.RequestTypeName + ", " + ex.ExceptionResponse.SerializedException));
-            return result + " / " + result2;
+            var innerMessages = exception.Flatten().InnerExceptions.Aggregate("",
+            (s, ex) => s + ", " + ex.Message);
+            var proxyCommandDetails = exception.Flatten().InnerExceptions.Where(e => e.GetType() == typeof(ProxyCommandException)).Cast<ProxyCommandException>().Aggregate("",
+                (s, ex) => s + ex.ExceptionResponse.RemoteExceptionMessage + ": " + ex.ExceptionResponse.RequestTypeName + ", " + ex.ExceptionResponse.SerializedException);
+            return innerMessages + " / " + proxyCommandDetails;
         }
     }
 }

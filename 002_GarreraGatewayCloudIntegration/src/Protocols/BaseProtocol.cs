@@ -181,8 +181,7 @@ namespace Garrera.Gateway.CloudIntegration.Protocols
         protected async Task<HeadOfMessage> ReceiveHeader()
         {
             var bytesReceived = await ReceiveWatched(_headbuffer);
-            var head = JsonConvert.DeserializeObject<HeadOfMessage>(Encoding.UTF8.GetString(_headbuffer, 0, bytesReceived));
-            return head;
+            return JsonConvert.DeserializeObject<HeadOfMessage>(Encoding.UTF8.GetString(_headbuffer, 0, bytesReceived));
         }
 
         protected async Task<byte[]> ReceiveBody(HeadOfMessage header)
