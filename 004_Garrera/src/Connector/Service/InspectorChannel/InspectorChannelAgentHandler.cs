@@ -75,7 +75,7 @@ namespace Garrera.Connector.Service.InspectorChannel
                         $"Inspector has failed and will be retried after {calculatedWaitDuration.TotalSeconds} seconds.");
                 });
 
-            var executeAndCaptureAsync = await policy
+            var policyResult = await policy
                 .ExecuteAndCaptureAsync(async (cancelled) =>
                 {
 
@@ -179,11 +179,11 @@ namespace Garrera.Connector.Service.InspectorChannel
 
             // A Failure outcome means an unhandled exception, such as 401 or an unlisted type.
             // Cancellation through StopComms also ends here.
-            if (executeAndCaptureAsync != null)
+            if (policyResult != null)
             {
-                if (executeAndCaptureAsync.Outcome == OutcomeType.Failure)
+                if (policyResult.Outcome == OutcomeType.Failure)
                 {
-                    if (executeAndCaptureAsync.FinalException is InspectorChannelUnAuthorizedException)
+                    if (policyResult.FinalException is InspectorChannelUnAuthorizedException)
                     {
                         // Rejected credentials also stop the outer retry that owns this token, so
                         // nothing keeps reconnecting with the same token.
@@ -191,8 +191,8 @@ namespace Garrera.Connector.Service.InspectorChannel
                     }
                     else
                     {
-                        var type = executeAndCaptureAsync.FinalException.GetType().Name;
-                        _operationalContext.Monitor.Error($"Retry failed due to {executeAndCaptureAsync.FinalException.Message} ({type})");
+                        var type = policyResult.FinalException.GetType().Name;
+                        _operationalContext.Monitor.Error($"Retry failed due to {policyResult.FinalException.Message} ({type})");
                     }
                 }
                 // Always unregisters once the loop ends, whatever the outcome.
@@ -297,11 +297,11 @@ namespace Garrera.Connector.Service.InspectorChannel
                 // Polly then observes the cancelled token and stops.
                 throw new InspectorChannelConnectTimeOutException();
             }
-            catch (WebSocketException whereDha)
+            catch (WebSocketException ex)
             {
                 // A 401 on the upgrade becomes the non-retried unauthorized exception. Other
                 // socket failures go to the policy.
-                if (whereDha.InnerException is WebException we)
+                if (ex.InnerException is WebException we)
                 {
                     if (
                         we.Response is HttpWebResponse httpWebResponse
@@ -311,7 +311,7 @@ namespace Garrera.Connector.Service.InspectorChannel
                         throw new InspectorChannelUnAuthorizedException();
                     }
                 }
-                throw whereDha;
+                throw ex;
             }
             catch (Exception e)
             {

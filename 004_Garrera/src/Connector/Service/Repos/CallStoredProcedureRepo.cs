@@ -287,11 +287,11 @@ namespace Garrera.Connector.Service.Repos
             var garreraRegistryParameterList = regpar.ToList();
             if (garreraRegistryParameterList.Any())
             {
-                foreach (var rightsParameter in garreraRegistryParameterList)
+                foreach (var registryParameter in garreraRegistryParameterList)
                 {
-                    rightsParameter.Name = rightsParameter.Name.Replace(":garrera5Registry", "");
+                    registryParameter.Name = registryParameter.Name.Replace(":garrera5Registry", "");
 
-                    rightsParameter.Value = Bootstrap.Instance.Registry.GetValueFromGarreraRegistry(rightsParameter.Value,"");
+                    registryParameter.Value = Bootstrap.Instance.Registry.GetValueFromGarreraRegistry(registryParameter.Value,"");
                 }
             }
         }

@@ -16,25 +16,25 @@ namespace Garrera.Connector.Service.Repos
         {
 
             DigitaalArchief digitaalArchief = null;
-            using (var instance = new SACommand(@"SELECT DarGid as Id, DarBestandsnaam as BestandsLocatie
+            using (var command = new SACommand(@"SELECT DarGid as Id, DarBestandsnaam as BestandsLocatie
                         FROM ""GarreraSystem"".""tabDigitaalArchief""
                         WHERE DarGid = ?", Connection))
             {
-                instance.Parameters.Add(new SAParameter()
+                command.Parameters.Add(new SAParameter()
                 {
                     ParameterName = "pDarGid",
                     SADbType = SADbType.Integer,
                     Value = digitaalArchiefId
                 });
-                using (var scan = ExecuteCommand(instance, "GetDigitaalArchief", true))
+                using (var reader = ExecuteCommand(command, "GetDigitaalArchief", true))
                 {
-                    if (scan.HasRows)
+                    if (reader.HasRows)
                     {
-                        while (scan.Read())
+                        while (reader.Read())
                         {
                             digitaalArchief = new DigitaalArchief(
-                                scan.GetInt32(0),
-                                scan.GetString(1)
+                                reader.GetInt32(0),
+                                reader.GetString(1)
                                 );
 
                         }

@@ -39,7 +39,7 @@ namespace Garrera.Connector.Service.Repos
 
         private StoredProcCallingRepo _repo;
 
-        private int _aliasNamex = 1;
+        private int _columnNameAliasIndex = 1;
 
         private ImmutableHashSet<string> _selectedFields;
 
@@ -68,25 +68,25 @@ namespace Garrera.Connector.Service.Repos
             {
                 if (!RepositoryFactory.IsQSysteem(context.DatabaseName))
                 {
-                    var stopQ = Stopwatch.StartNew();
+                    var openConnectionTimer = Stopwatch.StartNew();
                     using (var envrepo = this._repositoryFactory.BuildEnvironmentRepoForQSysteem(this._monitor))
                     {
-                        stopQ.Stop();
-                        reply.Statistics.OpenConnectionQSysteemTime = stopQ.Elapsed;
+                        openConnectionTimer.Stop();
+                        reply.Statistics.OpenConnectionQSysteemTime = openConnectionTimer.Elapsed;
 
-                        var stop1 = Stopwatch.StartNew();
+                        var readLockTimer = Stopwatch.StartNew();
                         var locker = this._administratieLocks.GetAdministrationLocker("QSysteem");
                         if (locker.TryEnterReadLock(0))
                         {
-                            stop1.Stop();
-                            reply.Statistics.GetReadLockQSysteemTime = stop1.Elapsed;
+                            readLockTimer.Stop();
+                            reply.Statistics.GetReadLockQSysteemTime = readLockTimer.Elapsed;
                             List<ToegangsDescriptor> result;
                             try
                             {
-                                var stop = Stopwatch.StartNew();
+                                var adminInfoTimer = Stopwatch.StartNew();
                                 result = envrepo.AdminInfo(context.DatabaseName, context.Garrera5User);
-                                stop.Stop();
-                                reply.Statistics.ReadAdminInfoSPTime = stop.Elapsed;
+                                adminInfoTimer.Stop();
+                                reply.Statistics.ReadAdminInfoSPTime = adminInfoTimer.Elapsed;
                             }
                             finally
                             {
@@ -115,23 +115,23 @@ namespace Garrera.Connector.Service.Repos
 
                 if (reply.AccessBlockageCode == AdminBlockade.None)
                 {
-                    var stopq = Stopwatch.StartNew();
+                    var adminLockTimer = Stopwatch.StartNew();
                     var locker = this._administratieLocks.GetAdministrationLocker(context.DatabaseName);
                     if (locker.TryEnterReadLock(0))
                     {
-                        stopq.Stop();
-                        reply.Statistics.GetReadLockAdminTime = stopq.Elapsed;
+                        adminLockTimer.Stop();
+                        reply.Statistics.GetReadLockAdminTime = adminLockTimer.Elapsed;
                         try
                         {
-                            var stop0 = Stopwatch.StartNew();
+                            var openAdminConnectionTimer = Stopwatch.StartNew();
                             using (var repo = this._repositoryFactory.BuildStoredProcCaller(context.DatabaseName, this._monitor, Impersonate.AsUser))
                             {
                                 this._repo = repo;
-                                stop0.Stop();
-                                reply.Statistics.OpenConnectionAdminTime = stop0.Elapsed;
+                                openAdminConnectionTimer.Stop();
+                                reply.Statistics.OpenConnectionAdminTime = openAdminConnectionTimer.Elapsed;
                                 if (this.SatifiesRights(command.RequiredRights, context))
                                 {
-                                    var stop1 = Stopwatch.StartNew();
+                                    var executeTimer = Stopwatch.StartNew();
                                     using (repo.StartTransaction())
                                     {
                                         var jwriter = new JTokenWriter();
@@ -164,8 +164,8 @@ namespace Garrera.Connector.Service.Repos
                                             repo.EndTransaction();
                                         }
                                     }
-                                    stop1.Stop();
-                                    reply.Statistics.ExecuteSpOnAdminTime = stop1.Elapsed;
+                                    executeTimer.Stop();
+                                    reply.Statistics.ExecuteSpOnAdminTime = executeTimer.Elapsed;
                                 }
                                 else
                                 {
@@ -228,7 +228,7 @@ namespace Garrera.Connector.Service.Repos
             var fields = command.Parameters.FirstOrDefault(p => p.Role == ParameterRole.Select);
             if (fields != null && fields.Value != null)
             {
-                this._selectedFields = ImmutableHashSet.ToImmutableHashSet(fields.Value.Split(','));
+                this._selectedFields = fields.Value.Split(',').ToImmutableHashSet();
             }
         }
 
@@ -398,7 +398,7 @@ namespace Garrera.Connector.Service.Repos
             }
             catch (SAException ex)
             {
-                string sqlstatement = ex.Data["sqlstatement"] as string;
+                string sqlstatement = ex.Data[SAExceptionDataKeys.SqlStatement] as string;
                 this._monitor.Error(string.Format("{0} {1}", sqlstatement, ex));
                 throw;
             }
@@ -508,7 +508,7 @@ namespace Garrera.Connector.Service.Repos
                 vrijeRubriekenSubGroepIdValue = vrijeRubriekenGroepIdValue;
             }
 
-            // werknemer de fields af
+            // werk de fields af
             var vrset = rubricList.Where(vr => vr.Bestand == callspec.VrijeRubriekenTableId && vr.GroepId == vrijeRubriekenGroepIdValue && vr.SubGroepId == vrijeRubriekenSubGroepIdValue).ToList();
 
             if (vrset.Any())
@@ -596,7 +596,7 @@ namespace Garrera.Connector.Service.Repos
                                             writer.WriteValue(on != 0);
                                             break;
                                         default:
-                                            if (vrmeta.Type >= 6 && vrmeta.Type <= 9)
+                                            if (vrmeta.Type >= VrijeRubriekMeta.qcVR_MailTo && vrmeta.Type <= VrijeRubriekMeta.qcVR_Telefoon)
                                             {
                                                 continue;
                                             }
@@ -781,7 +781,7 @@ namespace Garrera.Connector.Service.Repos
             string newAlias;
             do
             {
-                newAlias = $"CL{this._aliasNamex++}";
+                newAlias = $"CL{this._columnNameAliasIndex++}";
             }
             while (group.Columns.Any(c => c.ColumnName == newAlias));
 
@@ -891,14 +891,14 @@ namespace Garrera.Connector.Service.Repos
 
                 if (parentcount == 0)
                 {
-                    var tp = group.Parameters.FirstOrDefault(p => p.Role == ParameterRole.TotalParameter);
-                    var ip = group.Parameters.FirstOrDefault(p => p.Role == ParameterRole.IndexParameter);
+                    var totalParameter = group.Parameters.FirstOrDefault(p => p.Role == ParameterRole.TotalParameter);
+                    var indexParameter = group.Parameters.FirstOrDefault(p => p.Role == ParameterRole.IndexParameter);
 
                     ulong take = group?.Limits?.TakeLimit ?? 1000;
 
-                    if (tp != null)
+                    if (totalParameter != null)
                     {
-                        if (ulong.TryParse(tp.Value, out var expected) && expected > 0)
+                        if (ulong.TryParse(totalParameter.Value, out var expected) && expected > 0)
                         {
                             take = Math.Min(expected, take);
                         }
@@ -906,9 +906,9 @@ namespace Garrera.Connector.Service.Repos
 
                     top = $" top {take} ";
 
-                    if (ip != null)
+                    if (indexParameter != null)
                     {
-                        if (ulong.TryParse(ip.Value, out var skip))
+                        if (ulong.TryParse(indexParameter.Value, out var skip))
                         {
                             top += $" start at {skip + 1} ";
                         }
@@ -964,7 +964,7 @@ namespace Garrera.Connector.Service.Repos
                 var ridparams = parameters.Where(x => x.Source == ParameterSource.UserRights && x.Role == ParameterRole.Sql).ToList();
                 if (ridparams.Any())
                 {
-                    var d = this._userRightsCacheService.GetUserRightsForUser(context.Garrera5User, context.DatabaseName);
+                    var allUserRights = this._userRightsCacheService.GetUserRightsForUser(context.Garrera5User, context.DatabaseName);
                     foreach (var param in ridparams)
                     {
                         param.Name = param.Name.Replace(":rights", string.Empty);
@@ -972,7 +972,7 @@ namespace Garrera.Connector.Service.Repos
                         StringBuilder sb = new StringBuilder(",");
                         foreach (var rid in rids.Split(','))
                         {
-                            if (!string.IsNullOrWhiteSpace(rid) && d.Contains(rid))
+                            if (!string.IsNullOrWhiteSpace(rid) && allUserRights.Contains(rid))
                             {
                                 sb.Append(rid);
                                 sb.Append(",");
@@ -994,10 +994,10 @@ namespace Garrera.Connector.Service.Repos
 
             if (!RepositoryFactory.IsQSysteem(context.DatabaseName))
             {
-                var d = this._userRightsCacheService.GetUserRightsForUser(context.Garrera5User, context.DatabaseName);
+                var allUserRights = this._userRightsCacheService.GetUserRightsForUser(context.Garrera5User, context.DatabaseName);
                 foreach (var rid in benodigdeRechten.Split(','))
                 {
-                    if (!string.IsNullOrWhiteSpace(rid) && !d.Contains(rid))
+                    if (!string.IsNullOrWhiteSpace(rid) && !allUserRights.Contains(rid))
                     {
                         return false;
                     }

@@ -69,17 +69,17 @@ namespace Garrera.Connector.Service.Services
 
             try
             {
-                repo.ExecuteQuery(query, "Artikelafbeeldingen locatie cache", cmdo =>
+                repo.ExecuteQuery(query, "Artikelafbeeldingen locatie cache", dataReader =>
                 {
                     // With no row, Vastegegevens stays null and GetMeta returns null. That null is
                     // cached for the minute as well.
-                    if (cmdo.Read())
+                    if (dataReader.Read())
                     {
                         adminMetaSet.Vastegegevens = new Vastegegevens();
-                        int ordinal = cmdo.GetOrdinal("ArtVastPadnaamPlaatjes");
+                        int ordinal = dataReader.GetOrdinal("ArtVastPadnaamPlaatjes");
                         // GetFieldValue<string> throws on a database NULL, and the failure
                         // surfaces as a ProxyException.
-                        adminMetaSet.Vastegegevens.ArtikelPlaatjesFolder = cmdo.GetFieldValue<string>(ordinal);
+                        adminMetaSet.Vastegegevens.ArtikelPlaatjesFolder = dataReader.GetFieldValue<string>(ordinal);
                     }
 
                     return 1;

@@ -55,32 +55,32 @@ namespace Garrera.Connector.Service.Services
 
             try
             {
-                repo.ExecuteQuery(query, "Vasterubrieken meta data", cmdo =>
+                repo.ExecuteQuery(query, "Vasterubrieken meta data", dataReader =>
                 {
                     // The row count is returned to ExecuteQuery, and the rows themselves go into
                     // the cache's list.
                     long i = 0;
-                    while (cmdo.Read())
+                    while (dataReader.Read())
                     {
                         var rubriek = new VrijeRubriekMeta();
 
                         // Each typed GetFieldValue throws when a column is NULL or does not match
                         // the database type. One bad row fails the whole fetch, and nothing is
                         // cached for it.
-                        int ordinal = cmdo.GetOrdinal("VrBestandOms");
-                        rubriek.Bestand = cmdo.GetFieldValue<string>(ordinal);
-                        ordinal = cmdo.GetOrdinal("VrGroepId");
-                        rubriek.GroepId = cmdo.GetFieldValue<int>(ordinal);
-                        ordinal = cmdo.GetOrdinal("VrSubGroepId");
-                        rubriek.SubGroepId = cmdo.GetFieldValue<int>(ordinal);
-                        ordinal = cmdo.GetOrdinal("VrType");
-                        rubriek.Type = cmdo.GetFieldValue<int>(ordinal);
-                        ordinal = cmdo.GetOrdinal("VrVeldnaam");
-                        rubriek.Veldnaam = cmdo.GetFieldValue<string>(ordinal);
-                        ordinal = cmdo.GetOrdinal("VrLabel");
-                        rubriek.Label = cmdo.GetFieldValue<string>(ordinal);
-                        ordinal = cmdo.GetOrdinal("VrDecimalen");
-                        rubriek.Decimalen = cmdo.GetFieldValue<short>(ordinal);
+                        int ordinal = dataReader.GetOrdinal("VrBestandOms");
+                        rubriek.Bestand = dataReader.GetFieldValue<string>(ordinal);
+                        ordinal = dataReader.GetOrdinal("VrGroepId");
+                        rubriek.GroepId = dataReader.GetFieldValue<int>(ordinal);
+                        ordinal = dataReader.GetOrdinal("VrSubGroepId");
+                        rubriek.SubGroepId = dataReader.GetFieldValue<int>(ordinal);
+                        ordinal = dataReader.GetOrdinal("VrType");
+                        rubriek.Type = dataReader.GetFieldValue<int>(ordinal);
+                        ordinal = dataReader.GetOrdinal("VrVeldnaam");
+                        rubriek.Veldnaam = dataReader.GetFieldValue<string>(ordinal);
+                        ordinal = dataReader.GetOrdinal("VrLabel");
+                        rubriek.Label = dataReader.GetFieldValue<string>(ordinal);
+                        ordinal = dataReader.GetOrdinal("VrDecimalen");
+                        rubriek.Decimalen = dataReader.GetFieldValue<short>(ordinal);
 
                         adminMetaSet.VrijeRubrieken.Add(rubriek);
                         i++;

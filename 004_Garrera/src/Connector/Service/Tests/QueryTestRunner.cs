@@ -52,18 +52,18 @@ namespace Garrera.Connector.Service.Tests
             // handed to the repository factory.
             factory.SetAccesscode(_accesscodes);
             factory.SetAuthenticationString(_accesscodes.AuthenticationString);
-            RepositoryFactory repo = new RepositoryFactory(factory);
+            RepositoryFactory repositoryFactory = new RepositoryFactory(factory);
 
             // Services
             IAdministratieLocks locks = new AdministratieLocks();
 
             // The caches are created new for each setup, so no cached content is shared between
             // runners.
-            GarreraUserRightsCacheService rights = new GarreraUserRightsCacheService(repo, monitor);
+            GarreraUserRightsCacheService rights = new GarreraUserRightsCacheService(repositoryFactory, monitor);
             VrijeRubriekenCacheService rubrieken = new VrijeRubriekenCacheService(monitor);
-            VastegegevensCacheService values = new VastegegevensCacheService(monitor);
+            VastegegevensCacheService vastegegevens = new VastegegevensCacheService(monitor);
 
-            _executer = new ExecuteQueryRepo(repo, locks, rights, rubrieken, values, monitor);
+            _executer = new ExecuteQueryRepo(repositoryFactory, locks, rights, rubrieken, vastegegevens, monitor);
         }
 
         /// <summary>

@@ -37,7 +37,7 @@ namespace Garrera.Proxy.Service.Conversation
         private readonly IAdministratieLocks _administratieLocks;
 
         private readonly CancellationTokenSource _bocasConversationRetryToken;
-        private readonly CancellationTokenSource _linkedCaCo;
+        private readonly CancellationTokenSource _linkedCancellationTokenSource;
 
         #pragma warning disable SA1201 // Elements should appear in the correct order
         #pragma warning disable SA1306 // Field names must begin with lower-case letter
@@ -67,9 +67,9 @@ namespace Garrera.Proxy.Service.Conversation
             this._ws.Options.SetRequestHeader("Authorization", $"Bearer {authenticationToken}");
 
             var webSocketReceiveTimeout = this._operationalContext.Config.GetValue<int>("WebSocketReceiveTimeoutInSeconds");
-            this._linkedCaCo = CancellationTokenSource.CreateLinkedTokenSource(
+            this._linkedCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(
                 serviceStoppingCancellationToken, this._bocasConversationRetryToken.Token);
-            this._baseProtocol = new ProxyProtocol(this._ws, this._linkedCaCo.Token, webSocketReceiveTimeout, operationalContext.Monitor);
+            this._baseProtocol = new ProxyProtocol(this._ws, this._linkedCancellationTokenSource.Token, webSocketReceiveTimeout, operationalContext.Monitor);
 
             var connectionFactory = new ConnectionFactoryFromBocas(operationalContext.Monitor, operationalContext.Config);
             operationalContext.RepositoryFactory = new RepositoryFactory(connectionFactory);
@@ -246,10 +246,10 @@ namespace Garrera.Proxy.Service.Conversation
                     var sqlAnywhereSdlLoadedInAppDomain = AppDomain.CurrentDomain.GetAssemblies().Where(x => x.GetName().Name.Equals("Sap.Data.SQLAnywhere.v4.5"));
                     if (sqlAnywhereSdlLoadedInAppDomain.Count() == 1)
                     {
-                        var sav = sqlAnywhereSdlLoadedInAppDomain.First().GetName().Version;
-                        if (sav != null)
+                        var sqlAnywhereVersion = sqlAnywhereSdlLoadedInAppDomain.First().GetName().Version;
+                        if (sqlAnywhereVersion != null)
                         {
-                            answer.SQLAnywhereDllVersion = sav.ToString();
+                            answer.SQLAnywhereDllVersion = sqlAnywhereVersion.ToString();
                         }
                     }
 
@@ -869,7 +869,7 @@ namespace Garrera.Proxy.Service.Conversation
                 if (disposing)
                 {
                     this._ws.Dispose();
-                    this._linkedCaCo.Dispose();
+                    this._linkedCancellationTokenSource.Dispose();
                 }
 
                 this.disposedValue = true;

@@ -100,8 +100,7 @@ namespace Garrera.Proxy.Service.Repos
 
         protected static string MultiResultsetToJson(SADataReader dr)
         {
-            var strResult = JsonConvert.SerializeObject(dr, Newtonsoft.Json.Formatting.Indented, new SaMultiResultsetDataReaderJsonConverter());
-            return strResult;
+            return JsonConvert.SerializeObject(dr, Newtonsoft.Json.Formatting.Indented, new SaMultiResultsetDataReaderJsonConverter());
         }
 
         protected static string OkResultToJSon()

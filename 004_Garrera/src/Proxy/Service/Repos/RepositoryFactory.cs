@@ -37,32 +37,32 @@ namespace Garrera.Proxy.Service.Repos
         /// </summary>
         public IEnvironmentRepo BuildEnvironmentRepoForAdmin(string adminCode, IProxyMonitor monitor)
         {
-            WatchedConnection c;
+            WatchedConnection connection;
 
             if (IsQSysteem(adminCode))
             {
-                c = _connectionFactory.GetConnectionSysteemDba();
+                connection = _connectionFactory.GetConnectionSysteemDba();
             }
             else
             {
-                c = _connectionFactory.GetConnectionAdminDba(adminCode);
+                connection = _connectionFactory.GetConnectionAdminDba(adminCode);
             }
 
-            return new EnvironmentRepo(c, monitor);
+            return new EnvironmentRepo(connection, monitor);
         }
 
         public IDigitaalArchiefRepo BuildDigitaalArchiefRepoForAdmin(string adminCode, IProxyMonitor monitor)
         {
-            WatchedConnection c;
+            WatchedConnection connection;
             if (IsQSysteem(adminCode))
             {
-                c = _connectionFactory.GetConnectionSysteemDba();
+                connection = _connectionFactory.GetConnectionSysteemDba();
             }
             else
             {
-                c = _connectionFactory.GetConnectionAdminDba(adminCode);
+                connection = _connectionFactory.GetConnectionAdminDba(adminCode);
             }
-            return new DigitaalArchiefRepo(c, monitor);
+            return new DigitaalArchiefRepo(connection, monitor);
         }
 
 
@@ -101,19 +101,19 @@ namespace Garrera.Proxy.Service.Repos
         /// </summary>
         public StoredProcCallingRepo BuildStoredProcCaller(string databasename, IProxyMonitor monitor, Impersonate impersonate = Impersonate.AsUser)
         {
-            WatchedConnection c = null;
+            WatchedConnection connection = null;
 
             if (IsQSysteem(databasename))
             {
-                // An Impersonate value that no case handles leaves c null, and the repo is then
+                // An Impersonate value that no case handles leaves connection null, and the repo is then
                 // built on a null connection.
                 switch (impersonate)
                 {
                     case Impersonate.AsUser:
-                        c = _connectionFactory.GetConnectionSysteemUser();
+                        connection = _connectionFactory.GetConnectionSysteemUser();
                         break;
                     case Impersonate.AsDba:
-                        c = _connectionFactory.GetConnectionSysteemDba();
+                        connection = _connectionFactory.GetConnectionSysteemDba();
                         break;
                     case Impersonate.AsWebServiceUser:
                         throw new Exception(@"WebServiceUser niet beschikbaar op QSysteem");
@@ -124,18 +124,18 @@ namespace Garrera.Proxy.Service.Repos
                 switch (impersonate)
                 {
                     case Impersonate.AsUser:
-                        c = _connectionFactory.GetConnectionAdminUser(databasename);
+                        connection = _connectionFactory.GetConnectionAdminUser(databasename);
                         break;
                     case Impersonate.AsDba:
-                        c = _connectionFactory.GetConnectionAdminDba(databasename);
+                        connection = _connectionFactory.GetConnectionAdminDba(databasename);
                         break;
                     case Impersonate.AsWebServiceUser:
-                        c = _connectionFactory.GetConnectionAdminWebServiceUser(databasename);
+                        connection = _connectionFactory.GetConnectionAdminWebServiceUser(databasename);
                         break;
                 }
             }
 
-            return new StoredProcCallingRepo(c, monitor);
+            return new StoredProcCallingRepo(connection, monitor);
         }
 
         /// <summary>

@@ -452,11 +452,11 @@ namespace Garrera.Proxy.Service.Repos
 
             // Grouping by name does not remove duplicates: every member of each group is still
             // visited.
-            foreach (var g in group.Details.GroupBy(d => d.Name))
+            foreach (var detailGroup in group.Details.GroupBy(d => d.Name))
             {
-                foreach (var gg in g)
+                foreach (var detail in detailGroup)
                 {
-                    DeriveParametersRecursive(gg);
+                    DeriveParametersRecursive(detail);
                 }
             }
         }
@@ -485,26 +485,26 @@ namespace Garrera.Proxy.Service.Repos
         {
             foreach (var requestParameter in requestParameters)
             {
-                var donotcare = requestParameter.SADbTypeAsText.Split('(');
-                SADbType testsadbtype;
+                var typeTextParts = requestParameter.SADbTypeAsText.Split('(');
+                SADbType parsedSADbType;
                 // Enum.TryParse is case sensitive here, so the type name must match the SADbType
                 // member exactly.
-                if (!Enum.TryParse(donotcare[0], out testsadbtype))
+                if (!Enum.TryParse(typeTextParts[0], out parsedSADbType))
                 {
                     throw new Exception("Unknown SA parameter type " + requestParameter.SADbTypeAsText);
                 }
-                var parameter = new SAParameter { SADbType = testsadbtype, ParameterName = requestParameter.Name };
-                if (donotcare.Length > 1)
+                var parameter = new SAParameter { SADbType = parsedSADbType, ParameterName = requestParameter.Name };
+                if (typeTextParts.Length > 1)
                 {
-                    var donotcarecarepart = donotcare[1].Split(',');
+                    var precisionAndScaleParts = typeTextParts[1].Split(',');
                     // Replace strips the ")" of a precision-only form such as "Char(20)". A value
                     // above 255 or a non-numeric value makes byte.Parse throw.
-                    var precision = byte.Parse(donotcarecarepart[0].Replace(")", ""));
+                    var precision = byte.Parse(precisionAndScaleParts[0].Replace(")", ""));
                     parameter.Precision = precision;
 
-                    if (donotcarecarepart.Length > 1)
+                    if (precisionAndScaleParts.Length > 1)
                     {
-                        var scale = byte.Parse((donotcarecarepart[1].Split(')')[0]));
+                        var scale = byte.Parse((precisionAndScaleParts[1].Split(')')[0]));
                         parameter.Scale = scale;
                     }
                 }
@@ -576,16 +576,16 @@ namespace Garrera.Proxy.Service.Repos
                 else
                 {
                     // Determine the precision that the SA Engine want before we can do conversions
-                    var donotcare = requestParameter.SADbTypeAsText.Split('(');
-                    if (donotcare.Length > 1)
+                    var typeTextParts = requestParameter.SADbTypeAsText.Split('(');
+                    if (typeTextParts.Length > 1)
                     {
-                        var donotcarecarepart = donotcare[1].Split(',');
-                        var precision = byte.Parse(donotcarecarepart[0].Replace(")", ""));
+                        var precisionAndScaleParts = typeTextParts[1].Split(',');
+                        var precision = byte.Parse(precisionAndScaleParts[0].Replace(")", ""));
                         internalParameter.Precision = precision;
 
-                        if (donotcarecarepart.Length > 1)
+                        if (precisionAndScaleParts.Length > 1)
                         {
-                            var scale = byte.Parse((donotcarecarepart[1].Split(')')[0]));
+                            var scale = byte.Parse((precisionAndScaleParts[1].Split(')')[0]));
                             internalParameter.Scale = scale;
                         }
                     }
@@ -616,7 +616,7 @@ namespace Garrera.Proxy.Service.Repos
         public long ExecuteQuery(string sql, IQueryCallSpecs queryCallSpecs, CallStoredProcedureHandlerStatistics statistics, Func<SADataReader, long> readdata)
         {
             long numberofrows = 0;
-            var sbinputstatistics = new CallStoredProcedureHandlerStatisticsOutputStatistics
+            var outputStatistics = new CallStoredProcedureHandlerStatisticsOutputStatistics
             {
                 StoredProcedureName = queryCallSpecs.Name,
                 NumberOfRowsByResultSet = new Dictionary<string, long>()
@@ -639,7 +639,7 @@ namespace Garrera.Proxy.Service.Repos
             }
 
             // Recorded only after success; an exception leaves no statistics entry.
-            statistics.StoredProcedureOutputStatistics.Add(sbinputstatistics);
+            statistics.StoredProcedureOutputStatistics.Add(outputStatistics);
 
             return numberofrows;
         }
@@ -665,7 +665,7 @@ namespace Garrera.Proxy.Service.Repos
         public void CallStoredProcToJTokenWriter(IStoredProcCallSpecs callStoredProcedure, JTokenWriter writer,
             CallStoredProcedureHandlerStatistics statistics, Action<string, object> tap = null)
         {
-            var sbinputstatistics = new CallStoredProcedureHandlerStatisticsOutputStatistics
+            var outputStatistics = new CallStoredProcedureHandlerStatisticsOutputStatistics
             {
                 StoredProcedureName = callStoredProcedure.Name,
                 NumberOfRowsByResultSet = new Dictionary<string, long>()
@@ -691,7 +691,7 @@ namespace Garrera.Proxy.Service.Repos
                     {
                         case ResultType.WebServices:
                             {
-                                SaWebServicesResultsetDataReaderJsonConverter.Write(writer, dr, sbinputstatistics);
+                                SaWebServicesResultsetDataReaderJsonConverter.Write(writer, dr, outputStatistics);
                                 break;
                             }
 
@@ -702,7 +702,7 @@ namespace Garrera.Proxy.Service.Repos
                                 // being written as a header with no names.
                                 if (dr.HasRows)
                                 {
-                                    SaMultiResultsetDataReaderJsonConverter.Write(writer, dr, sbinputstatistics, tap);
+                                    SaMultiResultsetDataReaderJsonConverter.Write(writer, dr, outputStatistics, tap);
                                 }
                                 else
                                 {
@@ -714,7 +714,7 @@ namespace Garrera.Proxy.Service.Repos
                 }
             }
 
-            statistics.StoredProcedureOutputStatistics.Add(sbinputstatistics);
+            statistics.StoredProcedureOutputStatistics.Add(outputStatistics);
         }
 
         /// <summary>

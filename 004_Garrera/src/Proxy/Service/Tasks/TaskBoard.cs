@@ -60,8 +60,8 @@ namespace Garrera.Proxy.Service.Tasks
         public async Task StopAllRunningTasksAsync()
         {
             var taskList = new List<Task>();
-            var runningTask = _tasks.Values;
-            foreach (var proxyTask in runningTask)
+            var runningTasks = _tasks.Values;
+            foreach (var proxyTask in runningTasks)
             {
                 taskList.Add(proxyTask.Cancel());
             }
@@ -71,9 +71,9 @@ namespace Garrera.Proxy.Service.Tasks
 
         public async Task StopAllRunningTasksExceptThisOneAsync(Guid taskId)
         {
-            var runningTask = _tasks.Where(x => x.Key != taskId).Select(x => x.Value);
+            var runningTasks = _tasks.Where(x => x.Key != taskId).Select(x => x.Value);
             var taskList = new List<Task>();
-            foreach (var proxyTask in runningTask)
+            foreach (var proxyTask in runningTasks)
             {
                 taskList.Add(proxyTask.Cancel());
             }

@@ -97,7 +97,7 @@ namespace Garrera.Proxy.Service.Repos.DataAccess
             {
                 _connectionCount++;
                 // Cancels any pending pool clear, because a connection is now in use.
-                _killPoolTimer.Change(-1, -1);
+                _killPoolTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
         }
 
@@ -125,8 +125,7 @@ namespace Garrera.Proxy.Service.Repos.DataAccess
         {
             var encryptedBytes = Convert.FromBase64String(accesscode);
             var credential = Credential(userid, encryptedBytes);
-            var con = CreateOpenConnection(credential: credential, garreraAdminCode: new GarreraAdminCode(adminCode));
-            return con;
+            return CreateOpenConnection(credential: credential, garreraAdminCode: new GarreraAdminCode(adminCode));
         }
 
         public WatchedConnection GetConnectionSysteemDba()
@@ -168,9 +167,9 @@ namespace Garrera.Proxy.Service.Repos.DataAccess
             var connectionInfo = new DatabaseConnectionInfo(garreraAdminCode, _config);
             try
             {
-                var stringKonek = connectionInfo.CreateConnectionString(_authenticationString);
+                var connectionString = connectionInfo.CreateConnectionString(_authenticationString);
                 var stopwatch = Stopwatch.StartNew();
-                var con = new SAConnection(stringKonek, credential);
+                var con = new SAConnection(connectionString, credential);
                 con.Open();
                 stopwatch.Stop();
                 _monitor.PerformanceCounter("OpenConnection", new Dictionary<string, double>() {
@@ -180,9 +179,9 @@ namespace Garrera.Proxy.Service.Repos.DataAccess
                     ["admincode"] = garreraAdminCode.Systemvalue,
                     ["UserId"] = credential.UserId
                 });
-                var con2 = new WatchedConnection(con, this);
+                var watchedConnection = new WatchedConnection(con, this);
                 Increment();
-                return con2;
+                return watchedConnection;
             }
             catch (SAException ex)
             {
@@ -190,11 +189,11 @@ namespace Garrera.Proxy.Service.Repos.DataAccess
                 // -83 both count as invalid login.
                 switch (ex.NativeError)
                 {
-                    case -103:
+                    case (int)SqlAnywhereError.SQLE_INVALID_LOGON:
                         throw new GarreraDatabaseServerInvalidLoginException(ex.Message, ex, ex.NativeError);
-                    case -100:
+                    case (int)SqlAnywhereError.SQLE_ENGINE_NOT_RUNNING:
                         throw ex.Wrap("Garrera database-server niet gevonden of niet actief");
-                    case -83:
+                    case (int)SqlAnywhereError.SQLE_DATABASE_NOT_FOUND:
                         throw new GarreraDatabaseServerInvalidLoginException(ex.Message, ex, ex.NativeError);
                     default:
                         // Compares by value against "QSysteem" to choose a message naming either
@@ -235,19 +234,19 @@ namespace Garrera.Proxy.Service.Repos.DataAccess
         /// </summary>
         public static SybaseException Wrap(this SAException saException, string message)
         {
-            var scynException = new SybaseException(message);
+            var sybaseException = new SybaseException(message);
             foreach (SAError error in saException.Errors)
             {
-                var scynError = new SybaseException.SaError()
+                var sybaseError = new SybaseException.SaError()
                 {
                     Message = error.Message,
                     NativeError = error.NativeError,
                     SqlState = error.SqlState,
                     Source = error.Source
                 };
-                scynException.Errors.Add(scynError);
+                sybaseException.Errors.Add(sybaseError);
             }
-            return scynException;
+            return sybaseException;
         }
     }
 }

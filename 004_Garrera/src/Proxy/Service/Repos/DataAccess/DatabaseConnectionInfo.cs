@@ -53,10 +53,10 @@ namespace Garrera.Proxy.Service.Repos.DataAccess
         {            
             // The install directory is joined below to "Utilpwd.cfg" with plain string
             // concatenation, so it must end in a separator.
-            var wow64Folder = Bootstrap.Instance.GarreraInstallDirectory;
-            var execultable = "DbSrv17.exe";
+            var installDirectory = Bootstrap.Instance.GarreraInstallDirectory;
+            var executable = "DbSrv17.exe";
 
-            var result = Path.Combine(wow64Folder, execultable);
+            var result = Path.Combine(installDirectory, executable);
             if (_databaseConnectionSettings.ShowDriver == false)
             {
                 result += " -qi";
@@ -65,13 +65,13 @@ namespace Garrera.Proxy.Service.Repos.DataAccess
             result += " -gd all";
             result += " -gk all";
             result += " -gp 8192";
-            result += " -su \"@"+wow64Folder + "Utilpwd.cfg\"";
+            result += " -su \"@"+installDirectory + "Utilpwd.cfg\"";
             // Gives a cache value of 20, passed as "-c 20P"; the P suffix is taken by the server
             // as a percentage.
-            var cacheMb = 10 * 2;
-            if (cacheMb != 0)
+            var cachePercentage = 10 * 2;
+            if (cachePercentage != 0)
             {
-                result += " -c " + cacheMb + "P";
+                result += " -c " + cachePercentage + "P";
             }
             if (_databaseConnectionSettings.DebugConnection)
             {

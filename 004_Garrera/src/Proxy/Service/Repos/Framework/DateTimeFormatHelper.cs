@@ -96,12 +96,12 @@ namespace Garrera.Proxy.Service.Repos.Framework
             value = null;
             var isValid = false;
 
-            DateTime dummyValue;
+            DateTime parsedDateTime;
             // Free parsing with the invariant culture is tried first, so any string it accepts
             // never reaches the exact formats below.
-            if (DateTime.TryParse(inputDatetime, CultureInfo.InvariantCulture, DateTimeStyles.None, out dummyValue))
+            if (DateTime.TryParse(inputDatetime, CultureInfo.InvariantCulture, DateTimeStyles.None, out parsedDateTime))
             {
-                value = dummyValue;
+                value = parsedDateTime;
                 return true;
             }
 

@@ -30,9 +30,9 @@ namespace Garrera.Proxy.Service.Repos.Security
 
         public static string Decrypt(byte[] data)
         {
-            using (var rijndaelu = ConfigureRijndael())
+            using (var rijndael = ConfigureRijndael())
             {
-                ICryptoTransform decryptor = rijndaelu.CreateDecryptor();
+                ICryptoTransform decryptor = rijndael.CreateDecryptor();
                 var res = Transformer(data, decryptor);
                 // The plaintext is read as UTF-16; bytes in another encoding come out garbled
                 // without any error.
@@ -42,9 +42,9 @@ namespace Garrera.Proxy.Service.Repos.Security
 
         public static SecureString DecryptToSecureString(byte[] encryptedData)
         {
-            using (var rijndaelu = ConfigureRijndael())
+            using (var rijndael = ConfigureRijndael())
             {
-                ICryptoTransform decryptor = rijndaelu.CreateDecryptor();
+                ICryptoTransform decryptor = rijndael.CreateDecryptor();
                 return ByteArrayToSecureString(Transformer(encryptedData, decryptor));
             }
         }
@@ -52,16 +52,16 @@ namespace Garrera.Proxy.Service.Repos.Security
         #region Auxilliary Stuff
         private static Rijndael ConfigureRijndael()
         {
-            var rijndaelu = Rijndael.Create();
-            rijndaelu.Mode = CipherMode.CBC;
+            var rijndael = Rijndael.Create();
+            rijndael.Mode = CipherMode.CBC;
             // The salt length also serves as the PBKDF2 iteration count, so changing the salt
             // changes the derived key in two ways.
             var key = new Rfc2898DeriveBytes(_encryptionkey, _salt, _salt.Length);
-            rijndaelu.IV = _iv;
+            rijndael.IV = _iv;
             // KeySize is in bits; shifting by 3 gives bytes, for example 256 bits becomes 32 key
             // bytes.
-            rijndaelu.Key = key.GetBytes(rijndaelu.KeySize >> 3);
-            return rijndaelu;
+            rijndael.Key = key.GetBytes(rijndael.KeySize >> 3);
+            return rijndael;
         }
 
         private static byte[] Transformer(byte[] input, ICryptoTransform operation)
