@@ -141,9 +141,7 @@ internal class GarreraErpContext : IGarreraErpContext
         {
             // Environment variables in the configured path are expanded, so "%ProgramData%\x"
             // resolves to the machine's folder. Registry values are returned as they are.
-            var garreraDatabasePath = Environment.ExpandEnvironmentVariables(_databaseConnectionOptions?.Value.GarreraDatabasePath!);
-
-            return garreraDatabasePath;
+            return Environment.ExpandEnvironmentVariables(_databaseConnectionOptions?.Value.GarreraDatabasePath!);
         }
 
         return _garrera5Registry.Value.ServerAdminsPath;

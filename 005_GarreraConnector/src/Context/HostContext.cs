@@ -66,8 +66,7 @@ internal class HostContext : IHostContext
                 {
                     // Example: ProductName "Windows 10 Pro" with no CSDVersion becomes "Microsoft
                     // Windows 10 Pro".
-                    string result = (osFriendlyName.StartsWith("Microsoft") ? "" : "Microsoft ") + osFriendlyName + ((servicePack != "") ? " " + servicePack : "");
-                    _osFriendlyName = result;
+                    _osFriendlyName = (osFriendlyName.StartsWith("Microsoft") ? "" : "Microsoft ") + osFriendlyName + ((servicePack != "") ? " " + servicePack : "");
                 }
             }
 

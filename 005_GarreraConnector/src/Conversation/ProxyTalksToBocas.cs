@@ -210,10 +210,10 @@ namespace Garrera.Connector.Conversation
                 _operationalContext.Monitor.Info("AskForProxyConfig begin");
                 try
                 {
-                    var wini = Environment.UserName;
+                    var windowsIdentityName = Environment.UserName;
 
                     var result = new AnswerForProxyConfig();
-                    result.Config.Add("account:WindowsIdentityName", wini);
+                    result.Config.Add("account:WindowsIdentityName", windowsIdentityName);
                     foreach (var section in operationalContext.Config.GetChildren())
                     {
                         result.Config.Add(section.Key, section.Value);
@@ -274,12 +274,12 @@ namespace Garrera.Connector.Conversation
 
                         answer.Info = repo.Info();
                         _operationalContext.Monitor.Info("AskForGarreraInfo succes");
-                        return answer!;
+                        return answer;
                     }
                 }
-                catch (GarreraDatabaseServerTooManyConnectionsException kex)
+                catch (GarreraDatabaseServerTooManyConnectionsException ex)
                 {
-                    _operationalContext.Monitor.ExceptionThrown(kex, "AskForGarreraInfo fails.. " + kex.ToString("QSysteem"));
+                    _operationalContext.Monitor.ExceptionThrown(ex, "AskForGarreraInfo fails.. " + ex.ToString("QSysteem"));
                     throw;
                 }
                 catch (SybaseException ex)
@@ -733,13 +733,13 @@ namespace Garrera.Connector.Conversation
                         ExceptionMessage = iex.Message
                     };
                 }
-                catch (SybaseException kex)
+                catch (SybaseException ex)
                 {
                     return new ScriptRunned
                     {
                         Succes = false,
                         Info = "Updaten mislukt " + message.Name,
-                        ExceptionMessage = kex.Message
+                        ExceptionMessage = ex.Message
                     };
                 }
                 catch (ProxyGeneralException ppex)
@@ -807,13 +807,13 @@ namespace Garrera.Connector.Conversation
                         FailedDueScriptErrors = false
                     };
                 }
-                catch (SybaseException kex)
+                catch (SybaseException ex)
                 {
                     return new ScriptsRunned
                     {
                         Success = false,
                         Info = "Updaten mislukt " + message.SetsName + ", SybaseException occured",
-                        ExceptionMessage = kex.Message,
+                        ExceptionMessage = ex.Message,
                         FailedDueScriptErrors = false
                     };
                 }
@@ -843,7 +843,7 @@ namespace Garrera.Connector.Conversation
                 {
                     using (var repo = operationalContext.RepositoryFactory
                         .BuildStoredProcCaller(message.Databasenaam, operationalContext.Monitor,
-                            message.RunAsDba ? Impersonate.AsDBA : Impersonate.AsUser))
+                            message.RunAsDba ? Impersonate.AsDba : Impersonate.AsUser))
                     {
                         response.SerialResult = repo.CallStoredProc(storedProcCommand);
                         response.Succes = true;

@@ -92,8 +92,7 @@ internal class RetryableDataChannel
 
 					await dataChannel.GetFileContentLimitsAsync();
 
-					var datachannelResult = await dataChannel.ConnectorListenAsync(dataChannelCancellationToken);
-					return datachannelResult;
+					return await dataChannel.ConnectorListenAsync(dataChannelCancellationToken);
 				}
 				catch (Exception e)
 				{
@@ -152,8 +151,8 @@ internal class RetryableDataChannel
 			_retryAttempt++; // Previous retry in less than 30 seconds -> recent problems with connecting. Retry again soon
 		}
 
-		var wait = _retryAttempt > 8 ? 8 : _retryAttempt; // 2**4 / 10 == 1.6 seconds, 2**8 / 10 == 25.6 seconds, so max wait = 25.6 seconds
-		var timeToWait = TimeSpan.FromSeconds(Math.Pow(2, wait) / 10);
+		var exponent = _retryAttempt > 8 ? 8 : _retryAttempt; // 2**4 / 10 == 1.6 seconds, 2**8 / 10 == 25.6 seconds, so max wait = 25.6 seconds
+		var timeToWait = TimeSpan.FromSeconds(Math.Pow(2, exponent) / 10);
 		_lastRetryTimestamp = DateTimeOffset.UtcNow;
 
 		return timeToWait;

@@ -284,10 +284,10 @@ namespace Garrera.Connector.MonitorChannel
             // Keeps the status code of a refused upgrade on the socket (HttpStatusCode below).
             clientWebSocket.Options.CollectHttpResponseDetails = true;
 
-            var dataChannelTimeoutInSeconds = _dataChannelOptions.Value.KeepAliveInSeconds;
+            var keepAliveInSeconds = _dataChannelOptions.Value.KeepAliveInSeconds;
             // KeepAliveInterval comes from options; zero turns off the socket's own keep-alive
             // frames.
-            clientWebSocket.Options.KeepAliveInterval = TimeSpan.FromSeconds(dataChannelTimeoutInSeconds);
+            clientWebSocket.Options.KeepAliveInterval = TimeSpan.FromSeconds(keepAliveInSeconds);
 
             //if an ARRCookie is set in the AskForAgentInspection, add the cookie to the request.
             if (_monitorToConnectTo.ARRCookie is not null)

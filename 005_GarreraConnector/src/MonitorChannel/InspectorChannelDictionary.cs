@@ -29,17 +29,17 @@ namespace Garrera.Connector.MonitorChannel
                                         IMonitorManager monitorManager)
         {
             var uniqueIdentifier = Guid.NewGuid();
-            var dispatchProxyTalksToBocas = _monitorChannelFactory.Invoke(uniqueIdentifier,
+            var monitorChannel = _monitorChannelFactory.Invoke(uniqueIdentifier,
                                             connectionToOpen,
                                             BocasConversationRetryToken,
                                             UnregisterDataChannel);
 
             // The Guid is new, so TryAdd should succeed; registering before connecting lets the
             // handler's unregister find its entry.
-            _ = RegisterMonitorChannelFromWebSocketConnection(uniqueIdentifier, dispatchProxyTalksToBocas);
+            _ = RegisterMonitorChannelFromWebSocketConnection(uniqueIdentifier, monitorChannel);
             
             // Fire-and-forget: faults from the connect loop are not observed here.
-            _ = dispatchProxyTalksToBocas.ConnectAndStartTalkWithRetryAsync(monitorManager);
+            _ = monitorChannel.ConnectAndStartTalkWithRetryAsync(monitorManager);
         }
 
         private bool RegisterMonitorChannelFromWebSocketConnection(Guid uniqueIdentifier, InspectorChannelAgentHandler monitorChannel)

@@ -26,9 +26,9 @@ namespace Garrera.Connector.Monitoring
         private string _proxyUid = "";
         private string _proxyVersion = "";
 
-        public MonitorToILogger(ILoggerFactory logger)
+        public MonitorToILogger(ILoggerFactory loggerFactory)
         {
-            _logger = logger.CreateLogger<MonitorToILogger>();
+            _logger = loggerFactory.CreateLogger<MonitorToILogger>();
             LogVerbose = true;
             LogInfo = true;
             LogWarning = true;

@@ -141,7 +141,7 @@ namespace Garrera.Connector.Repos
                             // Only DataSet calls open the connection with impersonation; the same
                             // condition also decides parameter derivation and the error mapping
                             // below.
-                            var impersonate = command.Result == ResultType.DataSet ? Impersonate.True : Impersonate.False;
+                            var impersonate = command.Result == ResultType.DataSet ? Impersonate.AsWebServiceUser : Impersonate.AsUser;
 
                             var openAdminWatch = System.Diagnostics.Stopwatch.StartNew();
                             using (var repository = _repositoryFactory.BuildStoredProcCaller(context.DatabaseName, _monitor, impersonate)) //Open en After_connect van administratie database
@@ -421,13 +421,13 @@ namespace Garrera.Connector.Repos
     static class DebugHelpers
     {
         internal static void ToLogger(this CallStoredProcedureCommand command,
-            Garrera.Gateway.CloudIntegration.IProxyMonitor _monitor)
+            Garrera.Gateway.CloudIntegration.IProxyMonitor monitor)
         {
             var text = new StringBuilder();
             text.AppendLine($"GET Call Request {command.Name}");
             LogParameters(command, text);
             LogCallGroup(command, text);
-            _monitor.Info(text.ToString());
+            monitor.Info(text.ToString());
         }
 
         private static void LogParameters(CallStoredProcedureCommand command, StringBuilder text)

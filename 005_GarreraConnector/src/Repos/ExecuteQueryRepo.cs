@@ -367,7 +367,7 @@ namespace Garrera.Connector.Repos
 
                 // From ApiGeneration 5, a single-scale level with no rows writes {} itself; for
                 // older generations the caller writes null instead.
-                if ((int)callspec.ApiGeneration >= 5 && callspec.ScaleSingle && count == 0)
+                if (callspec.ApiGeneration >= 5 && callspec.ScaleSingle && count == 0)
                 {
                     // When scale is single and QueryWalker does not result in any data then
                     // create an empty object '{}' to be included in the calling object.
@@ -384,7 +384,7 @@ namespace Garrera.Connector.Repos
             }
             catch (SAException e)
             {
-                var statement = e.Data["sqlstatement"] as string;
+                var statement = e.Data[SAExceptionDataKeys.SqlStatement] as string;
                 _monitor.Error($"{statement} {e}");
                 throw;
             }
@@ -393,16 +393,16 @@ namespace Garrera.Connector.Repos
             {
                 try
                 {
-                    var sods = parents[parentIndex];
+                    var parent = parents[parentIndex];
 
-                    var ord = sods.datareader.GetOrdinal(dbName);
-                    if (sods.datareader.IsDBNull(ord))
+                    var ord = parent.datareader.GetOrdinal(dbName);
+                    if (parent.datareader.IsDBNull(ord))
                     {
                         return null;
                     }
                     else
                     {
-                        return sods.datareader[ord];
+                        return parent.datareader[ord];
                     }
                 }
                 catch (Exception)
@@ -449,7 +449,7 @@ namespace Garrera.Connector.Repos
                                 // The current row is pushed onto the stack so the nested query can
                                 // take its parameters from it while this reader is still
                                 // positioned on the row.
-                                if (QueryWalker(workStack.Push((callspec, dataReader)), detail, writer, repo, context, statistics) == 0 && detail.ScaleSingle && (int)detail.ApiGeneration < 5)
+                                if (QueryWalker(workStack.Push((callspec, dataReader)), detail, writer, repo, context, statistics) == 0 && detail.ScaleSingle && detail.ApiGeneration < 5)
                                 {
                                     writer.WriteNull();
                                 }
@@ -480,13 +480,13 @@ namespace Garrera.Connector.Repos
                 return;
             }
 
-            var local_rubrieken_record_id_ord = datareader.GetOrdinal(callspec.VrijeRubriekenRecordId);
-            if (datareader.IsDBNull(local_rubrieken_record_id_ord))
+            var recordIdOrdinal = datareader.GetOrdinal(callspec.VrijeRubriekenRecordId);
+            if (datareader.IsDBNull(recordIdOrdinal))
             {
                 return;
             }
             // The value is read again by name; it is known to be non-null at this point.
-            var local_rubrieken_record_id = datareader[callspec.VrijeRubriekenRecordId];
+            var recordId = datareader[callspec.VrijeRubriekenRecordId];
 
             var vrset = _vrijeRubriekenCacheService.GetMeta(repo, _databaseName);
 
@@ -560,10 +560,10 @@ namespace Garrera.Connector.Repos
             }
 
             // Filter assigned columns
-            var vrset2 = vrset.Where(vr => vr.Bestand == callspec.VrijeRubriekenTableId && vr.GroepId == VrijeRubriekenGroepIdValue && vr.SubGroepId == VrijeRubriekenSubGroepIdValue).ToList();
+            var assignedVrset = vrset.Where(vr => vr.Bestand == callspec.VrijeRubriekenTableId && vr.GroepId == VrijeRubriekenGroepIdValue && vr.SubGroepId == VrijeRubriekenSubGroepIdValue).ToList();
             // Only custom fields defined for this table, group and subgroup are queried; when none
             // exist, no property is written.
-            if (vrset2.Any())
+            if (assignedVrset.Any())
             {
                 // The wrapper object is opened lazily, on the first value actually written, so
                 // records whose fields are all empty produce no property at all.
@@ -586,7 +586,7 @@ namespace Garrera.Connector.Repos
                     long seenrecords = 0;
                     while (dataReader.Read())
                     {
-                        foreach (var vr in vrset2)
+                        foreach (var vr in assignedVrset)
                         {
                             try
                             {
@@ -607,10 +607,10 @@ namespace Garrera.Connector.Repos
                                 switch (vr.Type)
                                 {
                                     // Types 6 to 9 are skipped without writing anything.
-                                    case 6:
-                                    case 7:
-                                    case 8:
-                                    case 9:
+                                    case VrijeRubriekMeta.qcVR_MailTo:
+                                    case VrijeRubriekMeta.qcVR_WWW:
+                                    case VrijeRubriekMeta.qcVR_Bestand:
+                                    case VrijeRubriekMeta.qcVR_Telefoon:
                                         break;
 
                                     case VrijeRubriekMeta.fbString:
@@ -644,20 +644,20 @@ namespace Garrera.Connector.Repos
 
                                     case VrijeRubriekMeta.fbDatum:
                                         Start(vr.Label);
-                                        var value1 = dataReader.GetFieldValue<DateTime>(ordinal);
-                                        writer.WriteValue(value1.ToString("yyyy-MM-dd"));
+                                        var dateValue = dataReader.GetFieldValue<DateTime>(ordinal);
+                                        writer.WriteValue(dateValue.ToString("yyyy-MM-dd"));
                                         break;
 
                                     case VrijeRubriekMeta.fbTijd:
                                         Start(vr.Label);
-                                        var value2 = dataReader.GetFieldValue<TimeSpan>(ordinal);
-                                        writer.WriteValue(value2.ToString("hh\\:mm"));
+                                        var timeValue = dataReader.GetFieldValue<TimeSpan>(ordinal);
+                                        writer.WriteValue(timeValue.ToString("hh\\:mm"));
                                         break;
 
                                     case VrijeRubriekMeta.FbBoolean:
-                                        var value3 = dataReader.GetFieldValue<short>(ordinal);
+                                        var booleanIntValue = dataReader.GetFieldValue<short>(ordinal);
                                         Start(vr.Label);
-                                        writer.WriteValue(value3 != 0);
+                                        writer.WriteValue(booleanIntValue != 0);
                                         break;
 
                                     default:
@@ -683,8 +683,8 @@ namespace Garrera.Connector.Repos
                 // The table and column names are built from the ids padded to three digits, for
                 // example group 3 and subgroup 12 give tabVrT003012 and vrT003012RecordId. The
                 // record id is concatenated into the SQL text.
-                var addl_readers = repo.ExecuteQuery($"select {string.Join(", ", vrset2.Select(vr=>vr.Veldnaam))} from tabVr{callspec.VrijeRubriekenTableId}{VrijeRubriekenGroepIdValue:D3}{VrijeRubriekenSubGroepIdValue:D3}" +
-                                                     $" where vr{callspec.VrijeRubriekenTableId}{VrijeRubriekenGroepIdValue:D3}{VrijeRubriekenSubGroepIdValue:D3}RecordId = " + local_rubrieken_record_id?.ToString(),
+                repo.ExecuteQuery($"select {string.Join(", ", assignedVrset.Select(vr=>vr.Veldnaam))} from tabVr{callspec.VrijeRubriekenTableId}{VrijeRubriekenGroepIdValue:D3}{VrijeRubriekenSubGroepIdValue:D3}" +
+                                                     $" where vr{callspec.VrijeRubriekenTableId}{VrijeRubriekenGroepIdValue:D3}{VrijeRubriekenSubGroepIdValue:D3}RecordId = " + recordId?.ToString(),
                     "Vrije rubrieken velden", ProcessAvrijeRubriekRecord);
 
                 // The wrapper is closed only if it was opened; if the query returns several rows,
@@ -701,12 +701,12 @@ namespace Garrera.Connector.Repos
             var count = dataReader.FieldCount;
             for (var i = 0; i < count; i++)
             {
-                var col = dataReader.GetName(i);
-                var t = dataReader.GetFieldType(i);
-                var n = dataReader.IsDBNull(i);
-                var v = dataReader.GetValue(i);
+                var name = dataReader.GetName(i);
+                var type = dataReader.GetFieldType(i);
+                var isNull = dataReader.IsDBNull(i);
+                var value = dataReader.GetValue(i);
 
-                _monitor.Verbose($"{col}, {t}: [{v}] [{n}]");
+                _monitor.Verbose($"{name}, {type}: [{value}] [{isNull}]");
             }
         }
 
@@ -861,11 +861,11 @@ namespace Garrera.Connector.Repos
 
                 case ColumnType.ArticlePictureFromDiskResized:
                     // Note: the file is relative to the VastegegevensCacheService.ArtikelPlaatjesFolder
-                    if (value is string fileName2)
+                    if (value is string fileName)
                     {
                         // Haal vastegegevens/hier de map op
                         var plaatjesFolder = _vastegegevensCacheService.GetMeta(_repo, _databaseName).ArtikelPlaatjesFolder;
-                        var path = Path.Combine(plaatjesFolder, fileName2);
+                        var path = Path.Combine(plaatjesFolder, fileName);
                         // The containment check rejects names such as "..\x" that would resolve
                         // outside the picture folder.
                         if (IsInsideFolder(plaatjesFolder, path) && File.Exists(path))
@@ -1296,11 +1296,11 @@ namespace Garrera.Connector.Repos
 
         static string ValueFromCustomFieldsGroupIdParam(IQueryCallSpecs group)
         {
-            if(!string.IsNullOrEmpty(@group.CustomFields.GroupId.Param))
+            if(!string.IsNullOrEmpty(group.CustomFields.GroupId.Param))
             {
                 var groupIdparam = 
                     group.Parameters.FirstOrDefault(
-                        p => p.Role == ParameterRole.Input && p.Name.Equals(@group.CustomFields.GroupId.Param, StringComparison.OrdinalIgnoreCase));
+                        p => p.Role == ParameterRole.Input && p.Name.Equals(group.CustomFields.GroupId.Param, StringComparison.OrdinalIgnoreCase));
                 if (groupIdparam == null)
                 {
                     throw new BadFormedApiDefinitionException(
@@ -1333,7 +1333,7 @@ namespace Garrera.Connector.Repos
                 {
                     groupId = 0;
                 }
-                else if (!string.IsNullOrEmpty(@group.CustomFields.GroupId.Query))
+                else if (!string.IsNullOrEmpty(group.CustomFields.GroupId.Query))
                 {
                     var fieldValue = ValueFromCustomFieldsGroupIdParam(group);
                     if (fieldValue != null)
@@ -1555,11 +1555,11 @@ namespace Garrera.Connector.Repos
 
             columns.AddRange(conditionColumns);
 
-            var join2 = string.Join(itemSeparator, columns);
+            var selectList = string.Join(itemSeparator, columns);
 
             // When nothing would be selected, null is returned and QueryWalker writes nothing for
             // this level, not even an empty array.
-            if (!String.IsNullOrWhiteSpace(join2))
+            if (!String.IsNullOrWhiteSpace(selectList))
             {
                 string top = "";
                 // Paging applies only to the top-level query; detail queries return every row for
@@ -1593,7 +1593,7 @@ namespace Garrera.Connector.Repos
                         top += $" start at {startAtFirstRecordNumber + 1} ";
                     }
                 }
-                var sql = "select " + top + " " + linebreak + join2 + " " + linebreak + $"from {group.SQLQueryFromClause}";
+                var sql = "select " + top + " " + linebreak + selectList + " " + linebreak + $"from {group.SQLQueryFromClause}";
 
                 if (!string.IsNullOrEmpty(join))
                 {
@@ -1628,7 +1628,7 @@ namespace Garrera.Connector.Repos
                 {
                     // Specification supplied on API call
                     var orderbyStrings = new List<string>();
-                    foreach (var orderByClause in @group.OrderBy.OrderBy(x => x.Number))
+                    foreach (var orderByClause in group.OrderBy.OrderBy(x => x.Number))
                     {
                         // Unpublished columns are selected for the sort as well; unmatched fields
                         // are dropped silently.
@@ -1669,7 +1669,7 @@ namespace Garrera.Connector.Repos
             if (!String.IsNullOrWhiteSpace(group.ApiOrderExpression))
             {
                 StringBuilder failure = new StringBuilder();
-                if (OrderParser.TryParse(@group.ApiOrderExpression,
+                if (OrderParser.TryParse(group.ApiOrderExpression,
                     out OrderFragment[] orders,
                     out var errorMessage))
                 {
@@ -1739,11 +1739,11 @@ namespace Garrera.Connector.Repos
         private string BuildSQlFilter(IQueryCallSpecs group)
         {
             string filter = "";
-            if (!String.IsNullOrWhiteSpace(@group.ApiFilterExpression))
+            if (!String.IsNullOrWhiteSpace(group.ApiFilterExpression))
             {
                 StringBuilder failure = new StringBuilder();
 
-                if (FilterParser.TryParse(@group.ApiFilterExpression, out IExpression expr, out var errorMessage))
+                if (FilterParser.TryParse(group.ApiFilterExpression, out IExpression expr, out var errorMessage))
                 {
                     var validationContext = 
                         new ValidationContext(

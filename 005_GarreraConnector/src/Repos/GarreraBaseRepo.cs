@@ -192,7 +192,7 @@ namespace Garrera.Connector.Repos
             {
                 // Attaching the statement text to the exception's Data lets upper layers log it
                 // without it reaching the message.
-                saEx.Data["sqlstatement"] = command.CommandText;
+                saEx.Data[SAExceptionDataKeys.SqlStatement] = command.CommandText;
 
                 timeToExecuteCommandSw.Stop();
                 LogDBDependency(command, dependencyName, started, timeToExecuteCommandSw, logData, saEx.Message);

@@ -25,9 +25,6 @@ namespace Garrera.Connector.Repos
     {
         AsUser,
         AsWebServiceUser,
-        AsDba,
-        AsDBA = AsDba,
-        True = AsWebServiceUser,
-        False = AsUser
+        AsDba
     }
 }

@@ -29,16 +29,16 @@ namespace Garrera.Connector.Repos
         public override void WriteJson(JsonWriter writer, object reader, JsonSerializer serializer)
         {
 
-            var odata = reader as SADataReader;
+            var dr = reader as SADataReader;
 
-            if (odata == null)
+            if (dr == null)
             {
                 throw new Exception("Can only handle SADataReader");
             }
 
             writer.WriteStartObject();
 
-            Write(writer, odata, null);
+            Write(writer, dr, null);
             writer.WriteEndObject();
 
         }
@@ -57,16 +57,16 @@ namespace Garrera.Connector.Repos
             // With no rows, only the Status property is written and the count stays 0.
             if (dr.HasRows && dr.Read())
             {
-                int fc = dr.FieldCount;
+                int fieldCount = dr.FieldCount;
 
-                for (int i = 0; i < fc; i++)
+                for (int i = 0; i < fieldCount; i++)
                 {
 
                     string name = dr.GetName(i);
-                    object val = dr.GetValue(i);
+                    object value = dr.GetValue(i);
 
                     writer.WritePropertyName(name);
-                    writer.WriteValue(val);
+                    writer.WriteValue(value);
 
                 }
                 rowcounter++;

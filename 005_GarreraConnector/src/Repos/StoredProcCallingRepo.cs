@@ -82,33 +82,33 @@ namespace Garrera.Connector.Repos
                 foreach (ProxyStoredProcParam requestParameter in requestParameters)
                 {
                     int prmindex = findParameterIndex(cmd.Parameters, requestParameter.Name);
-                    SAParameter message = cmd.Parameters[prmindex];
+                    SAParameter parameter = cmd.Parameters[prmindex];
                     // A null value is passed on as plain null here, unlike the webservice binding,
                     // which uses DBNull.Value.
                     if (requestParameter.Value == null)
                     {
-                        message.Value = null;
+                        parameter.Value = null;
                         continue;
                     }
 
                     //dates, datetime, and time will need to be handled differently. 
-                    switch (message.SADbType)
+                    switch (parameter.SADbType)
                     {
                         case SADbType.Date:
                             //this should be able to be a date.  Can be null
-                            message.Value = handleDate(requestParameter.Name, requestParameter.Value);
+                            parameter.Value = handleDate(requestParameter.Name, requestParameter.Value);
                             break;
                         case SADbType.DateTime:
                             //this should be able to be a datetime.  Can be null. 
-                            message.Value = handleDateTime(requestParameter.Name, requestParameter.Value);
+                            parameter.Value = handleDateTime(requestParameter.Name, requestParameter.Value);
                             break;
                         case SADbType.Time:
                             //this should be able to be a time.  Can be null
-                            message.Value = handleTime(requestParameter.Name, requestParameter.Value);
+                            parameter.Value = handleTime(requestParameter.Name, requestParameter.Value);
                             break;
                         default:
                             //handle the rest appropriately. 
-                            message.Value = handleOthers(message, requestParameter.Name, requestParameter.Value);
+                            parameter.Value = handleOthers(parameter, requestParameter.Name, requestParameter.Value);
                             break;
                     }
                 }
@@ -304,10 +304,8 @@ namespace Garrera.Connector.Repos
                 // te laten staan.
                 processParameters(cmd, callStoredProcedure.Parameters);
 
-                const bool throwWhenSqlException = true;
-                // With throwWhenSqlException set, database errors come out as exceptions instead
-                // of an empty reader.
-                using (var dr = ExecuteCommand(cmd, $"CallSP: {callStoredProcedure.Name}", throwWhenSqlException))
+                const bool logData = true;
+                using (var dr = ExecuteCommand(cmd, $"CallSP: {callStoredProcedure.Name}", logData))
                 {
                     if (dr.HasRows)
                     {
@@ -437,12 +435,12 @@ namespace Garrera.Connector.Repos
                     }
                     else
                     {
-                        SAParameter message = cmd.Parameters[prmindex];
+                        SAParameter parameter = cmd.Parameters[prmindex];
                         //dates, datetime, and time will need to be handled differently.
                         if (requestParameter.Value == null)
                         {
                             // DBNull sends NULL for a parameter given without a value.
-                            message.Value = DBNull.Value;
+                            parameter.Value = DBNull.Value;
                             continue;
                         }
 
@@ -455,32 +453,32 @@ namespace Garrera.Connector.Repos
                             string[] numbers = parameterString[1].Split(',');
                             if (byte.TryParse(numbers[0].Replace(")", ""), out var precision))
                             {
-                                message.Precision = precision;
+                                parameter.Precision = precision;
                             }
                             if (numbers.Length > 1)
                             {
                                 var scale = byte.Parse(numbers[1].Split(')')[0]);
-                                message.Scale = scale;
+                                parameter.Scale = scale;
                             }
                         }
 
-                        switch (message.SADbType)
+                        switch (parameter.SADbType)
                         {
                             case SADbType.Date:
                                 //this should be able to be a date.  Can be null
-                                message.Value = handleDate(requestParameter.Name, requestParameter.Value);
+                                parameter.Value = handleDate(requestParameter.Name, requestParameter.Value);
                                 break;
                             case SADbType.DateTime:
                                 //this should be able to be a datetime.  Can be null. 
-                                message.Value = handleDateTime(requestParameter.Name, requestParameter.Value);
+                                parameter.Value = handleDateTime(requestParameter.Name, requestParameter.Value);
                                 break;
                             case SADbType.Time:
                                 //this should be able to be a time.  Can be null
-                                message.Value = handleTime(requestParameter.Name, requestParameter.Value);
+                                parameter.Value = handleTime(requestParameter.Name, requestParameter.Value);
                                 break;
                             default:
                                 //handle the rest appropriately. 
-                                message.Value = handleOthers(message, requestParameter.Name, requestParameter.Value);
+                                parameter.Value = handleOthers(parameter, requestParameter.Name, requestParameter.Value);
                                 break;
                         }
                     }

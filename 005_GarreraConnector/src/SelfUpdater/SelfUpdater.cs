@@ -73,7 +73,7 @@ namespace Garrera.Connector.SelfUpdater
 
             process.Start();
             // Return code that specifies to perform self update
-            _applicationExitCodes.ExitCodeToEndApplicationWith = 3;
+            _applicationExitCodes.ExitCodeToEndApplicationWith = (int)RunCommandExitCodes.AgentUpdateInProcess;
             _hostApplicationLifetime.StopApplication();
         }
 
@@ -155,9 +155,9 @@ namespace Garrera.Connector.SelfUpdater
             var rootDirectory = ConnectorWellKnownDirectory.Version.GetDirectory();
             var templateFile = "update.cmd.template";
 
-            var templateTargetVersion = Path.Combine(rootDirectory, "bin." + targetVersion);
+            var targetVersionBinDirectory = Path.Combine(rootDirectory, "bin." + targetVersion);
 
-            string output = File.ReadAllText(Path.Combine(templateTargetVersion, templateFile));
+            string output = File.ReadAllText(Path.Combine(targetVersionBinDirectory, templateFile));
 
             output = output.Replace("_PROCESS_ID_", processId.ToString());
             output = output.Replace("_CONNECTOR_PROCESS_NAME_", "Garrera.Connector.exe");

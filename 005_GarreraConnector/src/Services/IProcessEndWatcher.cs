@@ -4,7 +4,7 @@ namespace Garrera.Connector.Services
 {
     internal interface IProcessEndWatcher
     {
-        CancellationToken CancellelationToken { get; }
+        CancellationToken CancellationToken { get; }
 
         void WatchProcess();
     }

@@ -18,7 +18,7 @@ namespace Garrera.Connector.Services
             _logger = logger;
         }
 
-        public CancellationToken CancellelationToken => _parentProcessKilledCancellationSource.Token;
+        public CancellationToken CancellationToken => _parentProcessKilledCancellationSource.Token;
 
         public void WatchProcess()
         {
@@ -30,20 +30,20 @@ namespace Garrera.Connector.Services
                     _parentProcessKilledCancellationSource.Cancel(); 
                 }
 
-                Process p = null;
+                Process parentProcess = null;
                 try
                 {
-                    p = Process.GetProcessById(_processId);
+                    parentProcess = Process.GetProcessById(_processId);
                 }
                 catch (ArgumentException)
                 {
                     // The parent process has already exited, so shut down as if it exited now.
                     ParentExited();
                 }
-                if (p != null)
+                if (parentProcess != null)
                 {
-                    p.EnableRaisingEvents = true;
-                    p.Exited += (s, e) => ParentExited();
+                    parentProcess.EnableRaisingEvents = true;
+                    parentProcess.Exited += (s, e) => ParentExited();
                 }
             }
 

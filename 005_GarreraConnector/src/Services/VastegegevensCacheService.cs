@@ -62,8 +62,8 @@ namespace Garrera.Connector.Services
 					if (dataReader.Read())
 					{
 						vastegegevensMeta.Vastegegevens = new Vastegegevens();
-						var artigroepOrd = dataReader.GetOrdinal("ArtVastPadnaamPlaatjes");
-						vastegegevensMeta.Vastegegevens.ArtikelPlaatjesFolder = dataReader.GetFieldValue<string>(artigroepOrd);
+						var ordinal = dataReader.GetOrdinal("ArtVastPadnaamPlaatjes");
+						vastegegevensMeta.Vastegegevens.ArtikelPlaatjesFolder = dataReader.GetFieldValue<string>(ordinal);
 					}
 					return 1;
 				});

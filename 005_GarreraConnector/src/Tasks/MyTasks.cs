@@ -149,7 +149,6 @@ namespace Garrera.Connector.Tasks
 
         protected override async Task<TransferFileToProxyResult> Execute(IProgress<ProxyTaskProgress> progressReporter, CancellationToken token)
         {
-	        var _ = Progress;
 	        string resolvedPath = LocalPathResolver.ResolvePath(_command.DestinationPath);
 
 

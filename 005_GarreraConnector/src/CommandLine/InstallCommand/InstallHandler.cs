@@ -72,43 +72,43 @@ namespace Garrera.Connector.CommandLine.InstallCommand
             {
                 _logger.LogInformation("The Windows Service is already created, we're re-configuring this Windows Service now.");
 
-                var failureSettingsReturnCode = SetServiceFailureSettings(WindowsServiceName);
-                if (failureSettingsReturnCode != 0)
+                var scReturnCode = SetServiceFailureSettings(WindowsServiceName);
+                if (scReturnCode != 0)
                 {
                     _logger.LogError("Install command failed because the Windows Service failure settings could not be set");
-                    return (int)TransformScReturnCodeToInstallCommandReturnCode(failureSettingsReturnCode);
+                    return (int)TransformScReturnCodeToInstallCommandReturnCode(scReturnCode);
                 }
 
-                failureSettingsReturnCode = SetExecutablePath(WindowsServiceName, GetPathToWindowsServiceExecutable());
-                if (failureSettingsReturnCode != 0)
+                scReturnCode = SetExecutablePath(WindowsServiceName, GetPathToWindowsServiceExecutable());
+                if (scReturnCode != 0)
                 {
                     _logger.LogError("Install command failed because the Windows Service executable could not be set");
-                    return (int)TransformScReturnCodeToInstallCommandReturnCode(failureSettingsReturnCode);
+                    return (int)TransformScReturnCodeToInstallCommandReturnCode(scReturnCode);
                 }
 
-                failureSettingsReturnCode = SetAutoStart(WindowsServiceName);
-                if (failureSettingsReturnCode != 0)
+                scReturnCode = SetAutoStart(WindowsServiceName);
+                if (scReturnCode != 0)
                 {
                     _logger.LogError("Install command failed because the Windows Service auto-start setting could not be set");
-                    return (int)TransformScReturnCodeToInstallCommandReturnCode(failureSettingsReturnCode);
+                    return (int)TransformScReturnCodeToInstallCommandReturnCode(scReturnCode);
                 }
 
-                failureSettingsReturnCode = SetDisplayName(WindowsServiceName, "GARRERA Connector");
-                if (failureSettingsReturnCode != 0)
+                scReturnCode = SetDisplayName(WindowsServiceName, "GARRERA Connector");
+                if (scReturnCode != 0)
                 {
                     _logger.LogError("Install command failed because the Windows Service display name could not be set");
-                    return (int)TransformScReturnCodeToInstallCommandReturnCode(failureSettingsReturnCode);
+                    return (int)TransformScReturnCodeToInstallCommandReturnCode(scReturnCode);
                 }
             }
             else
             {
                 _logger.LogInformation("The Windows Service does not exist. Installing now.");
 
-                var installations = InstallService(WindowsServiceName, GetPathToWindowsServiceExecutable());
-                if (installations != 0)
+                var installReturnCode = InstallService(WindowsServiceName, GetPathToWindowsServiceExecutable());
+                if (installReturnCode != 0)
                 {
                     _logger.LogError("Failed to install the Windows Service.");
-                    return (int)TransformScReturnCodeToInstallCommandReturnCode(installations);
+                    return (int)TransformScReturnCodeToInstallCommandReturnCode(installReturnCode);
                 }
 
                 service = new ServiceController(WindowsServiceName);
@@ -192,9 +192,9 @@ namespace Garrera.Connector.CommandLine.InstallCommand
 
         private void SetRegistryValueWithLocationOfGARRERAConnector() 
         {
-            using (var hklm64 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32)) 
+            using (var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32)) 
             {
-                using (var localKey = hklm64.CreateSubKey(@"SOFTWARE\Quadrant\GarreraConnector", true)) 
+                using (var localKey = hklm.CreateSubKey(@"SOFTWARE\Quadrant\GarreraConnector", true)) 
                 {
                     localKey.SetValue("ExeLocation", GetPathToGarreraConnectorExecutable());
                 }

@@ -63,7 +63,7 @@ internal class ConnectorMain : BackgroundService
                 }
                 catch (Exception ex)
                 {
-                    _logger.LogError(ex! , "Unable to change Windows process priority");
+                    _logger.LogError(ex, "Unable to change Windows process priority");
                 }
             }
 
@@ -98,7 +98,7 @@ internal class ConnectorMain : BackgroundService
                 _windowsServiceWatcher = _processEndWatcherFactory(parentPid);
                 // The linked token cancels the worker on host shutdown or when the parent process
                 // ends, whichever comes first.
-                cancellationToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _windowsServiceWatcher.CancellelationToken).Token;
+                cancellationToken = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _windowsServiceWatcher.CancellationToken).Token;
                 _logger.LogDebug("Started listening for the status of process PID {processId}", parentPid);
                 _windowsServiceWatcher.WatchProcess();
             }

@@ -42,7 +42,7 @@ internal class RunHandler
         catch (Exception)
         {
             Log.CloseAndFlush();
-            return 2;
+            return (int)RunCommandExitCodes.AgentExitWithError;
         }
 
         return applicationExitCode.ExitCodeToEndApplicationWith;

@@ -46,7 +46,7 @@ internal class UninstallHandler
             // A failed sc.exe delete returns early, so the registry key is kept in that case.
             if (exitStatus != 0)
             {
-                return (int)TransformScReturnCodeToInstallCommandReturnCode(exitStatus);
+                return (int)TransformScReturnCodeToUninstallCommandReturnCode(exitStatus);
             }
         }
 
@@ -54,8 +54,7 @@ internal class UninstallHandler
         // This also runs when no service exists, so leftover registry entries are still removed.
         RemoveRegistryKeyOfGARRERAConnector();
 
-        // Success
-        return 0;
+        return (int)UninstallCommandExitCodes.Success;
     }
 
     private void RemoveRegistryKeyOfGARRERAConnector()
@@ -70,7 +69,7 @@ internal class UninstallHandler
         }
     }
 
-    private UninstallCommandExitCodes TransformScReturnCodeToInstallCommandReturnCode(int scCommandExitCode)
+    private UninstallCommandExitCodes TransformScReturnCodeToUninstallCommandReturnCode(int scCommandExitCode)
     {
         // https://ss64.com/nt/syntax-returncodes.html.
 

@@ -147,7 +147,7 @@ namespace Garrera.Proxy
             }
         }
 
-        static Service.ProxyService ConstructService(Topshelf.Runtime.HostSettings name)
+        static Service.ProxyService ConstructService(Topshelf.Runtime.HostSettings settings)
         {
             var proxyService = new Service.ProxyService();
             proxyService.Build((builder) =>
@@ -207,8 +207,7 @@ namespace Garrera.Proxy
             /// </summary>
             public (bool Success, string Message) IsValid()
             {
-                string message = String.Empty;
-                return (true, message);
+                return (true, String.Empty);
             }
         }
     }

@@ -126,7 +126,7 @@ namespace Garrera.Connector.Repos.DataAccess
             {
                 _connectionCount++;
                 // The arguments -1, -1 mean infinite due time and period, which stops the timer.
-                _killPoolTimer.Change(-1, -1);
+                _killPoolTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
         }
 
@@ -204,9 +204,9 @@ namespace Garrera.Connector.Repos.DataAccess
             SAConnection connection = null;
             try
             {
-                string link = databaseConnectionInfo.CreateConnectionString(_authenticationString, garreraAdminCode);
+                string connectionString = databaseConnectionInfo.CreateConnectionString(_authenticationString, garreraAdminCode);
                 var stopwatch = Stopwatch.StartNew();
-                connection = new SAConnection(link, credential);
+                connection = new SAConnection(connectionString, credential);
                 connection.Open();
                 stopwatch.Stop();
                 _monitor.PerformanceCounter("OpenConnection",
@@ -221,9 +221,9 @@ namespace Garrera.Connector.Repos.DataAccess
                                             });
                 // Increment runs only after Open succeeds, so a failed open never raises the count
                 // and Decrement stays balanced.
-                var connection1 = new WatchedConnection(connection, this);
+                var watchedConnection = new WatchedConnection(connection, this);
                 Increment();
-                return connection1;
+                return watchedConnection;
             }
 
             catch (SAException ex)

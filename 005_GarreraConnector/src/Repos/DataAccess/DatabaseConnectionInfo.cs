@@ -32,46 +32,46 @@ namespace Garrera.Connector.Repos.DataAccess
         /// </summary>
         private string BuildStartLine()
         {
-            var connectorInstallDirectory = _context.GarreraErp.GarreraErpInstallDirectory;
-            const string dbConnectorFileName = "DbSrv17.exe";
-            var fullPath = Path.Combine(connectorInstallDirectory, dbConnectorFileName);
+            var garreraErpInstallDirectory = _context.GarreraErp.GarreraErpInstallDirectory;
+            const string dbServerFileName = "DbSrv17.exe";
+            var startLine = Path.Combine(garreraErpInstallDirectory, dbServerFileName);
             if (!_databaseConnectionSettings.ShowDriver)
             {
-                fullPath += " -qi";
+                startLine += " -qi";
             }
 
-            fullPath += " -n " + DatabaseServername;
+            startLine += " -n " + DatabaseServername;
 
-            fullPath += " -gd all";
+            startLine += " -gd all";
 
-            fullPath += " -gk all";
+            startLine += " -gk all";
 
-            fullPath += " -gp 8192";
+            startLine += " -gp 8192";
 
             // The install directory is joined without a separator here, unlike the Path.Combine
             // above, so it must end with a path separator.
-            fullPath += " -su \"@" + connectorInstallDirectory + "Utilpwd.cfg\"";
+            startLine += " -su \"@" + garreraErpInstallDirectory + "Utilpwd.cfg\"";
 
             // Fixed at 20, so the zero check always passes and "-c 20P" is always added.
-            int logicalThreadsPerCpu = 20;
-            if (logicalThreadsPerCpu != 0)
+            int cacheSizePercent = 20;
+            if (cacheSizePercent != 0)
             {
-                fullPath += " -c " + logicalThreadsPerCpu + "P";
+                startLine += " -c " + cacheSizePercent + "P";
             }
 
             if (_databaseConnectionSettings.DebugConnection)
             {
-                fullPath += " -z";
+                startLine += " -z";
             }
 
             if (!string.IsNullOrWhiteSpace(_databaseConnectionSettings.ConsoleLogFile))
             {
-                fullPath += " -o " + _databaseConnectionSettings.ConsoleLogFile;
+                startLine += " -o " + _databaseConnectionSettings.ConsoleLogFile;
             }
             // "-x NONE" is added last and unconditionally.
-            fullPath += " -x NONE";
+            startLine += " -x NONE";
 
-            return fullPath;
+            return startLine;
         }
 
         /// <summary>
